@@ -1,0 +1,5 @@
+using GaltaVan.Diagnostics;
+
+namespace GaltaVan.Diagnostics
+{
+}

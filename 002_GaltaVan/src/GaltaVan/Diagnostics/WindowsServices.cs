@@ -1,0 +1,6 @@
+using System.Diagnostics.CodeAnalysis;
+
+
+namespace GaltaVan.Diagnostics
+{
+}

@@ -1,0 +1,5 @@
+using System.Net.NetworkInformation;
+
+namespace GaltaVan.Net
+{
+}

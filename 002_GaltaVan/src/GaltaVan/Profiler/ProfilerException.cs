@@ -1,0 +1,7 @@
+using System.ServiceModel;
+
+using GaltaVan.Profiler.Remote;
+
+namespace GaltaVan.Profiler
+{
+}

@@ -1,0 +1,5 @@
+using GaltaVan.Serialization;
+
+namespace GaltaVan.Threading
+{
+}

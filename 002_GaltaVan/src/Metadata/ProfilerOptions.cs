@@ -1,0 +1,267 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Reflection;
+using Microsoft.Win32;
+
+namespace Metadata
+{
+	/// <summary>
+	/// Contains static properties and methods that apply to the profiler(s), rather than
+	/// to a specific profiled process.
+	/// </summary>
+	public static class ProfilerOptions
+	{
+		private static bool debugMode;
+		private static bool debugModeLoaded;
+		private static bool loggingEnabled;
+		private static bool loggingLoaded;
+		private static bool isReleaseBuild;
+		private static bool featureEnabled;
+		private static bool osVersionChecked;
+		private static bool isWindows2000;
+		private static ProfilerMode? currentMode;
+		private static EventHandler modeChanged;
+
+		/// <summary>
+		/// Reads the profiler options from the command line arguments.
+		/// </summary>
+		public static void ParseArguments(string[] args)
+		{
+			ArgumentReader parser = new ArgumentReader(args);
+			if (parser.IsPresent(ArgumentKey.DebugMode))
+			{
+				// The cast assumes the reader yields a bool for this key.
+				debugMode = (bool)parser.GetValue(ArgumentKey.DebugMode);
+				debugModeLoaded = true;
+			}
+
+			if (parser.IsPresent(ArgumentKey.ReleaseBuild))
+				isReleaseBuild = (bool)parser.GetValue(ArgumentKey.ReleaseBuild);
+			else
+			{
+				// Without the option, a build counts as release when its DebuggableAttribute
+				// leaves the JIT optimizer enabled.
+				Assembly currentAssembly = Assembly.GetExecutingAssembly();
+				object[] attr = currentAssembly.GetCustomAttributes(typeof(DebuggableAttribute), false);
+				isReleaseBuild = (attr.Length == 1 && !((DebuggableAttribute)attr[0]).IsJITOptimizerDisabled);
+			}
+			if (parser.IsPresent(ArgumentKey.LogPath))
+			{
+				// Naming a log path on the command line turns logging on and skips the registry
+				// lookup.
+				loggingEnabled = true;
+				loggingLoaded = true;
+			}
+			if (parser.IsPresent(ArgumentKey.Enabled))
+			{
+				enabled = (bool)parser.GetValue(ArgumentKey.Enabled);
+			}
+			if (parser.IsPresent(ArgumentKey.FeatureEnabled))
+			{
+				featureEnabled = (bool)parser.GetValue(ArgumentKey.FeatureEnabled);
+			}
+		}
+
+		/// <summary>
+		/// Gets whether the profiler runs in debug mode.
+		/// </summary>
+		public static bool DebugMode
+		{
+			get
+			{
+				// Read from the registry once; a command line value set by ParseArguments takes
+				// precedence.
+				if (!debugModeLoaded)
+				{
+					using (RegistryKey settingsKey = Registry.CurrentUser.OpenSubKey("Software\\GaltaVan\\MemProfiler4"))
+					{
+						if (settingsKey != null)
+						{
+							object val = settingsKey.GetValue("DebugMode");
+							if (val is int)
+								debugMode = (int)val != 0;
+						}
+					}
+					debugModeLoaded = true;
+				}
+				return debugMode;
+			}
+		}
+
+		/// <summary>
+		/// <code>true</code> if the current profiler build has JIT optimizations enabled; otherwise, <code>false</code>.
+		/// </summary>
+		internal static bool IsDebuggable()
+		{
+			// Returns the release flag, so true means optimized.
+			return isReleaseBuild;
+		}
+
+		/// <summary>
+		/// Gets whether logging is enabled.
+		/// </summary>
+		internal static bool IsLoggingEnabled()
+		{
+			if (!loggingLoaded)
+			{
+				using (RegistryKey settingsKey = Registry.CurrentUser.OpenSubKey("Software\\GaltaVan\\MemProfiler4"))
+				{
+					if (settingsKey != null)
+					{
+						object val = settingsKey.GetValue("EnableLogging");
+						if (val is int)
+							loggingEnabled = (int)val != 0;
+					}
+				}
+				loggingLoaded = true;
+			}
+			return loggingEnabled;
+		}
+
+		/// <summary>
+		/// Gets whether the feature has been enabled from the command line.
+		/// </summary>
+		public static bool IsFeatureEnabled
+		{
+			get { return featureEnabled; }
+		}
+
+		/// <summary>
+		/// Gets whether the operating system is Windows 2000.
+		/// </summary>
+		public static bool IsWindows2000
+		{
+			get
+			{
+				if (!osVersionChecked)
+				{
+					OperatingSystem os = Environment.OSVersion;
+					// Windows 2000 reports NT version 5.0.
+					if (os.Platform == PlatformID.Win32NT && os.Version.Major == 5 && os.Version.Minor == 0)
+						isWindows2000 = true;
+
+					osVersionChecked = true;
+				}
+				return isWindows2000;
+			}
+		}
+
+		/// <summary>
+		/// Gets or sets whether GC handle identification is enabled.
+		/// </summary>
+		public static bool GCHandleIdentificationEnabled
+		{
+			get
+			{
+				// Read on every access, not cached, so changes by other processes are seen.
+				using (RegistryKey settingsKey = Registry.CurrentUser.OpenSubKey("Software\\GaltaVan\\MemProfiler4", false))
+				{
+					if (settingsKey != null)
+					{
+						object val = settingsKey.GetValue("EnableGCHandleIdentificationDefined", 0);
+						return val is int && (int)val != 0;
+					}
+					return false;
+				}
+			}
+			set
+			{
+				// CreateSubKey creates the key if needed, so the set works on a fresh profile.
+				using (RegistryKey settingsKey = Registry.CurrentUser.CreateSubKey("Software\\GaltaVan\\MemProfiler4"))
+				{
+					settingsKey.SetValue("EnableGCHandleIdentificationDefined", value ? 1 : 0);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Gets the current profiler mode.
+		/// </summary>
+		public static ProfilerMode CurrentMode
+		{
+			get
+			{
+				lock (syncRoot)
+				{
+					// Computed lazily under the lock and cleared by RaiseModeChanged.
+					if (!currentMode.HasValue)
+					{
+						ProfilerStatus status = ProfilerStateSource.GetStatus(true);
+						switch (status.GetCode())
+						{
+							case ProfilerStatusCode.Inactive:
+							case ProfilerStatusCode.InactivePending:
+								currentMode = ProfilerMode.Standard;
+								break;
+							case ProfilerStatusCode.Active:
+							case ProfilerStatusCode.ActivePending:
+								currentMode = ProfilerMode.Full;
+								break;
+							// Unknown status codes count as Full mode.
+							default:
+								currentMode = ProfilerMode.Full;
+								break;
+						}
+					}
+				}
+				// Read outside the lock; a concurrent reset between the lock and this read would
+				// throw on a null value.
+				return currentMode.Value;
+			}
+		}
+
+		/// <summary>
+		/// Resets the current mode and notifies the listeners.
+		/// </summary>
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		public static void RaiseModeChanged()
+		{
+			EventHandler handler = null;
+			lock (syncRoot)
+			{
+				// The handler is copied under the lock and invoked outside it, so handlers may add
+				// or remove handlers without deadlock.
+				currentMode = null;
+				handler = modeChanged;
+			}
+
+			if (handler != null)
+				handler(null, EventArgs.Empty);
+		}
+
+		/// <summary>
+		/// Adds a handler that is called when the mode has changed.
+		/// </summary>
+		public static void AddModeChanged(EventHandler handler)
+		{
+			lock (syncRoot)
+			{
+				modeChanged += handler;
+			}
+		}
+
+		/// <summary>
+		/// Removes a handler that is called when the mode has changed.
+		/// </summary>
+		public static void RemoveModeChanged(EventHandler handler)
+		{
+			lock (syncRoot)
+			{
+				modeChanged -= handler;
+			}
+		}
+
+		/// <summary>
+		/// Gets whether the profiler has been enabled from the command line.
+		/// </summary>
+		public static bool IsEnabled
+		{
+			get { return enabled; }
+		}
+
+		private static Logger2 log = LogFactory.GetLogger("GaltaVan.Profiler.ProfilerSettings");
+		private static bool enabled = false;
+		private static object syncRoot = new object();
+	}
+}
