@@ -1,10 +1,5 @@
 using System;
 
-namespace GaltaVan
-{
-	public delegate void Action();
-}
-
 namespace GaltaVan.ComponentModel
 {
 	public interface IVersioned
