@@ -4,12 +4,15 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Reflection;
 using System.Text;
+using GaltaVan.Metadata;
+using CorElementType = GaltaVan.Metadata.Managed.CorElementType;
+using TypeNameOptions = GaltaVan.Metadata.Managed.TypeNameOptions;
 
-namespace Definitions
+namespace Metadata
 {
     public class TypeName
     {
-        private TypeName(AssemblyName assembly, TypeName declaring, String namespaceText, String typeName, TypeKind typeKind, ReadOnlyCollection<TypeName> arguments,
+        private TypeName(AssemblyName assembly, TypeName declaring, String namespaceText, String typeName, CorElementType typeKind, ReadOnlyCollection<TypeName> arguments,
             Boolean resolved)
         {
             declaringType = declaring;
@@ -23,7 +26,7 @@ namespace Definitions
         }
 
 
-        private TypeName(TypeName element, TypeKind typeKind, int arrayRank)
+        private TypeName(TypeName element, CorElementType typeKind, int arrayRank)
         {
             elementType = element;
             kind = typeKind;
@@ -88,7 +91,7 @@ namespace Definitions
             }
             else
             {
-                genericArguments = GaltaVan.Internal.Collections.ArrayUtilities<TypeName>.EmptyCollection;
+                genericArguments = GaltaVan.Collections.ArrayUtilities<TypeName>.EmptyCollection;
             }
             isResolved = true;
         }
@@ -102,10 +105,10 @@ namespace Definitions
 
             switch (kind)
             {
-                case TypeKind.Array:
-                case TypeKind.SzArray:
+                case CorElementType.ARRAY:
+                case CorElementType.SZARRAY:
                     var builder = new StringBuilder(elementName);
-                    AppendArraySuffix(OutputLanguage.Reflection, rank, builder);
+                    AppendArraySuffix(SyntaxLanguage.Reflection, rank, builder);
                     name = NameHelper.InternName(builder.ToString());
                     // When escaping changes nothing, escapedName reuses name, so only one interned
                     // string is kept.
@@ -113,7 +116,7 @@ namespace Definitions
                     {
                         builder.Length = 0;
                         builder.Append(elementEscapedName);
-                        AppendArraySuffix(OutputLanguage.Reflection, rank, builder);
+                        AppendArraySuffix(SyntaxLanguage.Reflection, rank, builder);
                         escapedName = NameHelper.InternName(builder.ToString());
                     }
                     else
@@ -121,11 +124,11 @@ namespace Definitions
                         escapedName = name;
                     }
                     break;
-                case TypeKind.Pointer:
+                case CorElementType.PTR:
                     name = NameHelper.InternName(elementName + "*");
                     escapedName = NameHelper.InternName(elementEscapedName + "*");
                     break;
-                case TypeKind.ByRef:
+                case CorElementType.BYREF:
                     name = NameHelper.InternName(elementName + "&");
                     escapedName = NameHelper.InternName(elementEscapedName + "&");
                     break;
@@ -192,7 +195,7 @@ namespace Definitions
         {
             get
             {
-                return ToDisplayString(OutputLanguage.Reflection, ProtectionFlags.ReadWrite | ProtectionFlags.NoCache | ProtectionFlags.WriteCopy | ProtectionFlags.Execute | ProtectionFlags.Mapped | ProtectionFlags.Image);
+                return ToDisplayString(SyntaxLanguage.Reflection, TypeNameOptions.IncludeNamespaceAndName | TypeNameOptions.IncludePublicKey | TypeNameOptions.IncludeVersion | TypeNameOptions.IncludeCulture | TypeNameOptions.IncludeGenericArguments | TypeNameOptions.IncludeInternalAssemblies);
             }
         }
 
@@ -200,7 +203,7 @@ namespace Definitions
         {
             get
             {
-                return ToDisplayString(OutputLanguage.Reflection, ProtectionFlags.AccessMaskA);
+                return ToDisplayString(SyntaxLanguage.Reflection, TypeNameOptions.All);
             }
         }
 
@@ -236,7 +239,7 @@ namespace Definitions
             }
         }
 
-        public TypeKind TypeKind
+        public CorElementType CorElementType
         {
             get
             {
@@ -296,8 +299,8 @@ namespace Definitions
         {
             int end = start + length;
             TypeName declaring = null;
-            ReadOnlyCollection<TypeName> arguments = GaltaVan.Internal.Collections.ArrayUtilities<TypeName>.EmptyCollection;
-            TypeKind typeKind = TypeKind.Class;
+            ReadOnlyCollection<TypeName> arguments = GaltaVan.Collections.ArrayUtilities<TypeName>.EmptyCollection;
+            CorElementType typeKind = CorElementType.CLASS;
             Boolean done = false;
             String namespaceText = "";
             String typeName = "";
@@ -339,7 +342,7 @@ namespace Definitions
                             // Each "+" wraps everything parsed so far as the declaring type of the
                             // next segment, building a chain from outermost to innermost. Generic
                             // arguments are attached only to the innermost type.
-                            declaring = new TypeName(assembly, declaring, namespaceText, typeName, typeKind, GaltaVan.Internal.Collections.ArrayUtilities<TypeName>.EmptyCollection, resolved);
+                            declaring = new TypeName(assembly, declaring, namespaceText, typeName, typeKind, GaltaVan.Collections.ArrayUtilities<TypeName>.EmptyCollection, resolved);
                             position = stop + 1;
                             if (stop < end)
                             {
@@ -391,7 +394,7 @@ namespace Definitions
                     case '&':
                         // A by-ref marker must be the last character, because nothing may follow
                         // "&". Any further text throws.
-                        result = new TypeName(current, TypeKind.ByRef, 0);
+                        result = new TypeName(current, CorElementType.BYREF, 0);
                         position++;
                         if (position >= end)
                         {
@@ -400,14 +403,14 @@ namespace Definitions
                         ThrowInvalidTypeName(text);
                         break;
                     case '*':
-                        result = new TypeName(current, TypeKind.Pointer, 0);
+                        result = new TypeName(current, CorElementType.PTR, 0);
                         position++;
                         break;
                     case '[':
-                        // Suffix arrays are always built as TypeKind.Array, even for rank 1, so
+                        // Suffix arrays are always built as CorElementType.ARRAY, even for rank 1, so
                         // parsed "[]" and "[*]" give Array rather than SzArray.
                         position = ParseArrayRank(text, position, end - position, out arrayRank);
-                        result = new TypeName(current, TypeKind.Array, arrayRank);
+                        result = new TypeName(current, CorElementType.ARRAY, arrayRank);
                         break;
                     default:
                         break;
@@ -695,20 +698,20 @@ namespace Definitions
             typeName = Unescape(typeName);
         }
 
-        public static String GetKeywordName(OutputLanguage language, TypeKind typeKind)
+        public static String GetKeywordName(SyntaxLanguage language, CorElementType typeKind)
         {
             // The condition can never be true because both parts cannot hold at once, so language
             // is not range-checked here. The table lookup below can still go out of bounds.
             Guard.OutOfRange((int)language < 0 && !((int)language < KeywordNames.Length), "language");
             // Object has no slot in the keyword table and is handled here. C#, Visual Basic and
             // C++ all get "object"; other languages get no keyword.
-            if (typeKind == TypeKind.Object)
+            if (typeKind == CorElementType.OBJECT)
             {
                 switch (language)
                 {
-                    case OutputLanguage.CSharp:
-                    case OutputLanguage.VisualBasic:
-                    case OutputLanguage.Cpp:
+                    case SyntaxLanguage.CSharp:
+                    case SyntaxLanguage.VB:
+                    case SyntaxLanguage.Cpp:
                         return "object";
                     default:
                         return String.Empty;
@@ -717,7 +720,7 @@ namespace Definitions
             String[] keywords = KeywordNames[(int)language];
             if (keywords != null)
             {
-                // Keywords are indexed from FirstKeywordKind, so this assumes the TypeKind values
+                // Keywords are indexed from FirstKeywordKind, so this assumes the CorElementType values
                 // from Void to String run in the same order as the table entries. A kind outside
                 // that range, or a language whose row is null, yields an empty string.
                 int index = (int)typeKind - (int)FirstKeywordKind;
@@ -729,28 +732,28 @@ namespace Definitions
             return String.Empty;
         }
 
-        public String ToDisplayString(OutputLanguage language, ProtectionFlags flags)
+        public String ToDisplayString(SyntaxLanguage language, TypeNameOptions flags)
         {
             int consumed;
             return FormatName(language, flags, null, out consumed);
         }
 
-        private String FormatName(OutputLanguage language, ProtectionFlags flags, IList<TypeName> parentArguments, out int consumed)
+        private String FormatName(SyntaxLanguage language, TypeNameOptions flags, IList<TypeName> parentArguments, out int consumed)
         {
             var builder = new StringBuilder();
             consumed = 0;
             Boolean written = false, isArray;
             if (elementType != null)
             {
-                isArray = kind == TypeKind.Array || kind == TypeKind.SzArray;
+                isArray = kind == CorElementType.ARRAY || kind == CorElementType.SZARRAY;
                 // For languages other than 0 and Reflection, all array layers are gathered first
                 // and written after the innermost non-array element. Nested arrays therefore read
                 // outermost rank first, for example "int[][,]".
-                if (isArray && language != 0 && language != OutputLanguage.Reflection)
+                if (isArray && language != 0 && language != SyntaxLanguage.Reflection)
                 {
                     var suffix = new StringBuilder();
                     TypeName current = this;
-                    for (; current != null && (current.kind == TypeKind.Array || current.TypeKind == TypeKind.SzArray); current = current.ElementType)
+                    for (; current != null && (current.kind == CorElementType.ARRAY || current.CorElementType == CorElementType.SZARRAY); current = current.ElementType)
                     {
                         TypeName.AppendArraySuffix(language, current.Rank, suffix);
                     }
@@ -758,7 +761,7 @@ namespace Definitions
                     {
                         // The assembly flag is cleared for element types so the assembly is
                         // written once, after the whole composed name.
-                        builder.Append(current.ToDisplayString(language, flags & ~ProtectionFlags.Guard));
+                        builder.Append(current.ToDisplayString(language, flags & ~TypeNameOptions.IncludeAssembly));
                     }
                     else
                     {
@@ -768,21 +771,21 @@ namespace Definitions
                 }
                 else
                 {
-                    String elementText = elementType.ToDisplayString(language, flags & ~ProtectionFlags.Guard);
+                    String elementText = elementType.ToDisplayString(language, flags & ~TypeNameOptions.IncludeAssembly);
                     switch (kind)
                     {
-                        case TypeKind.Array:
-                        case TypeKind.SzArray:
+                        case CorElementType.ARRAY:
+                        case CorElementType.SZARRAY:
                             builder.Append(elementText);
                             AppendArraySuffix(language, rank, builder);
                             break;
-                        case TypeKind.Pointer:
+                        case CorElementType.PTR:
                             builder.Append(elementText);
                             builder.Append(PointerSuffixes[(int)language]);
                             break;
-                        case TypeKind.ByRef:
+                        case CorElementType.BYREF:
                             // Per-language tables are indexed by the enum value, so the order of
-                            // OutputLanguage must match the order of the arrays' entries.
+                            // SyntaxLanguage must match the order of the arrays' entries.
                             if (ByRefIsPrefix[(int)language])
                             {
                                 builder.Append(ByRefMarkers[(int)language]);
@@ -801,7 +804,7 @@ namespace Definitions
             if (!written)
             {
                 String text = "";
-                if ((flags & ProtectionFlags.Private) != 0)
+                if ((flags & TypeNameOptions.UseBuiltInTypeNames) != 0)
                 {
                     var keyword = GetKeywordName(language, kind);
                     if (!String.IsNullOrEmpty(keyword))
@@ -814,7 +817,7 @@ namespace Definitions
                 {
                     // A namespace is written only for a top-level type; a nested type gets its
                     // qualification from the declaring type's text.
-                    if ((flags & ProtectionFlags.ReadWrite) == ProtectionFlags.ReadWrite && (!String.IsNullOrEmpty(namespaceName) && declaringType == null))
+                    if ((flags & TypeNameOptions.IncludeNamespaceAndName) == TypeNameOptions.IncludeNamespaceAndName && (!String.IsNullOrEmpty(namespaceName) && declaringType == null))
                     {
                         var separator = NamespaceSeparators[(int)language];
                         if (separator != ".")
@@ -826,7 +829,7 @@ namespace Definitions
                             text = namespaceName + separator;
                         }
                     }
-                    if ((flags & ProtectionFlags.Reserved) != 0 && !String.IsNullOrEmpty(escapedName))
+                    if ((flags & TypeNameOptions.UseFriendlyNames) != 0 && !String.IsNullOrEmpty(escapedName))
                     {
                         text += escapedName;
                     }
@@ -836,7 +839,7 @@ namespace Definitions
                     }
                     IList<TypeName> arguments;
                     int argumentCount;
-                    if (language != OutputLanguage.Reflection)
+                    if (language != SyntaxLanguage.Reflection)
                     {
                         if (isResolved)
                         {
@@ -877,7 +880,7 @@ namespace Definitions
                         arguments = genericArguments;
                         if (isResolved)
                         {
-                            if (kind != TypeKind.Pointer && kind != TypeKind.ByRef && kind != TypeKind.Array && kind != TypeKind.SzArray)
+                            if (kind != CorElementType.PTR && kind != CorElementType.BYREF && kind != CorElementType.ARRAY && kind != CorElementType.SZARRAY)
                             {
                                 text = EscapeChars(text, SpecialChars);
                             }
@@ -893,19 +896,19 @@ namespace Definitions
                         // The declaring type formats first and takes its share of arguments from
                         // the front of the shared list. declaringConsumed is the offset where this
                         // type's own arguments start.
-                        String declaringText = declaringType.FormatName(language, flags & ~ProtectionFlags.Guard, arguments, out declaringConsumed);
+                        String declaringText = declaringType.FormatName(language, flags & ~TypeNameOptions.IncludeAssembly, arguments, out declaringConsumed);
                         if (isResolved)
                         {
                             // A resolved nested type shows its declaring chain only when every
                             // ReadOnly bit is set. The declaring text is still computed, so the
                             // consumed count stays correct either way.
-                            if ((flags & ProtectionFlags.ReadOnly) == ProtectionFlags.ReadOnly)
+                            if ((flags & TypeNameOptions.IncludeNestedName) == TypeNameOptions.IncludeNestedName)
                             {
                                 builder.Append(declaringText);
                                 builder.Append(NestedSeparator(language));
                             }
                         }
-                        else if ((flags & ProtectionFlags.ReadWrite) == ProtectionFlags.ReadWrite)
+                        else if ((flags & TypeNameOptions.IncludeNamespaceAndName) == TypeNameOptions.IncludeNamespaceAndName)
                         {
                             // An unresolved nested type writes only the declaring type's raw
                             // namespace, followed by the language separator, instead of the
@@ -922,7 +925,7 @@ namespace Definitions
                     builder.Append(text);
                     if (isResolved)
                     {
-                        if ((flags & ProtectionFlags.Mapped) != 0 || language != OutputLanguage.Reflection)
+                        if ((flags & TypeNameOptions.IncludeGenericArguments) != 0 || language != SyntaxLanguage.Reflection)
                         {
                             // Arguments are written from offset consumed. For example, with
                             // Outer`1+Inner`1 and arguments [A, B], Outer takes A at 0 and Inner
@@ -933,23 +936,23 @@ namespace Definitions
                     }
                 }
             }
-            // The assembly is appended only at the level where the Guard flag is still set,
+            // The assembly is appended only at the level where the IncludeAssembly flag is still set,
             // because nested calls clear it.
-            if ((flags & ProtectionFlags.Guard) != 0)
+            if ((flags & TypeNameOptions.IncludeAssembly) != 0)
             {
                 TypeName.AppendAssemblyName(assemblyName, language, flags, builder);
             }
             return builder.ToString();
         }
 
-        internal static String FormatAssemblyName(AssemblyName assembly, OutputLanguage language, ProtectionFlags flags)
+        internal static String FormatAssemblyName(AssemblyName assembly, SyntaxLanguage language, TypeNameOptions flags)
         {
             var builder = new StringBuilder();
             TypeName.AppendAssemblyName(assembly, language, flags, builder);
             return builder.ToString();
         }
 
-        public static String FormatAssemblyNameText(AssemblyNameSource source, OutputLanguage language, ProtectionFlags flags)
+        public static String FormatAssemblyNameText(AssemblyName source, SyntaxLanguage language, TypeNameOptions flags)
         {
             var builder = new StringBuilder();
             try
@@ -967,7 +970,7 @@ namespace Definitions
             return builder.ToString();
         }
 
-        private static void AppendAssemblyName(AssemblyName assembly, OutputLanguage language, ProtectionFlags flags, StringBuilder builder)
+        private static void AppendAssemblyName(AssemblyName assembly, SyntaxLanguage language, TypeNameOptions flags, StringBuilder builder)
         {
             if (assembly != null)
             {
@@ -978,18 +981,18 @@ namespace Definitions
                     builder.Append(", ");
                 }
                 String assemblyText = assembly.Name;
-                // WriteCombine lowercases the assembly name. HasSameName relies on this so that
+                // ForComparison lowercases the assembly name. HasSameName relies on this so that
                 // assembly case does not affect the comparison.
-                if ((flags & ProtectionFlags.WriteCombine) != 0)
+                if ((flags & TypeNameOptions.ForComparison) != 0)
                 {
                     assemblyText = assemblyText.ToLowerInvariant();
                 }
-                if (language == OutputLanguage.Reflection)
+                if (language == SyntaxLanguage.Reflection)
                 {
                     assemblyText = EscapeChars(assemblyText, SpecialChars);
                 }
                 builder.Append(assemblyText);
-                if ((flags & ProtectionFlags.WriteCopy) != 0)
+                if ((flags & TypeNameOptions.IncludeVersion) != 0)
                 {
                     Version version = assembly.Version;
                     if (version != null)
@@ -997,7 +1000,7 @@ namespace Definitions
                         builder.Append(", Version=" + version);
                     }
                 }
-                if ((flags & ProtectionFlags.Execute) != 0)
+                if ((flags & TypeNameOptions.IncludeCulture) != 0)
                 {
                     // An empty or missing culture is written as "neutral", matching the assembly
                     // display form.
@@ -1008,7 +1011,7 @@ namespace Definitions
                     }
                     builder.Append(", Culture=" + culture);
                 }
-                if ((flags & ProtectionFlags.NoCache) != 0)
+                if ((flags & TypeNameOptions.IncludePublicKey) != 0)
                 {
                     Byte[] token = assembly.GetPublicKeyToken();
                     if (token != null && token.Length > 0)
@@ -1025,21 +1028,21 @@ namespace Definitions
             }
         }
 
-        internal static void AppendGenericArguments(IList<TypeName> arguments, int start, int count, OutputLanguage language, ProtectionFlags flags, StringBuilder builder)
+        internal static void AppendGenericArguments(IList<TypeName> arguments, int start, int count, SyntaxLanguage language, TypeNameOptions flags, StringBuilder builder)
         {
             if (count > 0)
             {
                 builder.Append(OpenGenericMarkers[(int)language]);
-                ProtectionFlags argumentFlags = flags;
-                // Image makes each argument carry its assembly, and Committed makes arguments use
+                TypeNameOptions argumentFlags = flags;
+                // IncludeInternalAssemblies makes each argument carry its assembly, and UseBuiltInInternalTypeNames makes arguments use
                 // keywords. Both bits are set only on the flags passed to the arguments.
-                if ((flags & ProtectionFlags.Image) != 0)
+                if ((flags & TypeNameOptions.IncludeInternalAssemblies) != 0)
                 {
-                    argumentFlags |= ProtectionFlags.Guard;
+                    argumentFlags |= TypeNameOptions.IncludeAssembly;
                 }
-                if ((flags & ProtectionFlags.Committed) != 0)
+                if ((flags & TypeNameOptions.UseBuiltInInternalTypeNames) != 0)
                 {
-                    argumentFlags |= ProtectionFlags.Private;
+                    argumentFlags |= TypeNameOptions.UseBuiltInTypeNames;
                 }
                 for (int end = start + count, index = start; index < end; index++)
                 {
@@ -1048,18 +1051,18 @@ namespace Definitions
                         builder.Append(ArgumentSeparators[(int)language]);
                     }
                     // Indexes past the end of the list leave an empty slot between separators
-                    // instead of throwing. Arguments are written only when the Mapped flag is set,
+                    // instead of throwing. Arguments are written only when the IncludeGenericArguments flag is set,
                     // otherwise only the separators and markers appear.
                     if (index < arguments.Count)
                     {
                         TypeName argument = arguments[index];
-                        if ((argumentFlags & ProtectionFlags.Mapped) != 0)
+                        if ((argumentFlags & TypeNameOptions.IncludeGenericArguments) != 0)
                         {
                             Boolean bracketed = false;
                             // In reflection notation an assembly-qualified argument is wrapped in
                             // its own brackets, because its commas would otherwise be read as
                             // argument separators.
-                            if (language == OutputLanguage.Reflection && argument.AssemblyName != null && (argumentFlags & ProtectionFlags.Guard) != 0)
+                            if (language == SyntaxLanguage.Reflection && argument.AssemblyName != null && (argumentFlags & TypeNameOptions.IncludeAssembly) != 0)
                             {
                                 bracketed = true;
                             }
@@ -1079,7 +1082,7 @@ namespace Definitions
             }
         }
 
-        private static void AppendArraySuffix(OutputLanguage language, int arrayRank, StringBuilder builder)
+        private static void AppendArraySuffix(SyntaxLanguage language, int arrayRank, StringBuilder builder)
         {
             builder.Append(OpenBracket(language));
             // A rank of n writes n - 1 separators, so rank 1 gives "[]" and rank 3 gives "[,,]".
@@ -1124,148 +1127,148 @@ namespace Definitions
             return String.Empty;
         }
 
-        internal static String OpenBracket(OutputLanguage language)
+        internal static String OpenBracket(SyntaxLanguage language)
         {
-            if (language == OutputLanguage.VisualBasic)
+            if (language == SyntaxLanguage.VB)
             {
                 return "(";
             }
             return "[";
         }
 
-        internal static String CloseBracket(OutputLanguage language)
+        internal static String CloseBracket(SyntaxLanguage language)
         {
-            if (language == OutputLanguage.VisualBasic)
+            if (language == SyntaxLanguage.VB)
             {
                 return ")";
             }
             return "]";
         }
 
-        internal static String Separator(OutputLanguage language)
+        internal static String Separator(SyntaxLanguage language)
         {
             return ",";
         }
 
-        internal static String NestedSeparator(OutputLanguage language)
+        internal static String NestedSeparator(SyntaxLanguage language)
         {
             switch (language)
             {
-                case OutputLanguage.Cpp:
+                case SyntaxLanguage.Cpp:
                     return "::";
-                case OutputLanguage.Il:
-                case OutputLanguage.Reflection:
+                case SyntaxLanguage.IL:
+                case SyntaxLanguage.Reflection:
                     return "+";
-                case OutputLanguage.CSharp:
-                case OutputLanguage.VisualBasic:
-                case OutputLanguage.JScript:
+                case SyntaxLanguage.CSharp:
+                case SyntaxLanguage.VB:
+                case SyntaxLanguage.JScript:
                     return ".";
                 default:
                     throw new ArgumentException("Incorrect language", "language");
             }
         }
 
-        public Boolean HasSameName(TypeName other, ProtectionFlags flags)
+        public Boolean HasSameName(TypeName other, TypeNameOptions flags)
         {
             if (other == null)
             {
                 return false;
             }
-            // Both names are written with WriteCombine so a difference in assembly-name case does
+            // Both names are written with ForComparison so a difference in assembly-name case does
             // not count. The comparison itself is ordinal.
-            String text = ToDisplayString(OutputLanguage.Reflection, flags | ProtectionFlags.WriteCombine);
-            String otherText = other.ToDisplayString(OutputLanguage.Reflection, flags | ProtectionFlags.WriteCombine);
+            String text = ToDisplayString(SyntaxLanguage.Reflection, flags | TypeNameOptions.ForComparison);
+            String otherText = other.ToDisplayString(SyntaxLanguage.Reflection, flags | TypeNameOptions.ForComparison);
             return text.Equals(otherText);
         }
 
-        internal static TypeKind GetTypeKind(Type type)
+        internal static CorElementType GetTypeKind(Type type)
         {
             if (type.Equals(typeof(Boolean)))
             {
-                return TypeKind.Boolean;
+                return CorElementType.BOOLEAN;
             }
             if (type.Equals(typeof(Char)))
             {
-                return TypeKind.Char;
+                return CorElementType.CHAR;
             }
             if (type.Equals(typeof(SByte)))
             {
-                return TypeKind.SByte;
+                return CorElementType.I1;
             }
             if (type.Equals(typeof(Byte)))
             {
-                return TypeKind.Byte;
+                return CorElementType.U1;
             }
             if (type.Equals(typeof(Int16)))
             {
-                return TypeKind.Int16;
+                return CorElementType.I2;
             }
             if (type.Equals(typeof(UInt16)))
             {
-                return TypeKind.UInt16;
+                return CorElementType.U2;
             }
             if (type.Equals(typeof(Int32)))
             {
-                return TypeKind.Int32;
+                return CorElementType.I4;
             }
             if (type.Equals(typeof(UInt32)))
             {
-                return TypeKind.UInt32;
+                return CorElementType.U4;
             }
             if (type.Equals(typeof(Int64)))
             {
-                return TypeKind.Int64;
+                return CorElementType.I8;
             }
             if (type.Equals(typeof(UInt64)))
             {
-                return TypeKind.UInt64;
+                return CorElementType.U8;
             }
             if (type.Equals(typeof(Single)))
             {
-                return TypeKind.Single;
+                return CorElementType.R4;
             }
             if (type.Equals(typeof(Double)))
             {
-                return TypeKind.Double;
+                return CorElementType.R8;
             }
             if (type.Equals(typeof(String)))
             {
-                return TypeKind.String;
+                return CorElementType.STRING;
             }
             if (type.Equals(typeof(Object)))
             {
-                return TypeKind.Object;
+                return CorElementType.OBJECT;
             }
             if (type.Equals(typeof(IntPtr)))
             {
-                return TypeKind.IntPtr;
+                return CorElementType.I;
             }
             if (type.Equals(typeof(UIntPtr)))
             {
-                return TypeKind.UIntPtr;
+                return CorElementType.U;
             }
             // The specific primitive checks must come first, because they are value types too and
             // would otherwise return ValueType.
             if (type.IsValueType)
             {
-                return TypeKind.ValueType;
+                return CorElementType.VALUETYPE;
             }
             if (type.IsArray)
             {
-                return TypeKind.Array;
+                return CorElementType.ARRAY;
             }
             if (type.IsPointer)
             {
-                return TypeKind.Pointer;
+                return CorElementType.PTR;
             }
             if (type.IsByRef)
             {
-                return TypeKind.ByRef;
+                return CorElementType.BYREF;
             }
-            return TypeKind.Class;
+            return CorElementType.CLASS;
         }
 
-        internal static TypeKind GetPrimitiveKind(AssemblyName assembly, String namespaceText, String typeName)
+        internal static CorElementType GetPrimitiveKind(AssemblyName assembly, String namespaceText, String typeName)
         {
             // Parsed names count as primitives only when the assembly is mscorlib and the
             // namespace is System, with case ignored for both; the type name itself must match
@@ -1276,38 +1279,38 @@ namespace Definitions
                 switch (typeName)
                 {
                     case "Boolean":
-                        return TypeKind.Boolean;
+                        return CorElementType.BOOLEAN;
                     case "Char":
-                        return TypeKind.Char;
+                        return CorElementType.CHAR;
                     case "SByte":
-                        return TypeKind.SByte;
+                        return CorElementType.I1;
                     case "Byte":
-                        return TypeKind.Byte;
+                        return CorElementType.U1;
                     case "Int16":
-                        return TypeKind.Int16;
+                        return CorElementType.I2;
                     case "UInt16":
-                        return TypeKind.UInt16;
+                        return CorElementType.U2;
                     case "Int32":
-                        return TypeKind.Int32;
+                        return CorElementType.I4;
                     case "UInt32":
-                        return TypeKind.UInt32;
+                        return CorElementType.U4;
                     case "Int64":
-                        return TypeKind.Int64;
+                        return CorElementType.I8;
                     case "UInt64":
-                        return TypeKind.UInt64;
+                        return CorElementType.U8;
                     case "Single":
-                        return TypeKind.Single;
+                        return CorElementType.R4;
                     case "Double":
-                        return TypeKind.Double;
+                        return CorElementType.R8;
                     case "String":
-                        return TypeKind.String;
+                        return CorElementType.STRING;
                     case "IntPtr":
-                        return TypeKind.IntPtr;
+                        return CorElementType.I;
                     case "UIntPtr":
-                        return TypeKind.UIntPtr;
+                        return CorElementType.U;
                 }
             }
-            return TypeKind.Class;
+            return CorElementType.CLASS;
         }
 
         public static String EscapeName(String text)
@@ -1378,7 +1381,7 @@ namespace Definitions
         private static readonly char[] SpecialChars = { ',', '+', '&', '*', '[', ']', '\\' };
 
         /// <summary>
-        /// The entries follow the order of OutputLanguage; index 3 gives "::" for namespaces.
+        /// The entries follow the order of SyntaxLanguage; index 3 gives "::" for namespaces.
         /// </summary>
         private static readonly String[] NamespaceSeparators = { ".", ".", ".", "::", ".", "." };
         internal static readonly String[] OpenGenericMarkers = { "<", "<", "(Of ", "<", "<", "[" };
@@ -1388,10 +1391,10 @@ namespace Definitions
         private static readonly Boolean[] ByRefIsPrefix = { false, true, true, false, false, false };
         private static readonly String[] ByRefMarkers = { "&", "ref ", "ByRef ", "&", "", "&" };
         /// <summary>
-        /// The keyword rows follow TypeKind from Void to String in order. Only row 1 has a table;
+        /// The keyword rows follow CorElementType from Void to String in order. Only row 1 has a table;
         /// other languages get no keywords except Object, which is handled separately.
         /// </summary>
-        private static TypeKind FirstKeywordKind = TypeKind.Void;
+        private static CorElementType FirstKeywordKind = CorElementType.VOID;
         private static String[][] KeywordNames = { null, new String[]
         {
             "void",
@@ -1412,7 +1415,7 @@ namespace Definitions
         private AssemblyName assemblyName;
         private TypeName declaringType;
         private TypeName elementType;
-        private TypeKind kind;
+        private CorElementType kind;
         private int rank;
         private String namespaceName;
         private String name;

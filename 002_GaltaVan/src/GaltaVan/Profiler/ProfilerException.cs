@@ -1,6 +1,8 @@
 using System;
 using System.ServiceModel;
 
+using GaltaVan.Profiler.Remote;
+
 namespace GaltaVan.Profiler
 {
 	/// <summary>

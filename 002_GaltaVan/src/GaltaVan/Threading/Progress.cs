@@ -27,6 +27,11 @@ namespace GaltaVan.Threading
 		/// Signals that we're waiting for user input.
 		/// </summary>
 		WaitingForUser,
+
+		/// <summary>
+		/// The amount done is not known, so a progress display just ticks; the same as Unknown.
+		/// </summary>
+		Indeterminate = Unknown,
 	}
 
 	/// <summary>

@@ -15,22 +15,11 @@ namespace GaltaVan.Threading
 
     public delegate void OpProgressChangedEventHandler( object source, OpProgressChangedEventArgs e );
 
-    /// <summary>
-    /// The states follow the lifecycle order: an operation is NotStarted, then Started, then
-    /// Finished. Keep the explicit values if states are compared or stored as numbers.
-    /// </summary>
-    public enum OpState
-    {
-        NotStarted = 0,
+    public delegate void ProfilerTaskAction( TaskProgress progress );
 
-        Started = 1,
+    public delegate T ProfilerTaskFunc<T>( TaskProgress progress );
 
-        Finished = 2
-    }
-
-    public delegate void OperationCompletedEventHandler( object source, OperationCompletedEventArgs e );
-
-    public delegate void OperationCompletedEventHandler<T>( object source, OperationCompletedEventArgs<T> e );
+    public delegate void ProfilerTaskCallback( ProfilerTask task );
 
     public delegate void ProfilerProgressChangedEventHandler( object source, ProfilerProgressChangedEventArgs e );
 }

@@ -9,7 +9,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// Defines criteria for filtering issues using callstacks.
 	/// </summary>
 	[Serializable]
-	[XmlType(Namespace = "http://schemas.example/memprofiler")]
+	[XmlType(Namespace = "http://schemas.galtavan.se/memprofiler")]
 	public class CallStacksIssueCriteria : IssueCriteria
 	{
 		/// <summary>
@@ -35,7 +35,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// Defines a named callstack for use in issue filtering.
 	/// </summary>
 	[Serializable]
-	[XmlType(Namespace = "http://schemas.example/memprofiler")]
+	[XmlType(Namespace = "http://schemas.galtavan.se/memprofiler")]
 	public class NamedCallStack
 	{
 		/// <summary>

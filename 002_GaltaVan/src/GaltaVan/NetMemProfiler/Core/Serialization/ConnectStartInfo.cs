@@ -8,9 +8,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// <summary>
 	/// Defines info needed to start an application separate for a profiled process.
 	/// </summary>
-	[DataContract( Namespace = "http://schemas.example/memprofiler" )]
+	[DataContract( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	[Serializable]
-	[XmlType( Namespace = "http://schemas.example/memprofiler" )]
+	[XmlType( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	public class ConnectStartInfo
 	{
 		/// <summary>

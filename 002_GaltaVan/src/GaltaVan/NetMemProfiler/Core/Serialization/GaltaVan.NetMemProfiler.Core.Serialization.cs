@@ -84,7 +84,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// while renumbering does not.
 	/// </summary>
 	[System.Serializable]
-	[System.Xml.Serialization.XmlType(Namespace = "http://schemas.memprofiler.example/memprofiler")]
+	[System.Xml.Serialization.XmlType(Namespace = "http://schemas.galtavan.se/memprofiler")]
 	public enum InstanceTracking
 	{
 		/// <summary>

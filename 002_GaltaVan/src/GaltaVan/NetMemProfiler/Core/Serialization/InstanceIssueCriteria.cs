@@ -6,7 +6,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// Defines criteria for filtering instance issues using instance ids.
 	/// </summary>
 	[Serializable]
-	[System.Xml.Serialization.XmlType( Namespace = "http://schemas.example/memprofiler" )]
+	[System.Xml.Serialization.XmlType( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	public class InstanceIssueCriteria : IssueCriteria
 	{
 		/// <summary>

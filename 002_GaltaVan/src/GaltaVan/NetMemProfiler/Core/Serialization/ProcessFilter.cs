@@ -7,9 +7,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// <summary>
 	/// Defines criteria for filtering out which process a profiler connection should attach to.
 	/// </summary>
-	[DataContract( Namespace = "http://schemas.example/memprofiler" )]
+	[DataContract( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	[Serializable]
-	[XmlType( Namespace = "http://schemas.example/memprofiler" )]
+	[XmlType( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	public class ProcessFilter
 	{
 		/// <summary>

@@ -5,7 +5,7 @@ using System.Xml.Serialization;
 namespace GaltaVan.NetMemProfiler.Core.Serialization
 {
 	[Serializable]
-	[XmlType( Namespace = "http://schemas.example/memprofiler" )]
+	[XmlType( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	public sealed class ProcessHeader
 	{
 		public int ProcessNo;

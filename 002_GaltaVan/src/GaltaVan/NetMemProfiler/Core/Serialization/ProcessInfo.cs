@@ -7,7 +7,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// No member has a DefaultValue, so value fields are always written.
 	/// </summary>
 	[Serializable]
-	[XmlType( Namespace = "http://schemas.example/memprofiler" )]
+	[XmlType( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	public sealed class ProcessInfo
 	{
 		public int Pid;

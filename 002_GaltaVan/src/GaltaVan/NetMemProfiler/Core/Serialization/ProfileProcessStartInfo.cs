@@ -10,10 +10,11 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// Defines the session settings to be used with some configurations profiling types.
 	/// </summary>
 	[SuppressMessage( "Microsoft.Design", "CA1056:UriPropertiesShouldNotBeStrings", Justification = "String is easier to serialize into XML." )]
-	[DataContract( Namespace = "http://schemas.example/memprofiler" )]
+	[DataContract( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	[Serializable]
-	[XmlType( Namespace = "http://schemas.example/memprofiler" )]
+	[XmlType( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	[KnownType( typeof( AzureComputeEmulatorStartInfo ) )]
+	[XmlInclude( typeof( AzureComputeEmulatorStartInfo ) )]
 	public class ProfileProcessStartInfo
 	{
 		/// <summary>
@@ -59,7 +60,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 				case ProfilingType.Silverlight:
 				case ProfilingType.WinStoreApp:
 				case ProfilingType.MemoryDumpImport:
-				case ProfilingType.UnitTest:
+				case ProfilingType.TestRunner:
 					this.ProgramPath = name ?? string.Empty;
 					break;
 				// A service is identified by its name, not by a path.
@@ -106,12 +107,17 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 		/// Gets and sets the program path to start or attach.
 		/// 
 		/// <para>
-		/// This property is provided for backward serialization compatibility.
+		/// This property is provided for backward serialization compatibility. It reads and writes
+		/// <see cref="ProgramPath"/>, so the path XmlSerializer writes here reads back into it.
 		/// </para>
 		/// </summary>
 		[DefaultValue( "" )]
 		[DataMember( EmitDefaultValue = false )]
-		public string Program { get; set; }
+		public string Program
+		{
+			get { return this.ProgramPath; }
+			set { this.ProgramPath = value; }
+		}
 
 		/// <summary>
 		/// Gets and sets the program arguments.

@@ -8,10 +8,10 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// <summary>
 	/// Defines the serialization format for the profiler project files.
 	/// </summary>
-	[DataContract( Namespace = "http://schemas.example/memprofiler" )]
+	[DataContract( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	[Serializable]
-	[XmlRoot( Namespace = "http://schemas.example/memprofiler", IsNullable = false )]
-	[XmlType( Namespace = "http://schemas.example/memprofiler" )]
+	[XmlRoot( Namespace = "http://schemas.galtavan.se/memprofiler", IsNullable = false )]
+	[XmlType( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	public class ProfilerProject
 	{
 		/// <summary>
@@ -66,85 +66,11 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	}
 
 	/// <summary>
-	/// Defines the serialization format for instance data collection settings.
-	/// </summary>
-	[DataContract( Namespace = "http://schemas.example/memprofiler" )]
-	[Serializable]
-	[XmlType( Namespace = "http://schemas.example/memprofiler" )]
-	public class InstanceDataCollectionRulesCollection
-	{
-		/// <summary>
-		/// Gets and sets whether instance data should be collected.
-		/// </summary>
-		[DataMember]
-		public bool CollectInstanceData { get; set; }
-
-		/// <summary>
-		/// Gets and sets the instance data collection rules.
-		/// </summary>
-		[DataMember]
-		[XmlElement( "InstanceDataCollectionRule" )]
-		public InstanceDataCollectionRule[] InstanceDataCollectionRules;
-	}
-
-	/// <summary>
-	/// Defines a instance data collection rule.
-	/// </summary>
-	[DataContract( Namespace = "http://schemas.example/memprofiler" )]
-	[Serializable]
-	public class InstanceDataCollectionRule
-	{
-		/// <summary>
-		/// Gets and sets the kind of data to be collected, e.g. everything up to a certain size limit, or the content of specific types.
-		/// </summary>
-		[DataMember]
-		public InstanceDataCollection DataCollection { get; set; }
-
-		/// <summary>
-		/// Gets and sets the size limit for collected instances.
-		/// </summary>
-		[DataMember]
-		public int Size { get; set; }
-
-		/// <summary>
-		/// Gets and sets the types to include, if <see cref="DataCollection"/> = <see cref="InstanceDataCollection.IncludeTypes"/> / <see cref="InstanceDataCollection.IncludeTypesUpToSize"/>.
-		/// </summary>
-		[DataMember]
-		public DataCollectionType[] DataCollectionTypes { get; set; }
-	}
-
-	/// <summary>
-	/// Defines a type used for collecting instance data.
-	/// </summary>
-	[DataContract( Namespace = "http://schemas.example/memprofiler" )]
-	[Serializable]
-	public class DataCollectionType
-	{
-		/// <summary>
-		/// Gets and sets the kind of type, i.e. if the name is used as normal type matching (or wildcard) or as regular expression.
-		/// </summary>
-		[DataMember]
-		public CollectionClassType Kind { get; set; }
-
-		/// <summary>
-		/// Gets and sets the type name used for filtering.
-		/// </summary>
-		[DataMember]
-		public string Name { get; set; }
-
-		/// <summary>
-		/// Gets and sets whether subtypes should be included if matching types are found.
-		/// </summary>
-		[DataMember]
-		public bool IncludeSubTypes { get; set; }
-	}
-
-	/// <summary>
 	/// Defines the serialization format for the connection to a remote profiling agent.
 	/// </summary>
-	[DataContract( Namespace = "http://schemas.example/memprofiler" )]
+	[DataContract( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	[Serializable]
-	[XmlType( Namespace = "http://schemas.example/memprofiler" )]
+	[XmlType( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	[KnownType(typeof(DirectRemoteProfilingConnectionSettings))]
 	public class RemoteAgentConnectionInfo
 	{
@@ -182,9 +108,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// <summary>
 	/// Defines the base type of serialization format of details for the connection to a remote profiling agent.
 	/// </summary>
-	[DataContract( Namespace = "http://schemas.example/memprofiler" )]
+	[DataContract( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	[Serializable]
-	[XmlType( Namespace = "http://schemas.example/memprofiler" )]
+	[XmlType( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	[XmlInclude(typeof(DirectRemoteProfilingConnectionSettings))]
 	public class RemoteProfilingConnectionSettings
 	{
@@ -193,9 +119,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// <summary>
 	/// Defines the serialization format of details for the connection to a direct remote profiling agent.
 	/// </summary>
-	[DataContract( Namespace = "http://schemas.example/memprofiler" )]
+	[DataContract( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	[Serializable]
-	[XmlType( Namespace = "http://schemas.example/memprofiler" )]
+	[XmlType( Namespace = "http://schemas.galtavan.se/memprofiler" )]
 	public class DirectRemoteProfilingConnectionSettings : RemoteProfilingConnectionSettings
 	{
 		/// <summary>

@@ -9,7 +9,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// Defines criteria for filtering issues using root paths.
 	/// </summary>
 	[Serializable]
-	[XmlType(Namespace = "http://schemas.example/memprofiler")]
+	[XmlType(Namespace = "http://schemas.galtavan.se/memprofiler")]
 	public class RootPathsIssueCriteria : IssueCriteria
 	{
 
@@ -30,7 +30,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// Defines a root path, consisting of a root and the entries leading from it.
 	/// </summary>
 	[Serializable]
-	[XmlType(Namespace = "http://schemas.example/memprofiler")]
+	[XmlType(Namespace = "http://schemas.galtavan.se/memprofiler")]
 	public class IgnoreRootPath
 	{
 		/// <summary>
@@ -66,7 +66,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// Defines an entry of a root path.
 	/// </summary>
 	[Serializable]
-	[XmlType(Namespace = "http://schemas.example/memprofiler")]
+	[XmlType(Namespace = "http://schemas.galtavan.se/memprofiler")]
 	public class IgnoreRootPathEntry
 	{
 		/// <summary>
@@ -85,7 +85,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// Defines a GC handle root.
 	/// </summary>
 	[Serializable]
-	[XmlType(TypeName = "GCHandle", Namespace = "http://schemas.example/memprofiler")]
+	[XmlType(TypeName = "GCHandle", Namespace = "http://schemas.galtavan.se/memprofiler")]
 	public class GCHandleRoot : Root
 	{
 	}
@@ -94,7 +94,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// Defines a finalizer root.
 	/// </summary>
 	[Serializable]
-	[XmlType(TypeName = "Finalizer", Namespace = "http://schemas.example/memprofiler")]
+	[XmlType(TypeName = "Finalizer", Namespace = "http://schemas.galtavan.se/memprofiler")]
 	public class FinalizerRoot : Root
 	{
 	}
@@ -103,7 +103,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// Defines a root of another kind.
 	/// </summary>
 	[Serializable]
-	[XmlType(TypeName = "OtherRoot", Namespace = "http://schemas.example/memprofiler")]
+	[XmlType(TypeName = "OtherRoot", Namespace = "http://schemas.galtavan.se/memprofiler")]
 	public class OtherRoot : Root
 	{
 	}
@@ -112,7 +112,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// Defines a static field root.
 	/// </summary>
 	[Serializable]
-	[XmlType(TypeName = "StaticField", Namespace = "http://schemas.example/memprofiler")]
+	[XmlType(TypeName = "StaticField", Namespace = "http://schemas.galtavan.se/memprofiler")]
 	public class StaticFieldRoot : Root
 	{
 		/// <summary>
@@ -130,7 +130,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// Defines a method root.
 	/// </summary>
 	[Serializable]
-	[XmlType(TypeName = "Method", Namespace = "http://schemas.example/memprofiler")]
+	[XmlType(TypeName = "Method", Namespace = "http://schemas.galtavan.se/memprofiler")]
 	public class MethodRoot : Root
 	{
 		/// <summary>

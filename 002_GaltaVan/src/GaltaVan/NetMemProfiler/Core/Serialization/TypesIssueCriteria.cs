@@ -9,7 +9,7 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization
 	/// Defines criteria for filtering issues using types.
 	/// </summary>
 	[Serializable]
-	[XmlType(Namespace = "http://schemas.example/memprofiler")]
+	[XmlType(Namespace = "http://schemas.galtavan.se/memprofiler")]
 	public class TypesIssueCriteria : IssueCriteria
 	{
 		/// <summary>

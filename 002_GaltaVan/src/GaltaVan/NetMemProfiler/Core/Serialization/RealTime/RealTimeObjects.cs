@@ -7,11 +7,12 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime
 {
     /// <summary>
     /// Root of a saved real-time layout. The XML type namespace and the data-contract namespace
-    /// must stay equal and unchanged, or layouts saved earlier no longer bind on load.
+    /// must stay equal to the project's (ProfilerProject) and unchanged, or layouts saved earlier
+    /// no longer bind on load.
     /// </summary>
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class RealTimePresentationLayout
     {
         public RealTimePresentationLayout()
@@ -50,9 +51,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime
     /// <summary>
     /// One session or process feeding the view, with an optional time range.
     /// </summary>
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class RealTimeSourceItem
     {
         public RealTimeSourceItem()
@@ -84,9 +85,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime
         public TimeOffsetInfo EndTime { get; set; }
     }
 
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class RealTimeSeriesCategorySettings
     {
         public RealTimeSeriesCategorySettings()
@@ -115,9 +116,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime
         public Series.RealTimeItemSettings[] Items { get; set; }
     }
 
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class RealTimeSourceReference
     {
         public RealTimeSourceReference()
@@ -131,9 +132,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime
         public SessionExecutionContextFilterDefinition Filter { get; set; }
     }
 
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class TimeOffsetInfo
     {
         public TimeOffsetInfo()
@@ -157,9 +158,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime
         public int CategoryIndex { get; set; }
     }
 
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class SessionExecutionContextFilterDefinition
     {
         public SessionExecutionContextFilterDefinition()
@@ -175,9 +176,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime
         public ProcessExecutionContextFilterDefinition[] ProcessFilters { get; set; }
     }
 
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class ProcessExecutionContextFilterDefinition
     {
         public ProcessExecutionContextFilterDefinition()
@@ -198,9 +199,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime
         public uint ThreadId { get; set; }
     }
 
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class RealTimePresentationSettings
     {
         public RealTimePresentationSettings()
@@ -219,9 +220,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime
         public bool UseEndTimes { get; set; }
     }
 
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class RealTimeGraphSettings
     {
         public RealTimeGraphSettings()
@@ -260,9 +261,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime
 
 namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime.Series
 {
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [KnownType(typeof(RealTimeSeriesSettings))]
     [KnownType(typeof(Series.RealTimeGroupSettings))]
     public class RealTimeItemSettings
@@ -323,9 +324,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime.Series
         public string DisplayFormat { get; set; }
     }
 
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class RealTimeSeriesSettings
         : RealTimeItemSettings
     {
@@ -346,9 +347,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime.Series
     /// <summary>
     /// Identifies an item by FactoryId and ItemKey together. Neither field is unique on its own.
     /// </summary>
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class FullRealTimeItemKey
     {
         public FullRealTimeItemKey()
@@ -363,9 +364,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime.Series
     }
 
 
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class RealTimeGroupSettings
         : RealTimeItemSettings
     {
@@ -394,9 +395,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime.Series
         public bool IsExpanded { get; set; }
     }
 
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class RealTimeCategorySettings
     {
         public RealTimeCategorySettings()
@@ -415,9 +416,9 @@ namespace GaltaVan.NetMemProfiler.Core.Serialization.RealTime.Series
     /// The averaging window and the two accumulation intervals are plain doubles with no range
     /// check here. Zero values are passed on unchanged to whatever consumes them.
     /// </summary>
-    [XmlTypeAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [XmlTypeAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     [Serializable]
-    [DataContractAttribute(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContractAttribute(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class AccumulationSettings
     {
         public AccumulationSettings()
