@@ -3,7 +3,7 @@ using System.Text;
 using System.ComponentModel;
 using System.Collections.Generic;
 
-using GaltaVan.Internal.Collections;
+using GaltaVan.Collections;
 
 namespace GaltaVan.NetMemProfiler
 {
