@@ -4,13 +4,15 @@ using System.Diagnostics;
 using System.Reflection;
 using Microsoft.Win32;
 
-namespace Metadata
+using GaltaVan.Diagnostics;
+
+namespace GaltaVan.Profiler
 {
 	/// <summary>
 	/// Contains static properties and methods that apply to the profiler(s), rather than
 	/// to a specific profiled process.
 	/// </summary>
-	public static class ProfilerOptions
+	public static class ProfilerSettings
 	{
 		private static bool debugMode;
 		private static bool debugModeLoaded;
@@ -20,8 +22,6 @@ namespace Metadata
 		private static bool featureEnabled;
 		private static bool osVersionChecked;
 		private static bool isWindows2000;
-		private static ProfilerMode? currentMode;
-		private static EventHandler modeChanged;
 
 		/// <summary>
 		/// Reads the profiler options from the command line arguments.
@@ -176,80 +176,21 @@ namespace Metadata
 		}
 
 		/// <summary>
-		/// Gets the current profiler mode.
+		/// Gets the edition of the profiler. No licence in this build licenses more than the
+		/// lowest edition, so this is <see cref="ProfilerEdition.Standard"/>.
 		/// </summary>
-		public static ProfilerMode CurrentMode
+		public static ProfilerEdition Edition
 		{
-			get
-			{
-				lock (syncRoot)
-				{
-					// Computed lazily under the lock and cleared by RaiseModeChanged.
-					if (!currentMode.HasValue)
-					{
-						ProfilerStatus status = ProfilerStateSource.GetStatus(true);
-						switch (status.GetCode())
-						{
-							case ProfilerStatusCode.Inactive:
-							case ProfilerStatusCode.InactivePending:
-								currentMode = ProfilerMode.Standard;
-								break;
-							case ProfilerStatusCode.Active:
-							case ProfilerStatusCode.ActivePending:
-								currentMode = ProfilerMode.Full;
-								break;
-							// Unknown status codes count as Full mode.
-							default:
-								currentMode = ProfilerMode.Full;
-								break;
-						}
-					}
-				}
-				// Read outside the lock; a concurrent reset between the lock and this read would
-				// throw on a null value.
-				return currentMode.Value;
-			}
+			get { return ProfilerEdition.Standard; }
 		}
 
 		/// <summary>
-		/// Resets the current mode and notifies the listeners.
+		/// Gets the class id of the native profiler callback (COR_PROFILER), the class the
+		/// profiled runtime loads.
 		/// </summary>
-		[EditorBrowsable(EditorBrowsableState.Never)]
-		public static void RaiseModeChanged()
+		public static Guid ProfilerCallbackClsId
 		{
-			EventHandler handler = null;
-			lock (syncRoot)
-			{
-				// The handler is copied under the lock and invoked outside it, so handlers may add
-				// or remove handlers without deadlock.
-				currentMode = null;
-				handler = modeChanged;
-			}
-
-			if (handler != null)
-				handler(null, EventArgs.Empty);
-		}
-
-		/// <summary>
-		/// Adds a handler that is called when the mode has changed.
-		/// </summary>
-		public static void AddModeChanged(EventHandler handler)
-		{
-			lock (syncRoot)
-			{
-				modeChanged += handler;
-			}
-		}
-
-		/// <summary>
-		/// Removes a handler that is called when the mode has changed.
-		/// </summary>
-		public static void RemoveModeChanged(EventHandler handler)
-		{
-			lock (syncRoot)
-			{
-				modeChanged -= handler;
-			}
+			get { return profilerCallbackClsId; }
 		}
 
 		/// <summary>
@@ -260,7 +201,8 @@ namespace Metadata
 			get { return enabled; }
 		}
 
-		private static Logger2 log = LogFactory.GetLogger("GaltaVan.Profiler.ProfilerSettings");
+		private static readonly Guid profilerCallbackClsId = new Guid("9C5F9693-80CB-4ECF-879C-0F4ABC941613");
+		private static ILogger log = LoggerManager.GetLogger("GaltaVan.Profiler.ProfilerSettings");
 		private static bool enabled = false;
 		private static object syncRoot = new object();
 	}

@@ -6,22 +6,24 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Security;
 
+using GaltaVan.Diagnostics;
+using GaltaVan.Profiler.Remote;
+
 namespace Profiling
 {
-	internal sealed class TcpServiceHostFactory : ServiceHostFactoryBase
+	internal sealed class TcpServiceHostFactory : BindingInfo
 	{
 		#region Fields
 
-		private static readonly Logger bindingInfo = LogManager.GetLogger("GaltaVan.Profiler.Remote.TcpBindingInfo");
+		private static readonly ILogger bindingInfo = LoggerManager.GetLogger("GaltaVan.Profiler.Remote.TcpBindingInfo");
 
 		private Binding defaultBindingCache;
 		private Binding cachedBinding;
 		private Binding streamedBindingCache;
-		private ICollection<IEndpointBehavior> endpointBehaviors;
 
 		#endregion Fields
 
-		internal TcpServiceHostFactory(Uri baseAddress, ConnectionSettings settings)
+		internal TcpServiceHostFactory(Uri baseAddress, RemoteProfilingCredentials settings)
 			: base(baseAddress, settings, null)
 		{
 		}
@@ -83,9 +85,9 @@ namespace Profiling
 			return host;
 		}
 
-		private void AddEndpoint<TContract>(string address, Binding binding, ServiceHost host)
+		protected override void AddEndpoint<TContract>(string address, Binding binding, ServiceHost host)
 		{
-			if (this.Credentials != null && this.Credentials.Type == CredentialType.UserName2)
+			if (this.Credentials != null && this.Credentials.Type == RemoteCredentialsType.UserName)
 			{
 				host.AddServiceEndpoint(typeof(TContract), binding, address + "_Credentials");
 				host.Credentials.ServiceCertificate.Certificate = CertificateProvider.GetServiceCertificate();
@@ -95,10 +97,10 @@ namespace Profiling
 			host.AddServiceEndpoint(typeof(TContract), binding, address);
 		}
 
-		protected override ChannelFactory<TContract> CreateChannelFactory<TContract>(string address, ServiceHostFactoryBase.ChannelFactoryCreator<ChannelFactory<TContract>> createFactory)
+		protected override ChannelFactory<TContract> CreateChannelFactory<TContract>(string address, BindingInfo.ChannelFactoryCreator<ChannelFactory<TContract>> createFactory)
 		{
 			ChannelFactory<TContract> factory;
-			if (this.Credentials != null && this.Credentials.Type == CredentialType.UserName2)
+			if (this.Credentials != null && this.Credentials.Type == RemoteCredentialsType.UserName)
 			{
 				EndpointAddress endpointAddress = new EndpointAddress(
 					new Uri(this.BaseAddress, address + "_Credentials"),
@@ -129,9 +131,9 @@ namespace Profiling
 				factory = createFactory(endpointAddress);
 			}
 
-			if (this.endpointBehaviors != null)
+			if (this.EndpointBehaviors != null)
 			{
-				foreach (IEndpointBehavior behavior in this.endpointBehaviors)
+				foreach (IEndpointBehavior behavior in this.EndpointBehaviors)
 				{
 					factory.Endpoint.Behaviors.Add(behavior);
 				}
@@ -143,7 +145,7 @@ namespace Profiling
 		{
 			NetTcpBinding binding = new NetTcpBinding();
 			binding.ReceiveTimeout = TimeSpan.MaxValue;
-			if (this.Credentials == null || this.Credentials.Type == CredentialType.None)
+			if (this.Credentials == null || this.Credentials.Type == RemoteCredentialsType.None)
 			{
 				binding.Security.Mode = SecurityMode.None;
 			}
@@ -151,14 +153,14 @@ namespace Profiling
 			{
 				switch (this.Credentials.Type)
 				{
-					case CredentialType.NoCredentials:
+					case RemoteCredentialsType.Windows:
 						break;
-					case CredentialType.UserName2:
+					case RemoteCredentialsType.UserName:
 						binding.Security.Mode = SecurityMode.TransportWithMessageCredential;
 						binding.Security.Transport.ClientCredentialType = TcpClientCredentialType.None;
 						binding.Security.Message.ClientCredentialType = MessageCredentialType.UserName;
 						break;
-					case CredentialType.AccessKey:
+					case RemoteCredentialsType.AccessKey:
 						throw new NotImplementedException("AccessKey credendtials not implemented.");
 					default:
 						throw new InvalidOperationException("Invalid credentials type.");

@@ -3,7 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Serialization;
+using GaltaVan.NetMemProfiler;
 using GaltaVan.NetMemProfiler.Core.Serialization;
+using Metadata;
 
 namespace App.Analysis
 {
@@ -11,7 +13,7 @@ namespace App.Analysis
     /// Ignored issues are bucketed by IssueId, and each bucket holds distinct entries, so the same
     /// entry added twice is counted once.
     /// </summary>
-    public sealed class IssueSet : IMergeable<IssueEntry>, System.Collections.Generic.ICollection<IssueEntry>, System.Collections.Generic.IEnumerable<IssueEntry>
+    public sealed class IgnoredIssueCollection : IMergeable<IssueEntry>, System.Collections.Generic.ICollection<IssueEntry>, System.Collections.Generic.IEnumerable<IssueEntry>
     {
         /// <summary>
         /// Buckets are never removed when they empty, so an IssueId may map to an empty list;
@@ -26,20 +28,20 @@ namespace App.Analysis
         /// </summary>
         private bool suppressChanged;
 
-        public event System.EventHandler Changed;
+        public event System.EventHandler OnChanged;
 
-        public IssueSet()
+        public IgnoredIssueCollection()
         {
             this.issues = new Dictionary<IssueId, List<IssueEntry>>();
             this.syncRoot = new Object();
         }
 
-        internal IssueSet(System.IO.Stream stream, bool isWrapped)
+        internal IgnoredIssueCollection(System.IO.Stream stream, bool isWrapped)
         {
             this.issues = new Dictionary<IssueId, List<IssueEntry>>();
             this.syncRoot = new Object();
 
-            XmlSerializer serializer = SerializerFactory.GetSerializer(typeof(IgnoredIssuesCollection));
+            XmlSerializer serializer = XmlSerializerCache.GetFor(typeof(IgnoredIssuesCollection));
             IgnoredIssuesCollection collection;
             // DTDs are prohibited and no resolver is set, so a loaded file cannot pull in external
             // entities or declare entity expansions.
@@ -66,7 +68,7 @@ namespace App.Analysis
             Load(collection);
         }
 
-        internal IssueSet(IgnoredIssuesCollection collection)
+        internal IgnoredIssueCollection(IgnoredIssuesCollection collection)
         {
             this.issues = new Dictionary<IssueId, List<IssueEntry>>();
             this.syncRoot = new Object();
@@ -96,14 +98,14 @@ namespace App.Analysis
             }
         }
 
-        private void OnChanged()
+        private void RaiseChanged()
         {
             if (this.suppressChanged)
             {
                 return;
             }
 
-            EventHandler eventHandler = this.Changed;
+            EventHandler eventHandler = this.OnChanged;
             if (eventHandler != null)
             {
                 eventHandler(this, EventArgs.Empty);
@@ -137,7 +139,7 @@ namespace App.Analysis
 
         public void Add(IssueEntry item)
         {
-            ArgumentCheck.NotNull(item, nameof(item));
+            Guard.NotNull(item, nameof(item));
             // Changed is raised outside the lock so handlers that read the set, or run on another
             // thread, do not run while it is held.
             bool flag = false;
@@ -161,13 +163,13 @@ namespace App.Analysis
 
             if (flag)
             {
-                this.OnChanged();
+                this.RaiseChanged();
             }
         }
 
         public void AddRange(System.Collections.Generic.ICollection<IssueEntry> items)
         {
-            ArgumentCheck.NotNull(items, nameof(items));
+            Guard.NotNull(items, nameof(items));
             // The lock is re-entrant, so each nested Add takes it again; holding it here keeps the
             // range insertion atomic for other threads. Changed still fires once per newly added
             // entry.
@@ -188,7 +190,7 @@ namespace App.Analysis
                 this.count = 0;
             }
             // Raised even if the set was already empty.
-            this.OnChanged();
+            this.RaiseChanged();
         }
 
         public bool Contains(IssueEntry item)
@@ -247,13 +249,13 @@ namespace App.Analysis
                     {
                         // Reached when the bucket exists but does not hold the item; in that case
                         // false is returned and no event is raised.
-                        Diagnostics2.Fail();
+                        System.Diagnostics.Debug.Fail("The entry's bucket does not hold it.");
                     }
                 }
             }
             if (flag)
             {
-                this.OnChanged();
+                this.RaiseChanged();
             }
             return flag;
         }
@@ -278,9 +280,9 @@ namespace App.Analysis
             return this.GetEnumerator();
         }
 
-        public void ReplaceWith(IssueSet other)
+        public void ReplaceWith(IgnoredIssueCollection other)
         {
-            ArgumentCheck.NotNull(other, nameof(other));
+            Guard.NotNull(other, nameof(other));
             lock (this.syncRoot)
             {
                 // Set and cleared inside the lock; if enumerating other or an Add throws, the flag
@@ -297,23 +299,23 @@ namespace App.Analysis
                 this.suppressChanged = false;
             }
             // One event for the whole replacement, raised even when nothing actually differs.
-            this.OnChanged();
+            this.RaiseChanged();
         }
 
         /// <summary>
         /// Entries themselves are shared with the copy; only the buckets are new.
         /// </summary>
-        public IssueSet Duplicate()
+        public IgnoredIssueCollection Duplicate()
         {
-            IssueSet copy = new IssueSet();
+            IgnoredIssueCollection copy = new IgnoredIssueCollection();
             copy.AddRange(this);
             return copy;
         }
 
         void IMergeable<IssueEntry>.Assign(IMergeable<IssueEntry> other)
         {
-            // Throws InvalidCastException if other is not an IssueSet.
-            this.ReplaceWith((IssueSet)other);
+            // Throws InvalidCastException if other is not an IgnoredIssueCollection.
+            this.ReplaceWith((IgnoredIssueCollection)other);
         }
 
         IMergeable<IssueEntry> IMergeable<IssueEntry>.Clone()
@@ -323,7 +325,7 @@ namespace App.Analysis
 
         #region Serialization
 
-        internal IgnoredIssuesCollection ToCollection()
+        internal IgnoredIssuesCollection ToSerializable()
         {
             List<IgnoredIssue> serializedIssues;
             lock (this.syncRoot)
@@ -353,9 +355,9 @@ namespace App.Analysis
             {
                 // Snapshot is taken under the lock so that serialization, which may be slow, runs
                 // against a stable array after the lock is released.
-                collection = this.ToCollection();
+                collection = this.ToSerializable();
             }
-            XmlSerializer serializer = SerializerFactory.GetSerializerFor(collection);
+            XmlSerializer serializer = XmlSerializerCache.GetFor(collection.GetType());
             serializer.Serialize(stream, collection);
         }
 

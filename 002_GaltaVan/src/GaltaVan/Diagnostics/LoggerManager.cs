@@ -46,18 +46,18 @@ namespace GaltaVan.Diagnostics
 	/// </summary>
 	public static class Logs
 	{
-		public static ILogger CreateLog(string name)
+		public static ICorporateLog CreateLog(string name)
 		{
-			return LoggerManager.GetLogger(name);
+			return new NLogLogger(NLog.LogManager.GetLogger(name));
 		}
 
-		public static ILogger CreateLog(Type type)
+		public static ICorporateLog CreateLog(Type type)
 		{
-			return LoggerManager.GetLogger(type.FullName);
+			return CreateLog(type.FullName);
 		}
 	}
 
-	internal sealed class NLogLogger : ILogger
+	internal sealed class NLogLogger : ILogger, ICorporateLog
 	{
 		private readonly NLog.Logger logger;
 
@@ -76,6 +76,10 @@ namespace GaltaVan.Diagnostics
 		public void Error(string message) { logger.Error(message); }
 		public void Fatal(string message, Exception t) { logger.Fatal(t, message); }
 		public void Fatal(string message) { logger.Fatal(message); }
+
+		public void Trace(string message) { logger.Trace(message); }
+		public void Failure(string message) { logger.Error(message); }
+		public void Exception(string message, Exception exception) { logger.Error(exception, message); }
 
 		public bool IsDebugEnabled { get { return logger.IsDebugEnabled; } }
 		public bool IsInfoEnabled { get { return logger.IsInfoEnabled; } }

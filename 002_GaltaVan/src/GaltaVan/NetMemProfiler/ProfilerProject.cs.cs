@@ -8,15 +8,17 @@ using System.ComponentModel;
 using System.Collections;
 using System.Text;
 using System.Threading;
-using System.ServiceProcess;
-using System.Windows.Forms;
 using System.Collections.Generic;
 
 using GaltaVan;
 using GaltaVan.Diagnostics;
-using GaltaVan.NetMemProfiler.Core.WinStore;
-using GaltaVan.NetMemProfiler.Core.Serialization;
-using GaltaVan.NetMemProfiler.InstanceData;
+using ActiveSession = GaltaVan.Profiler.ActiveSession;
+using IgnoredIssueCollection = App.Analysis.IgnoredIssueCollection;
+using InstanceDataCollectionRules = GaltaVan.Profiler.DataCollectionRuleCollection;
+using ISessionFileTracker = GaltaVan.Profiler.ISessionFileTracker;
+using ProfilerProjectSettings = GaltaVan.Profiler.ProfileProcessStartInfo;
+using ProfilerSessionSettings = GaltaVan.Profiler.SessionSettings;
+using SessionFileHeader = GaltaVan.Profiler.SessionFileHeader;
 
 namespace GaltaVan.NetMemProfiler
 {
@@ -76,7 +78,7 @@ namespace GaltaVan.NetMemProfiler
         private InstanceDataCollectionRules dataCollectionRules;
         private IgnoredIssueCollection ignoredIssues;
         private FilterCollection filters;
-        private ProfilerCore owner;
+        private ISessionFileTracker owner;
 
         private readonly string name;
         private bool dirty;
@@ -94,7 +96,7 @@ namespace GaltaVan.NetMemProfiler
         /// <summary>
         /// Initializes a new instance of the <see cref="ProfilerProject"/> class.
         /// </summary>
-        internal ProfilerProject( ProfilerCore owner, string name, ProfilerProjectSettings settings,
+        internal ProfilerProject( ISessionFileTracker owner, string name, ProfilerProjectSettings settings,
             ProfilerSessionSettings sessionSettings, InstanceDataCollectionRules dataCollectionRules )
         {
             // The name must be a valid file name because it stands in for the session name until
@@ -123,7 +125,7 @@ namespace GaltaVan.NetMemProfiler
         /// </summary>
         /// <param name="owner">The owner of the project.</param>
         /// <param name="filePath">The file path.</param>
-        internal ProfilerProject( ProfilerCore owner, string filePath )
+        internal ProfilerProject( ISessionFileTracker owner, string filePath )
         {
             // The message text is passed as the parameter name and the parameter name as the
             // message.
@@ -139,7 +141,7 @@ namespace GaltaVan.NetMemProfiler
                 // blocked.
                 using( FileStream fs = new FileStream( filePath, FileMode.Open, FileAccess.Read, FileShare.Read ) )
                 {
-                    project = (Core.Serialization.ProfilerProject)SerializationMisc.Deserialize( fs, typeof( Core.Serialization.ProfilerProject ) );
+                    project = (Core.Serialization.ProfilerProject)XmlSerializerCache.Deserialize( fs, typeof( Core.Serialization.ProfilerProject ) );
                 }
 
                 this.startInfo = new ProfilerProjectSettings( project.StartInfo );
@@ -284,7 +286,7 @@ namespace GaltaVan.NetMemProfiler
         {
             return new Core.Serialization.ProfilerProject
             {
-                StartInfo = this.startInfo.ToProcessStartInfo(),
+                StartInfo = this.startInfo.ToSerialized(),
                 SessionSettings = this.sessionSettings.ToSerializable(),
                 InstanceDataCollectionRules = this.dataCollectionRules.ToSerializable(),
                 SessionFileHeaders = this.ToSerializedHeaders( projectFolder ),
@@ -294,8 +296,20 @@ namespace GaltaVan.NetMemProfiler
         }
 
         /// <summary>
-        /// Each header is swapped for the owner's cached instance, so one file maps to one shared
-        /// header object.
+        /// Headers are written with their paths relative to the project folder.
+        /// </summary>
+        private Core.Serialization.SessionFileHeader[] ToSerializedHeaders( string projectFolder )
+        {
+            List<Core.Serialization.SessionFileHeader> headers = new List<Core.Serialization.SessionFileHeader>();
+            foreach( SessionFileHeader header in this.sessionFileHeaders )
+                headers.Add( header.ToFileHeader( projectFolder ) );
+
+            return headers.ToArray();
+        }
+
+        /// <summary>
+        /// Each header is swapped for the owner's registered instance, so one file maps to one
+        /// shared header object. Without an owner the headers are kept as read.
         /// </summary>
         private SessionFileHeader[] Initialize( Core.Serialization.SessionFileHeader[] sessionFileHeaders, string projectFolder )
         {
@@ -306,7 +320,8 @@ namespace GaltaVan.NetMemProfiler
             foreach( Core.Serialization.SessionFileHeader sessionFileHeader in sessionFileHeaders )
             {
                 SessionFileHeader newHeader = new SessionFileHeader( owner, sessionFileHeader, projectFolder );
-                newHeader = owner.GetSessionFileHeaderCache().GetCachedHeader( newHeader );
+                if( owner != null )
+                    newHeader = owner.RegisterSessionFile( newHeader );
                 headers.Add( newHeader );
             }
 
@@ -328,10 +343,10 @@ namespace GaltaVan.NetMemProfiler
         /// <param name="file">The file.</param>
         public void AddSessionFile( string file )
         {
-            // Refresh runs before the duplicate check, so even a duplicate file has its header
-            // reloaded.
-            SessionFileHeader header = owner.GetSessionFileHeaderCache().GetHeader( file );
-            header.Refresh();
+            // The header is loaded before the duplicate check, so a file that cannot be read is
+            // not added.
+            SessionFileHeader header = owner.LookupSessionFile( file );
+            header.EnsureLoaded();
 
             // Equals, not reference equality, decides duplicates; a duplicate file is ignored and
             // leaves the project clean.
@@ -351,21 +366,17 @@ namespace GaltaVan.NetMemProfiler
         /// <param name="header">The session file header.</param>
         public void RemoveSessionFile( SessionFileHeader header )
         {
-            // The loaded session is unhooked and disposed before its header is removed from the
-            // list.
-            ProfilingSession session = header.Session;
+            // The project's active session of this file is released before its header is removed
+            // from the list.
+            ActiveSession session = header.Source;
             if( session != null )
             {
                 int sessionIndex = this.sessions.IndexOf( session );
 
                 if( sessionIndex >= 0 )
                 {
-                    // A new delegate over the same method and target removes the earlier
-                    // subscription, since delegates compare by method and target.
-                    session.OnSerializationNeeded -= new SerializationNeededEventHandler( Instance_OnSerializationNeeded );
-                    session.OnObjectDataReceived -= new ObjectDataReceivedEventHandler( Instance_OnObjectDataReceived );
                     this.sessions.RemoveAt( sessionIndex );
-                    session.Dispose();
+                    session.Release();
                 }
             }
 
@@ -377,6 +388,17 @@ namespace GaltaVan.NetMemProfiler
             }
         }
 
+
+        /// <summary>
+        /// Adds an active session of this project and its session file. The project is not made
+        /// dirty, since the file is not saved yet.
+        /// </summary>
+        internal void AddEntry( ActiveSession session )
+        {
+            this.sessionFileHeaders.Add( session.SessionFile );
+            this.sessions.Add( session );
+            this.OnDirty( false );
+        }
 
         /// <summary>
         /// A null newHeader drops the old entry but does not force the dirty state.
@@ -493,6 +515,14 @@ namespace GaltaVan.NetMemProfiler
         }
 
         /// <summary>
+        /// Gets the session settings (the same object as <see cref="SessionSettings"/>).
+        /// </summary>
+        public ProfilerSessionSettings Settings
+        {
+            get { return sessionSettings; }
+        }
+
+        /// <summary>
         /// Gets the start info.
         /// </summary>
         /// <value>The start info.</value>
@@ -547,9 +577,9 @@ namespace GaltaVan.NetMemProfiler
         /// </summary>
         protected void OnDirty( EventArgs ev )
         {
-            // Raised through the owner's LockSync, so listeners are called the way that helper
-            // dispatches them.
-            owner.LockSync.OnEventCallback( this.dirtyHandler, this, ev );
+            EventHandler handler = this.dirtyHandler;
+            if( handler != null )
+                handler( this, ev );
         }
         /// <summary>
         /// Raises the <see cref="E:AfterDirty"/> event.
@@ -557,7 +587,9 @@ namespace GaltaVan.NetMemProfiler
         /// <param name="ev">An <see cref="System.EventArgs"/> that contains the event data.</param>
         protected void OnAfterDirty( EventArgs ev )
         {
-            owner.LockSync.OnEventCallback( this.afterDirtyHandler, this, ev );
+            EventHandler handler = this.afterDirtyHandler;
+            if( handler != null )
+                handler( this, ev );
         }
 
         /// <summary>
@@ -691,25 +723,6 @@ namespace GaltaVan.NetMemProfiler
                 }
                 while( handler != prev );
             }
-        }
-
-        #endregion
-
-        #region Event handlers
-
-        /// <summary>
-        /// Only SnapshotTaken events lead to a serialization call; other event types are ignored.
-        /// </summary>
-        private void Instance_OnSerializationNeeded( object sender, SerializationNeededEventArgs e )
-        {
-            if( e.EventType == SerializationEventType.SnapshotTaken )
-                this.OnSnapshotSerializationNeeded( e.Session );
-        }
-
-        private static SnapshotHeader Instance_OnSnapshotSerializationNeededReceived( SnapshotSession session )
-        {
-            SnapshotHeader header = session.GetSnapshotInfo();
-            return header;
         }
 
         #endregion

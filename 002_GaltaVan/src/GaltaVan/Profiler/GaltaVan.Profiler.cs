@@ -22,7 +22,8 @@ namespace GaltaVan.Profiler
 	{
 		OnlyStarted = 0,
 		FirstManaged = 1,
-		All = 2
+		All = 2,
+		AllWithMemoryProfiling = 3
 	}
 
 	public enum ApiAttachError

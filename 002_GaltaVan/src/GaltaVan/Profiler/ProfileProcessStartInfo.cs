@@ -135,7 +135,7 @@ namespace GaltaVan.Profiler
             this.iisExpressAppPool = info.IISExpressAppPool ?? "";
             this.iisExpressConfig = info.IISExpressConfig ?? "";
 
-            this.runAs64Bit = info.RunAs64Bit;
+            this.runAs64Bit = info.RunAs64Bit ?? false;
 
             if( info.ConnectStartInfo != null )
             {
@@ -146,7 +146,7 @@ namespace GaltaVan.Profiler
                 this.connectStartInfo.UseShellExecute = info.ConnectStartInfo.UseShellExecute;
             }
 
-            this.allowedProcesses = (AllowedProcess)info.AllowedProcesses;
+            this.allowedProcesses = FromSerialized( info.AllowedProcesses );
             this.allowedAppPoolNames = info.AllowedAppPoolNames;
 
             
@@ -428,7 +428,7 @@ namespace GaltaVan.Profiler
             {
                 if( this.webDevVersion != value )
                 {
-                    Contracts.IsFalse( value != WebDevVersion.Default && value != WebDevVersion.Version4, "Only WebDevVersion.Default and WebDevVersion.Version4 can be currently be chosen in the GUI." );
+                    Debug.Assert( value == WebDevVersion.Version2 || value == WebDevVersion.Version4, "Only WebDevVersion.Version2 (the default) and WebDevVersion.Version4 can be currently be chosen in the GUI." );
                     this.webDevVersion = value;
                     NotifyPropertyChanged( "WebDevVersion" );
                 }
@@ -660,11 +660,50 @@ namespace GaltaVan.Profiler
                     UseShellExecute = this.connectStartInfo.UseShellExecute
                 },
 
-                AllowedProcesses = (GaltaVan.NetMemProfiler.Core.Serialization.AllowedProcess)this.allowedProcesses,
+                AllowedProcesses = ToSerialized( this.allowedProcesses ),
                 AllowedAppPoolNames = this.allowedAppPoolNames
             };
             
             return result;
+        }
+
+        /// <summary>
+        /// The file format numbers AllowedProcess in another order (FirstManaged = 0,
+        /// OnlyStarted = 1), so the members are mapped by name, not by number.
+        /// </summary>
+        internal static AllowedProcess FromSerialized( GaltaVan.NetMemProfiler.Core.Serialization.AllowedProcess allowedProcess )
+        {
+            switch( allowedProcess )
+            {
+                case GaltaVan.NetMemProfiler.Core.Serialization.AllowedProcess.FirstManaged:
+                    return AllowedProcess.FirstManaged;
+                case GaltaVan.NetMemProfiler.Core.Serialization.AllowedProcess.OnlyStarted:
+                    return AllowedProcess.OnlyStarted;
+                case GaltaVan.NetMemProfiler.Core.Serialization.AllowedProcess.All:
+                    return AllowedProcess.All;
+                default:
+                    throw new ArgumentOutOfRangeException( "allowedProcess", allowedProcess, "Unknown allowed process kind." );
+            }
+        }
+
+        /// <summary>
+        /// Maps by name, as <see cref="FromSerialized"/>. The file format has no member for
+        /// AllWithMemoryProfiling, so it is written as All.
+        /// </summary>
+        internal static GaltaVan.NetMemProfiler.Core.Serialization.AllowedProcess ToSerialized( AllowedProcess allowedProcess )
+        {
+            switch( allowedProcess )
+            {
+                case AllowedProcess.FirstManaged:
+                    return GaltaVan.NetMemProfiler.Core.Serialization.AllowedProcess.FirstManaged;
+                case AllowedProcess.OnlyStarted:
+                    return GaltaVan.NetMemProfiler.Core.Serialization.AllowedProcess.OnlyStarted;
+                case AllowedProcess.All:
+                case AllowedProcess.AllWithMemoryProfiling:
+                    return GaltaVan.NetMemProfiler.Core.Serialization.AllowedProcess.All;
+                default:
+                    throw new ArgumentOutOfRangeException( "allowedProcess", allowedProcess, "Unknown allowed process kind." );
+            }
         }
 
         protected void NotifyPropertyChanged( string propertyName )

@@ -8,6 +8,7 @@ namespace GaltaVan.Profiler {
 	using System.Threading;
 
 	using GaltaVan.Diagnostics;
+	using GaltaVan.Threading;
 
 	internal partial class ProfilerSessionImpl : ProfilerSessionImplBase {
 		/// <summary>
@@ -72,11 +73,21 @@ namespace GaltaVan.Profiler {
 			});
 		}
 
+		/// <summary>
+		/// Cancelling the returned task ends the wait for the process at once; the session is then
+		/// stopped with the reason StartCanceled.
+		/// </summary>
 		public override ProfilerTask StartAsync(TimeSpan timeout) {
-			return RunOperation(progress => {
+			ProfilerTask task = RunOperation(progress => {
 				progress.BeginOperation("Starting session", ProgressType.Indeterminate, false);
 				this.Start(timeout, progress);
 			});
+			task.GetResult(result => {
+				if (result.Error is OperationCanceledException) {
+					this.CancelStart();
+				}
+			});
+			return task;
 		}
 
 		/// <summary>
@@ -130,8 +141,11 @@ namespace GaltaVan.Profiler {
 			return ProfilerTask.FromCallback(callback);
 		}
 
+		/// <summary>
+		/// Stop always succeeds, so the task has no result to carry.
+		/// </summary>
 		public override ProfilerTask StopAsync() {
-			return this.RunOperation<bool>(new ProfilerTaskFunc<bool>(this.Stop));
+			return this.RunOperation(new ProfilerTaskAction(progress => this.Stop(progress)));
 		}
 
 		private object BeginPeakSnapshot() {
@@ -203,7 +217,7 @@ namespace GaltaVan.Profiler {
 			return processInfo;
 		}
 
-		public override SessionState State {
+		public override ActiveSessionState State {
 			get {
 				return state;
 			}
@@ -215,7 +229,7 @@ namespace GaltaVan.Profiler {
 			}
 		}
 
-		public override SessionStopReason StopReason {
+		public override ProfilerStopReason StopReason {
 			get {
 				return stopReason;
 			}
@@ -241,7 +255,7 @@ namespace GaltaVan.Profiler {
 		/// </summary>
 		public override void ClearProcessFlag(int processId) {
 			using (SessionLock sessionLock = ((ISessionCore)this).EnterWriteLock()) {
-				if (this.State == SessionState.Running) {
+				if (this.State == ActiveSessionState.Running) {
 					processFlags.Remove(processId);
 				}
 			}
@@ -268,7 +282,7 @@ namespace GaltaVan.Profiler {
 				foreach (ProfilerSessionProcess sessionProcess in processes) {
 					sessionProcess.CancelWait();
 				}
-				EndSession(true, SessionStopReason.QuickStop, (string)null, TaskProgress.None);
+				EndSession(true, ProfilerStopReason.Quick, (string)null, TaskProgress.None);
 			} finally {
 				timer.Dispose();
 			}
@@ -308,31 +322,31 @@ namespace GaltaVan.Profiler {
 
 		/// <summary>
 		/// stopReason is always updated. Reasons without a case, QuickStop among them, leave the
-		/// previous stopMessage unchanged. For Error a null error gives empty quotes, because
+		/// previous stopMessage unchanged. For Unexpected a null error gives empty quotes, because
 		/// string.Format turns null into an empty string.
 		/// </summary>
-		private void SetStopReason(SessionStopReason reason, string error) {
+		private void SetStopReason(ProfilerStopReason reason, string error) {
 			stopReason = reason;
 			switch (reason) {
-				case SessionStopReason.ProcessTerminated:
+				case ProfilerStopReason.ApplicationTerminated:
 					stopMessage = "The profiled process has been terminated.";
 					break;
-				case SessionStopReason.ConnectionLost:
+				case ProfilerStopReason.ConnectionLost:
 					stopMessage = "The connection to the profiled process was lost and profiling ended.";
 					break;
-				case SessionStopReason.StartupCancelled:
+				case ProfilerStopReason.StartCanceled:
 					stopMessage = "Startup of the profiler was cancelled.";
 					break;
-				case SessionStopReason.OutOfMemory:
+				case ProfilerStopReason.OutOfMemory:
 					stopMessage = "Profiling session stopped due to an out-of-memory condition.";
 					break;
-				case SessionStopReason.Error:
+				case ProfilerStopReason.Unexpected:
 					stopMessage = string.Format("The profiling session was stopped unexpectedly, with the error: \"{0}\".", error);
 					break;
-				case SessionStopReason.AutoStop:
+				case ProfilerStopReason.Auto:
 					stopMessage = "The profiling session was automatically stopped.";
 					break;
-				case SessionStopReason.User:
+				case ProfilerStopReason.Normal:
 					stopMessage = "The profiling session was stopped by the user.";
 					break;
 				default:
@@ -401,7 +415,7 @@ namespace GaltaVan.Profiler {
 			bool stop = false;
 			ProfilerSessionProcess[] processes;
 			using (SessionLock sessionLock = base.EnterReadLock()) {
-				if (state == SessionState.Running || state == SessionState.Starting) {
+				if (state == ActiveSessionState.Running || state == ActiveSessionState.Starting) {
 					stop = true;
 				}
 			}
@@ -450,7 +464,7 @@ namespace GaltaVan.Profiler {
 			}
 		}
 
-		internal void StopProcess(ProfilerSessionProcess sessionProcess, SessionStopReason reason, string error) {
+		internal void StopProcess(ProfilerSessionProcess sessionProcess, ProfilerStopReason reason, string error) {
 			RunInBackground("Stopping session", progress => this.StopProcessCore(sessionProcess, reason, error, progress));
 		}
 
@@ -475,15 +489,15 @@ namespace GaltaVan.Profiler {
 		/// </summary>
 		private static string GetWaitingMessage(PendingProcess[] processes) {
 			foreach (PendingProcess process in processes) {
-				if (process.StartInfo != null && process.StartInfo.Kind == ProcessStartKind.AspNet) {
+				if (process.StartInfo != null && IsAspNet(process.StartInfo.ProfilingType)) {
 					return "Waiting for .NET runtime to be loaded.\nNOTE! You will have to request an ASP.NET page to start the ASP.NET process";
 				}
 			}
 			return "Waiting for .NET runtime to be loaded.";
 		}
 
-		internal void NotifyStateChanged(SessionState newState) {
-			OnStateChanged(new SessionStateChangedEventArgs(newState));
+		internal void NotifyStateChanged(ActiveSessionState newState) {
+			OnStateChanged(new SessionStateEventArgs(newState));
 			this.UpdateStatus();
 			UpdateActiveState();
 		}
@@ -492,9 +506,9 @@ namespace GaltaVan.Profiler {
 		/// The first process that reaches Running moves the whole session from Starting to Running.
 		/// Other process transitions do not change the session state here.
 		/// </summary>
-		internal void OnSessionProcessStateChanged(ProfilerSessionProcess sessionProcess, SessionState processState) {
-			if (processState == SessionState.Running && state == SessionState.Starting) {
-				SetState(SessionState.Running);
+		internal void OnSessionProcessStateChanged(ProfilerSessionProcess sessionProcess, ActiveSessionState processState) {
+			if (processState == ActiveSessionState.Running && state == ActiveSessionState.Starting) {
+				SetState(ActiveSessionState.Running);
 			}
 		}
 
@@ -505,7 +519,7 @@ namespace GaltaVan.Profiler {
 			GetSnapshotManager().Reset();
 		}
 
-		protected virtual void AddSnapshot(SnapshotInfo snapshotInfo, TaskProgress progress) {
+		protected virtual void AddSnapshot(SnapshotResult snapshotInfo, TaskProgress progress) {
 			GetSnapshotManager().Add(snapshotInfo, progress);
 		}
 
@@ -566,7 +580,7 @@ namespace GaltaVan.Profiler {
 		/// The stop reason is set first, so StopMessage is already filled in while stopping.
 		/// EndStop runs only if BeginStop reports that a stop was started.
 		/// </summary>
-		private void StopProcessCore(ProfilerSessionProcess sessionProcess, SessionStopReason reason, string error, TaskProgress progress) {
+		private void StopProcessCore(ProfilerSessionProcess sessionProcess, ProfilerStopReason reason, string error, TaskProgress progress) {
 			Log.Trace("Stopping profiled process.");
 			this.SetStopReason(reason, error);
 			bool stopStarted = sessionProcess.BeginStop(progress, true, reason, error);
@@ -577,7 +591,7 @@ namespace GaltaVan.Profiler {
 			base.ExitInfo = sessionProcess.GetExitInfo();
 			// No peak snapshot is taken on a quick stop, or for a process that never started
 			// profiling, has no runtime, or is detached.
-			if (reason != SessionStopReason.QuickStop && base.CollectPeakSnapshotOnExit && sessionProcess.IsProfilingStarted() && process.Runtime != null && !process.IsDetached) {
+			if (reason != ProfilerStopReason.Quick && base.CollectPeakSnapshotOnExit && sessionProcess.IsProfilingStarted() && process.Runtime != null && !process.IsDetached) {
 				TaskProgress peakProgress = progress.CreateSubOperation("Collecting peak snapshot", ProgressType.Indeterminate, false);
 				CollectPeakSnapshots(false, (ICollection<ProfiledProcess>)new ProfiledProcess[] { process }, peakProgress);
 			}
@@ -586,7 +600,7 @@ namespace GaltaVan.Profiler {
 			bool allStopped = true;
 			using (SessionLock sessionLock = base.EnterReadLock()) {
 				foreach (ProfilerSessionProcess other in (IEnumerable<ProfilerSessionProcess>)sessionProcesses) {
-					if (other.GetState() != SessionState.Stopped) {
+					if (other.GetState() != ActiveSessionState.Stopped) {
 						allStopped = false;
 						break;
 					}
@@ -602,7 +616,7 @@ namespace GaltaVan.Profiler {
 		/// sync root are pulsed after that lock is released. Setting the same state again notifies
 		/// no one.
 		/// </summary>
-		private void SetState(SessionState newState) {
+		private void SetState(ActiveSessionState newState) {
 			bool changed = false;
 			using (SessionLock sessionLock = ((ISessionCore)this).EnterWriteLock()) {
 				if (state != newState) {
@@ -627,7 +641,7 @@ namespace GaltaVan.Profiler {
 			bool collect;
 			Log.Trace("autoCollect_Callback enter");
 			using (SessionLock sessionLock = base.EnterReadLock()) {
-				if (this.State != SessionState.Running || autoCollectTimer == null) {
+				if (this.State != ActiveSessionState.Running || autoCollectTimer == null) {
 					Log.Trace("Session no longer running, aborting auto collect.");
 					return;
 				}
@@ -646,26 +660,6 @@ namespace GaltaVan.Profiler {
 				RunInBackground("Auto-collecting snapshot", new ProfilerTaskAction(AutoCollectSnapshot));
 			}
 			Log.Trace("autoCollect_Callback leave");
-		}
-
-		/// <summary>
-		/// A null snapshot gives null. A mapped key that is the same object as the current
-		/// snapshot's key reuses that snapshot. SnapshotKey.None gives SnapshotReference.Empty. Any
-		/// other key loads the snapshot from its path. All key comparisons are by reference.
-		/// </summary>
-		private SnapshotReference ResolveSnapshotReference(SnapshotReference snapshot, SnapshotReference currentSnapshot, TaskProgress progress) {
-			SnapshotReference result = null;
-			if (snapshot != null) {
-				SnapshotKey key = SnapshotKeys.Map(snapshot.GetKey());
-				if (currentSnapshot != null && (object)currentSnapshot.GetKey() == (object)key) {
-					result = currentSnapshot;
-				} else if ((object)key != (object)SnapshotKey.None) {
-					result = GetSnapshotLoader().Load(((ISessionCore)this).GetSnapshotPath(key.Id), key, progress);
-				} else {
-					result = SnapshotReference.Empty;
-				}
-			}
-			return result;
 		}
 
 		/// <summary>
@@ -756,7 +750,7 @@ namespace GaltaVan.Profiler {
 		private void UpdateActiveState() {
 			bool active;
 			using (SessionLock sessionLock = ((ISessionCore)this).EnterWriteLock()) {
-				active = this.State == SessionState.Starting || this.State == SessionState.Running;
+				active = this.State == ActiveSessionState.Starting || this.State == ActiveSessionState.Running;
 				if (active != isActive) {
 					if (active) {
 						ActiveSessionCounter.Increment();
@@ -788,7 +782,7 @@ namespace GaltaVan.Profiler {
 
 		private bool Stop(TaskProgress progress) {
 			progress.BeginOperation("Stopping session", ProgressType.Indeterminate, false);
-			EndSession(true, SessionStopReason.User, (string)null, progress);
+			EndSession(true, ProfilerStopReason.Normal, (string)null, progress);
 			return true;
 		}
 

@@ -252,7 +252,7 @@ namespace GaltaVan.Profiler
                 {
                     string progFiles;
                     // On a 64-bit OS only the 32-bit Program Files folder is checked.
-                    if( ProcessInfo.Is64BitOS )
+                    if( GaltaVan.Diagnostics.ProcessInfo.Is64BitOperatingSystem )
                         progFiles = FolderPaths.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
                     else
                         progFiles = FolderPaths.GetFolderPath(Environment.SpecialFolder.ProgramFiles);

@@ -14,6 +14,14 @@ namespace GaltaVan.Profiler
             this.SaveInstanceData = saveInstanceData;
         }
 
+        /// <summary>
+        /// Keeps the snapshot's own comment; a null header throws here.
+        /// </summary>
+        public SnapShotSaveSelection(SnapshotHeader header, string name, bool saveInstanceData)
+            : this(header, name, header.Comment, saveInstanceData)
+        {
+        }
+
         public string Name { get; }
         public string Comment { get; }
         public bool SaveInstanceData { get; private set; }

@@ -10,11 +10,22 @@ namespace GaltaVan.Threading
 	{
 		private readonly object syncRoot = new object();
 		private readonly IAsyncOpWaiter asyncWaiter;
+		private readonly EventInvoker eventInvoker;
 		private bool hasActiveTask;
 
+		/// <summary>
+		/// The events of the sessions run in this context go to the synchronization context of the
+		/// thread that creates it (none outside a message loop).
+		/// </summary>
 		public ProfilerTaskScheduler(IAsyncOpWaiter asyncWaiter)
 		{
 			this.asyncWaiter = asyncWaiter;
+			this.eventInvoker = new EventInvoker(System.Threading.SynchronizationContext.Current);
+		}
+
+		public EventInvoker EventInvoker
+		{
+			get { return this.eventInvoker; }
 		}
 
 		public bool HasActiveTask
@@ -35,7 +46,8 @@ namespace GaltaVan.Threading
 
 		/// <summary>
 		/// The task is active until it is disposed; beginning another meanwhile throws a
-		/// <see cref="TaskActiveException"/>.
+		/// <see cref="TaskActiveException"/>. Tasks are begun on the thread the session events go
+		/// to, so the event invoker takes that thread's synchronization context if it has none yet.
 		/// </summary>
 		public ProfilerAsyncTask BeginTask()
 		{
@@ -47,6 +59,7 @@ namespace GaltaVan.Threading
 				}
 				this.hasActiveTask = true;
 			}
+			this.eventInvoker.BindToCurrentContext();
 			return new ProfilerAsyncTask(this);
 		}
 

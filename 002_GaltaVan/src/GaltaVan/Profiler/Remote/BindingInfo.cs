@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
@@ -6,7 +9,6 @@ using System.ServiceModel.Security;
 using System.ServiceModel.Security.Tokens;
 
 using GaltaVan.Diagnostics;
-using GaltaVan.ServiceModel;
 
 using GaltaVan.Profiler.Remote.Services;
 using GaltaVan.Profiler.RealTime.PerfCounters;
@@ -66,6 +68,115 @@ namespace GaltaVan.Profiler.Remote
         /// Address of the named service on the server.
         /// </summary>
         EndpointAddress GetServiceEndpoint(string serviceName);
+    }
+
+    /// <summary>
+    /// The connection to a remote server at BaseAddress: the bindings its services use and the
+    /// hosts and channel factories built with them. A derived class (TcpServiceHostFactory)
+    /// chooses the bindings and how the credentials are applied to hosts and factories.
+    /// </summary>
+    public abstract class BindingInfo
+    {
+        private readonly Uri baseAddress;
+        private readonly RemoteProfilingCredentials credentials;
+        private readonly ICollection<IEndpointBehavior> endpointBehaviors;
+
+        /// <summary>
+        /// Creates a channel factory for the given endpoint address.
+        /// </summary>
+        public delegate TFactory ChannelFactoryCreator<TFactory>(EndpointAddress address);
+
+        protected BindingInfo(Uri baseAddress, RemoteProfilingCredentials credentials, ICollection<IEndpointBehavior> endpointBehaviors)
+        {
+            if (baseAddress == null)
+                throw new ArgumentNullException("baseAddress");
+            this.baseAddress = baseAddress;
+            this.credentials = credentials;
+            this.endpointBehaviors = endpointBehaviors;
+        }
+
+        public Uri BaseAddress
+        {
+            get { return this.baseAddress; }
+        }
+
+        /// <summary>
+        /// Null when the server needs no credentials.
+        /// </summary>
+        public RemoteProfilingCredentials Credentials
+        {
+            get { return this.credentials; }
+        }
+
+        /// <summary>
+        /// Behaviors added to each channel factory's endpoint; may be null.
+        /// </summary>
+        protected ICollection<IEndpointBehavior> EndpointBehaviors
+        {
+            get { return this.endpointBehaviors; }
+        }
+
+        /// <summary>
+        /// Binding of the request/response and duplex services.
+        /// </summary>
+        public abstract Binding DefaultBinding { get; }
+
+        public abstract Binding CachedBinding { get; }
+
+        /// <summary>
+        /// Binding of the services that transfer streams.
+        /// </summary>
+        public abstract Binding StreamedBinding { get; }
+
+        /// <summary>
+        /// A host that creates TService instances, with an endpoint for TContract at address
+        /// (relative to BaseAddress).
+        /// </summary>
+        public ServiceHost CreateServiceHost<TService, TContract>(string address)
+        {
+            return this.CreateServiceHost<TService, TContract>(address, this.DefaultBinding);
+        }
+
+        /// <summary>
+        /// A host of a single service instance, with an endpoint for TContract at address.
+        /// </summary>
+        public ServiceHost CreateServiceHost<TContract>(object serviceInstance, string address)
+        {
+            return this.CreateServiceHostFromInstance<TContract>(serviceInstance, address, this.DefaultBinding);
+        }
+
+        /// <summary>
+        /// Adds an endpoint for another contract of the host's service at address.
+        /// </summary>
+        public void AddServiceEndpoint<TContract>(ServiceHost host, string address)
+        {
+            this.AddEndpoint<TContract>(address, this.DefaultBinding, host);
+        }
+
+        public ChannelFactory<TContract> CreateChannelFactory<TContract>(string address)
+        {
+            Binding binding = this.DefaultBinding;
+            return this.CreateChannelFactory<TContract>(address,
+                delegate(EndpointAddress endpointAddress) { return new ChannelFactory<TContract>(binding, endpointAddress); });
+        }
+
+        /// <summary>
+        /// A factory of duplex channels whose callbacks go to callbackInstance.
+        /// </summary>
+        public DuplexChannelFactory<TContract> CreateDuplexChannelFactory<TContract>(string address, object callbackInstance)
+        {
+            Binding binding = this.DefaultBinding;
+            return (DuplexChannelFactory<TContract>)this.CreateChannelFactory<TContract>(address,
+                delegate(EndpointAddress endpointAddress) { return new DuplexChannelFactory<TContract>(new InstanceContext(callbackInstance), binding, endpointAddress); });
+        }
+
+        protected abstract ServiceHost CreateServiceHost<TService, TContract>(string address, Binding binding);
+
+        protected abstract ServiceHost CreateServiceHostFromInstance<TContract>(object serviceInstance, string address, Binding binding);
+
+        protected abstract void AddEndpoint<TContract>(string address, Binding binding, ServiceHost host);
+
+        protected abstract ChannelFactory<TContract> CreateChannelFactory<TContract>(string address, ChannelFactoryCreator<ChannelFactory<TContract>> createFactory);
     }
 
     /// <summary>

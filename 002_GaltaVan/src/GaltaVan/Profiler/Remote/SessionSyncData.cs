@@ -11,7 +11,7 @@ namespace GaltaVan.Profiler.Remote
     /// Sync state of one session. Each part carries its own change count, so a client can take only
     /// the parts newer than what it already holds.
     /// </summary>
-    [DataContract(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContract(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class SessionSyncData
     {
         /// <summary>
@@ -33,7 +33,7 @@ namespace GaltaVan.Profiler.Remote
         /// When a part is absent, it is unchanged, not cleared.
         /// </summary>
         [DataMember(EmitDefaultValue = false)]
-        public SessionFileHeader Header { get; set; }
+        public NetMemProfiler.Core.Serialization.SessionFileHeader Header { get; set; }
 
         [DataMember(EmitDefaultValue = false)]
         public int HeaderChangeCount { get; set; }
@@ -50,7 +50,7 @@ namespace GaltaVan.Profiler.Remote
         #region Start infos
 
         [DataMember(EmitDefaultValue = false)]
-        public ProfileProcessStartInfo[] StartInfos { get; set; }
+        public NetMemProfiler.Core.Serialization.ProfileProcessStartInfo[] StartInfos { get; set; }
 
         [DataMember(EmitDefaultValue = false)]
         public int StartInfoChangeCount { get; set; }
@@ -59,7 +59,7 @@ namespace GaltaVan.Profiler.Remote
         #region Profiler settings
 
         [DataMember(EmitDefaultValue = false)]
-        public SessionSettings Settings { get; set; }
+        public NetMemProfiler.Core.Serialization.SessionSettings Settings { get; set; }
 
         [DataMember(EmitDefaultValue = false)]
         public int SettingsChangeCount { get; set; }
@@ -210,7 +210,7 @@ namespace GaltaVan.Profiler.Remote
     /// grouped by name, and snapshot streams grouped by snapshot number. Each stream is stamped
     /// with this object's SyncChangeCount when it is added.
     /// </summary>
-    [DataContract(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContract(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class SessionSyncStreamsInfo
     {
         public SessionSyncStreamsInfo(int syncChangeCount)
@@ -612,7 +612,7 @@ namespace GaltaVan.Profiler.Remote
     /// <summary>
     /// Streams of one name, each added at a different change count.
     /// </summary>
-    [DataContract(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContract(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class IncrementalStreamInfo
     {
         public IncrementalStreamInfo(string name)
@@ -640,7 +640,7 @@ namespace GaltaVan.Profiler.Remote
     /// <summary>
     /// Full and delta streams recorded for one snapshot number.
     /// </summary>
-    [DataContract(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContract(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class SnapshotStreamsInfo
     {
         public SnapshotStreamsInfo()
@@ -684,7 +684,7 @@ namespace GaltaVan.Profiler.Remote
     /// takes Id from the message, so the Id stays stable across client and server. IsAvailable
     /// starts false.
     /// </summary>
-    [DataContract(Namespace = "http://schemas.profiler.example/memprofiler")]
+    [DataContract(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class SessionStreamInfo
     {
         public SessionStreamInfo(string name, int syncChangeCount, bool isRealTime)

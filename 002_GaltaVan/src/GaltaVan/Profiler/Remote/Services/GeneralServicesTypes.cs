@@ -6,6 +6,7 @@ namespace GaltaVan.Profiler.Remote.Services
     using System.ServiceModel;
 
     using GaltaVan.Diagnostics;
+    using GaltaVan.Threading;
     using GaltaVan.NetMemProfiler.Core.IO;
 	using GaltaVan.NetMemProfiler.Core.Networking.Services;
 	using GaltaVan.Profiler.RealTime.PerfCounters;
@@ -420,12 +421,15 @@ namespace GaltaVan.Profiler.Remote.Services
         /// Counter categories available to the session.
         /// </summary>
         [OperationContract]
+        [FaultContract(typeof(ProfilerFault))]
         PerfCounterCategoryInfo[] GetPerfCounterCategories(SessionId sessionId);
 
         /// <summary>
-        /// Counters in the given category for the session.
+        /// Counters in the given category for the session; an unknown category is refused with a
+        /// ProfilerFault.
         /// </summary>
         [OperationContract]
+        [FaultContract(typeof(ProfilerFault))]
         PerformanceCounterInfo[] GetPerfCounters(SessionId sessionId, string category);
     }
 

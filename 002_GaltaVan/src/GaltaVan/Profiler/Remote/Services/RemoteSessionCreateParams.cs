@@ -8,7 +8,7 @@ namespace GaltaVan.Profiler.Remote.Services
     /// <summary>
     /// The parameters passed to the remote server
     /// </summary>
-    [DataContract(Namespace = "http://schemas.vendor.example/memprofiler")]
+    [DataContract(Namespace = "http://schemas.galtavan.se/memprofiler")]
     public class RemoteSessionCreateParams
     {
         /// <summary>

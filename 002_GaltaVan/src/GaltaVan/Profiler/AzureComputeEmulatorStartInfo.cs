@@ -1,33 +1,53 @@
 using System;
+using System.Globalization;
 
-namespace App.Profiling
+namespace GaltaVan.Profiler
 {
     /// <summary>
     /// Represents the start info used when profiling in the Azure compute emulator.
     /// </summary>
-    public class AzureEmulatorTarget : ProfileTarget
+    public class AzureComputeEmulatorStartInfo : ProfileProcessStartInfo
     {
         #region Constructor
 
-        private AzureEmulatorTarget(AzureEmulatorTarget other) : base(other)
+        /// <summary>
+        /// The project name is passed to the base as its name, but the emulator type matches
+        /// neither branch there, so the program path is set explicitly afterwards. Only the
+        /// emulator's worker and web role processes are profiled.
+        /// </summary>
+        public AzureComputeEmulatorStartInfo(string projectFile, string projectFolder, string projectName, string outputPath)
+            : base(ProfilingType.AzureComputeEmulator, projectName)
+        {
+            this.ProgramPath = projectFile;
+            this.ProjectName = projectName;
+            this.m_AzureProjectFolder = projectFolder;
+            this.m_AzureProjectOutputPath = outputPath;
+            this.ProcessFilter = new GaltaVan.NetMemProfiler.Core.Serialization.ProcessFilter
+            {
+                ProcessNames = (string[])IISExpressProcessNames.Clone(),
+                FilterType = GaltaVan.NetMemProfiler.Core.Serialization.ProcessFilterType.Include
+            };
+        }
+
+        private AzureComputeEmulatorStartInfo(AzureComputeEmulatorStartInfo other) : base(other)
         {
         }
 
         /// <summary>
-        /// Only another AzureEmulatorTarget can be copied into this one, because the Azure fields
-        /// have no counterpart in the base class. Anything else, including null, throws
-        /// InvalidOperationException before any field is changed.
+        /// Only another AzureComputeEmulatorStartInfo can be copied into this one, because the
+        /// Azure fields have no counterpart in the base class. Anything else, including null,
+        /// throws InvalidOperationException before any field is changed.
         /// </summary>
-        public override bool CopyFrom(ProfileTarget other)
+        public override bool Assign(ProfileProcessStartInfo other)
         {
-            AzureEmulatorTarget otherStartInfo = other as AzureEmulatorTarget;
+            AzureComputeEmulatorStartInfo otherStartInfo = other as AzureComputeEmulatorStartInfo;
 
             if(otherStartInfo == null)
                 throw new InvalidOperationException("Can only assign a AzureComputeEmulatorStartInfo to AzureComputeEmulatorStartInfo.");
 
             // Base fields are copied first, so a failure in the base copy leaves the Azure fields
             // untouched.
-            bool result = base.CopyFrom(other);
+            bool result = base.Assign(other);
 
             this.m_AzureProjectName = otherStartInfo.m_AzureProjectName;
             this.m_AzureProjectFolder = otherStartInfo.m_AzureProjectFolder;
@@ -61,7 +81,7 @@ namespace App.Profiling
                 if(m_AzureProjectFolder != value)
                 {
                     m_AzureProjectFolder = value;
-                    RaisePropertyChanged("ProjectFolder");
+                    NotifyPropertyChanged("ProjectFolder");
                 }
             }
         }
@@ -77,7 +97,7 @@ namespace App.Profiling
                 if(m_AzureProjectOutputPath != value)
                 {
                     m_AzureProjectOutputPath = value;
-                    RaisePropertyChanged("ProjectOutputPath");
+                    NotifyPropertyChanged("ProjectOutputPath");
                 }
             }
         }
@@ -93,11 +113,10 @@ namespace App.Profiling
                 if(m_AzureProjectName != value)
                 {
                     m_AzureProjectName = value;
-                    // Only the project name refreshes the description, yet the inherited
-                    // BuildDescription shown does not read it, so the text can change only through
-                    // an override.
-                    this.RefreshDescription();
-                    RaisePropertyChanged("ProjectName");
+                    // Only the project name refreshes the profiling name, which shows the
+                    // project name (GetProfilingName).
+                    this.UpdateProfilingName();
+                    NotifyPropertyChanged("ProjectName");
                 }
             }
         }
@@ -113,7 +132,7 @@ namespace App.Profiling
                 if(m_AzureServiceConfiguration != value)
                 {
                     m_AzureServiceConfiguration = value;
-                    RaisePropertyChanged("ServiceConfiguration");
+                    NotifyPropertyChanged("ServiceConfiguration");
                 }
             }
         }
@@ -129,7 +148,7 @@ namespace App.Profiling
                 if(m_AzureConfiguration != value)
                 {
                     m_AzureConfiguration = value;
-                    RaisePropertyChanged("Configuration");
+                    NotifyPropertyChanged("Configuration");
                 }
             }
         }
@@ -145,7 +164,7 @@ namespace App.Profiling
                 if(m_AzurePlatform != value)
                 {
                     m_AzurePlatform = value;
-                    RaisePropertyChanged("Platform");
+                    NotifyPropertyChanged("Platform");
                 }
             }
         }
@@ -161,7 +180,7 @@ namespace App.Profiling
                 if(m_AzureUseFullEmulator != value)
                 {
                     m_AzureUseFullEmulator = value;
-                    RaisePropertyChanged("UseFullEmulator");
+                    NotifyPropertyChanged("UseFullEmulator");
                 }
             }
         }
@@ -177,7 +196,7 @@ namespace App.Profiling
                 if (m_AzureUseIisExpress != value)
                 {
                     m_AzureUseIisExpress = value;
-                    RaisePropertyChanged("UseIisExpress");
+                    NotifyPropertyChanged("UseIisExpress");
                 }
             }
         }
@@ -193,7 +212,7 @@ namespace App.Profiling
                 if(m_AzureStartStorageEmulator != value)
                 {
                     m_AzureStartStorageEmulator = value;
-                    RaisePropertyChanged("StartStorageEmulator");
+                    NotifyPropertyChanged("StartStorageEmulator");
                 }
             }
         }
@@ -201,9 +220,17 @@ namespace App.Profiling
         /// <summary>
         /// Returns the derived type, so the Azure fields are copied as well.
         /// </summary>
-        public override ProfileTarget Clone()
+        public override ProfileProcessStartInfo Clone()
         {
-            return new AzureEmulatorTarget(this);
+            return new AzureComputeEmulatorStartInfo(this);
+        }
+
+        /// <summary>
+        /// Every emulator project shows as its project name with an Azure suffix.
+        /// </summary>
+        protected override string GetProfilingName()
+        {
+            return string.Format(CultureInfo.CurrentCulture, "{0} (Azure project)", m_AzureProjectName);
         }
         #endregion Constructor
 

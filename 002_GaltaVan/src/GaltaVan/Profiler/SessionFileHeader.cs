@@ -1,43 +1,45 @@
 using System;
 using System.Collections.Generic;
 
-namespace Metadata
+using GaltaVan.Diagnostics;
+
+namespace GaltaVan.Profiler
 {
     /// <summary>
     /// Represents a session file in memory.
     /// </summary>
-    public sealed class SessionFile : IEquatable<SessionFile>
+    public sealed class SessionFileHeader : IEquatable<SessionFileHeader>
     {
-        private ProfilerContext context;
+        private ISessionFileManager context;
         private string filePath;
         private Version version;
         private int internalVersion;
         private int originalInternalVersion;
         private SessionFlags flags;
-        private SnapshotInfo[] snapshots;
+        private SnapshotHeader[] snapshots;
         private int lastSnapshotNo;
         private bool isActive;
         private bool isProfilingSession;
-        private ProfileSource source;
+        private ActiveSession source;
         private bool isInitialized;
         private bool collectRealTime;
         private bool disposeTrackerEnabled;
         private bool trackHeapUtilization;
         private bool resourceTrackerEnabled;
-        private AppDomainMode appDomainTracking;
+        private AppDomainThreadTracking appDomainTracking;
         private bool isAttached;
         private bool is64Bit;
         private bool hasInstanceAddress;
-        private InstanceTrackingMode instanceTracking;
+        private InstanceTracking instanceTracking;
         private bool callStacksEnabled;
         private string absoluteProjectPath;
         private string relativeProjectPath;
 
-        public event EventHandler Changed;
+        public event EventHandler SnapshotsChanged;
 
         private Dictionary<string, int> streamVersions = new Dictionary<string, int>();
 
-        internal SessionFile(ProfilerContext context, string filePath)
+        internal SessionFileHeader(ISessionFileManager context, string filePath)
         {
             this.context = context;
             this.filePath = filePath;
@@ -48,13 +50,13 @@ namespace Metadata
         /// folder. Any other session gets a new temp file from GetTempFileName, which creates an
         /// empty file.
         /// </summary>
-        internal SessionFile(ProfileSession session, bool profilingSession, bool reuseSnapshots)
+        internal SessionFileHeader(ActiveSession session, bool profilingSession, bool reuseSnapshots)
         {
-            source = (object)session as ProfileSource;
+            source = session;
             if (profilingSession)
             {
                 // The session file for active sessions is always stored in a well defined location
-                filePath = ProfilerHost.CombinePath(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "MemProfiler"), "ActiveSession", ".prfsession");
+                filePath = CreateUniqueFileName(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "MemProfiler"), "ActiveSession", ".prfsession");
             }
             // Only sessions that got no path above reach this; for non-profiling sessions this is
             // always the case.
@@ -74,13 +76,11 @@ namespace Metadata
             }
             if (profilingSession)
             {
-                SessionFileCreator.Create(filePath);
+                // Reserves the unique name. GetTempFileName has already created the file of any
+                // other session.
+                System.IO.File.Create(filePath).Dispose();
             }
-            else
-            {
-                SessionFileSetup.Initialize(filePath);
-            }
-            snapshots = new SnapshotInfo[0];
+            snapshots = new SnapshotHeader[0];
             isInitialized = true;
         }
 
@@ -89,7 +89,7 @@ namespace Metadata
         /// current, and snapshots and the file path are not copied, so the copy starts with no
         /// snapshots.
         /// </summary>
-        internal void CopyFrom(SessionFile other)
+        internal void CopyFrom(SessionFileHeader other)
         {
             internalVersion = 1121;
             originalInternalVersion = other.originalInternalVersion;
@@ -106,27 +106,28 @@ namespace Metadata
             resourceTrackerEnabled = other.resourceTrackerEnabled;
             trackHeapUtilization = other.trackHeapUtilization;
             this.is64Bit = other.is64Bit;
-            snapshots = new SnapshotInfo[0];
+            snapshots = new SnapshotHeader[0];
             isInitialized = true;
         }
 
         /// <summary>
-        /// Writes the current state to the file the first time only. Files made from a path alone
-        /// start uninitialized; the other constructors mark themselves initialized.
+        /// Reads the file the first time only. Files made from a path alone start uninitialized;
+        /// the other constructors mark themselves initialized. The flag is set only after the read
+        /// completes, so a read that throws is tried again on the next call.
         /// </summary>
         internal void EnsureLoaded()
         {
             if (!isInitialized)
             {
-                using (SessionWriter writer = SessionWriter.Create(filePath))
+                using (System.IO.BinaryReader reader = new System.IO.BinaryReader(System.IO.File.OpenRead(filePath)))
                 {
-                    writer.Write(this);
+                    ReadHeader(reader);
                 }
                 isInitialized = true;
             }
         }
 
-        internal ProfilerContext Host()
+        internal ISessionFileManager Host()
         {
             return context;
         }
@@ -207,7 +208,7 @@ namespace Metadata
             }
         }
 
-        public InstanceTrackingMode InstanceTracking
+        public InstanceTracking InstanceTracking
         {
             get
             {
@@ -219,7 +220,7 @@ namespace Metadata
             }
         }
 
-        public AppDomainMode AppDomainTracking
+        public AppDomainThreadTracking AppDomainTracking
         {
             get
             {
@@ -236,7 +237,7 @@ namespace Metadata
             get
             {
                 // True for both modes that track AppDomains, with or without threads.
-                return appDomainTracking == AppDomainMode.TrackAppDomains || appDomainTracking == AppDomainMode.TrackAppDomainsAndThreads;
+                return appDomainTracking == AppDomainThreadTracking.AppDomainsOnly || appDomainTracking == AppDomainThreadTracking.AppDomainsAndThreads;
             }
         }
 
@@ -289,7 +290,7 @@ namespace Metadata
             relativeProjectPath = relPath;
         }
 
-        public ProfileSource Source
+        public ActiveSession Source
         {
             get
             {
@@ -299,10 +300,14 @@ namespace Metadata
 
         internal void RaiseChanged(EventArgs e)
         {
-            source.GetRuntime().Events.Raise(Changed, this, EventArgs.Empty);
+            EventHandler handler = SnapshotsChanged;
+            if (handler != null)
+            {
+                handler(this, e);
+            }
         }
 
-        internal SessionFile(ProfilerContext context, GaltaVan.NetMemProfiler.Core.Serialization.SessionFileHeader header, string sessionFilePath)
+        internal SessionFileHeader(ISessionFileManager context, GaltaVan.NetMemProfiler.Core.Serialization.SessionFileHeader header, string sessionFilePath)
         {
             this.context = context;
             ApplyHeader(header, sessionFilePath);
@@ -314,15 +319,15 @@ namespace Metadata
             string absolutePath = filePath;
             string relativePath;
             // With a null or empty base, the absolute path is stored in the relative field as
-            // well. Otherwise the base always ends in a backslash before the relative path is
-            // computed.
+            // well. Otherwise the base always ends in a directory separator before the relative
+            // path is computed.
             if (!string.IsNullOrEmpty(relativeFrom))
             {
-                if (!relativeFrom.EndsWith("\\"))
+                if (!relativeFrom.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                 {
-                    relativeFrom += "\\";
+                    relativeFrom += System.IO.Path.DirectorySeparatorChar;
                 }
-                relativePath = ProfilerHost.GetRelativePath(relativeFrom, absolutePath);
+                relativePath = GetRelativePath(relativeFrom, absolutePath);
             }
             else
             {
@@ -349,9 +354,9 @@ namespace Metadata
                     new List<GaltaVan.NetMemProfiler.Core.Serialization.SnapshotHeader>();
                 // Hidden snapshots are not written to the header, so they are not restored by
                 // ApplyHeader.
-                foreach (SnapshotInfo snapshot in this.GetAllSnapshots())
+                foreach (SnapshotHeader snapshot in this.GetSnapshotHeaders())
                 {
-                    if (snapshot.Collection != SnapshotCollectionKind.Hidden)
+                    if (snapshot.Collection != SnapshotCollection.DebugSnapshot)
                     {
                         snapshotHeaders.Add(snapshot.ToHeader());
                     }
@@ -372,7 +377,7 @@ namespace Metadata
                     IsAttached = isAttached,
                     Is64Bit = this.is64Bit,
                     AppDomainThreadTracking = (GaltaVan.NetMemProfiler.Core.Serialization.AppDomainThreadTracking)appDomainTracking,
-                    InstanceTracking = (GaltaVan.NetMemProfiler.Core.Serialization.InstanceTracking)instanceTracking,
+                    InstanceTracking = ToSerialized(instanceTracking),
                     CallStacksEnabled = callStacksEnabled,
                     Flags = (int)flags,
                     HasInstanceAddress = hasInstanceAddress,
@@ -401,7 +406,7 @@ namespace Metadata
             {
                 string absolutePath = header.AbsolutePath;
                 string relativePath = header.RelativePath;
-                string resolvedPath = ProfilerHost.GetAbsolutePath(sessionFilePath, relativePath);
+                string resolvedPath = GetAbsolutePath(sessionFilePath, relativePath);
                 // Prefers the relative path resolved against the session file's location. The
                 // stored absolute path is used only when that target is missing and the absolute
                 // one exists. If both are missing, the resolved relative path is kept.
@@ -432,8 +437,8 @@ namespace Metadata
             trackHeapUtilization = header.TrackHeapUtilization;
             resourceTrackerEnabled = header.ResourceTrackerEnabled;
             isAttached = header.IsAttached;
-            appDomainTracking = (AppDomainMode)header.AppDomainThreadTracking;
-            instanceTracking = (InstanceTrackingMode)header.InstanceTracking;
+            appDomainTracking = (AppDomainThreadTracking)header.AppDomainThreadTracking;
+            instanceTracking = FromSerialized(header.InstanceTracking);
             callStacksEnabled = header.CallStacksEnabled;
             hasInstanceAddress = header.HasInstanceAddress;
             absoluteProjectPath = header.AbsoluteProjectPath;
@@ -441,12 +446,12 @@ namespace Metadata
             {
                 // A null snapshot list yields an empty array, never null.
                 int count = header.SnapshotHeaders != null ? header.SnapshotHeaders.Length : 0;
-                snapshots = new SnapshotInfo[count];
+                snapshots = new SnapshotHeader[count];
                 {
                     int i;
                     for (i = 0; i < count; i++)
                     {
-                        snapshots[i] = new SnapshotInfo(this, header.SnapshotHeaders[i]);
+                        snapshots[i] = new SnapshotHeader(this, header.SnapshotHeaders[i]);
                     }
                 }
             }
@@ -471,15 +476,11 @@ namespace Metadata
         {
             get
             {
-                // isActive is set only by the session constructor, where source comes from a
-                // ProfileSession, so the casts below hold.
+                // isActive is set only by the session constructor, which always has a session as
+                // the source.
                 if (isActive)
                 {
-                    if (((ProfileSession)source).BaseFile != null)
-                    {
-                        return string.Format("{0} ({1})", source.Name, ((ProfileSession)source).BaseFile.DisplayName);
-                    }
-                    return source.Name;
+                    return source.DisplayName;
                 }
                 return System.IO.Path.GetFileName(filePath);
             }
@@ -495,11 +496,7 @@ namespace Metadata
             {
                 if (isActive)
                 {
-                    if (((ProfileSession)source).BaseFile != null)
-                    {
-                        return string.Format("{0} ({1})", source.Name, ((ProfileSession)source).BaseFile.BaseName);
-                    }
-                    return source.Name;
+                    return source.DisplayName;
                 }
                 return System.IO.Path.GetFileNameWithoutExtension(filePath);
             }
@@ -509,17 +506,17 @@ namespace Metadata
         /// Returns a new array including hidden snapshots, so changing it does not affect the
         /// session.
         /// </summary>
-        public SnapshotInfo[] GetAllSnapshots()
+        public SnapshotHeader[] GetSnapshotHeaders()
         {
             return GetSnapshots(true);
         }
 
-        public SnapshotInfo[] GetSnapshots(bool includeHidden)
+        public SnapshotHeader[] GetSnapshots(bool includeHidden)
         {
-            List<SnapshotInfo> result = new List<SnapshotInfo>();
+            List<SnapshotHeader> result = new List<SnapshotHeader>();
             for (int i = 0; i < snapshots.Length; i++)
             {
-                if (includeHidden || snapshots[i].Collection != SnapshotCollectionKind.Hidden)
+                if (includeHidden || snapshots[i].Collection != SnapshotCollection.DebugSnapshot)
                 {
                     result.Add(snapshots[i]);
                 }
@@ -530,7 +527,7 @@ namespace Metadata
         /// <summary>
         /// Returns the internal array itself, not a copy. Callers share it with this instance.
         /// </summary>
-        internal SnapshotInfo[] SnapshotArray()
+        internal SnapshotHeader[] SnapshotArray()
         {
             return snapshots;
         }
@@ -539,20 +536,22 @@ namespace Metadata
         /// Matches by reference, unlike IndexOfSnapshot, which uses Equals. An equal but distinct
         /// instance is not removed.
         /// </summary>
-        internal bool RemoveSnapshot(SnapshotInfo snapshot)
+        internal bool RemoveSnapshot(SnapshotHeader snapshot)
         {
             for (int i = 0; i < snapshots.Length; i++)
             {
                 if ((object)snapshots[i] == (object)snapshot)
                 {
-                    CollectionExtensions.RemoveAt(ref snapshots, i);
+                    List<SnapshotHeader> remaining = new List<SnapshotHeader>(snapshots);
+                    remaining.RemoveAt(i);
+                    snapshots = remaining.ToArray();
                     return true;
                 }
             }
             return false;
         }
 
-        internal int IndexOfSnapshot(SnapshotInfo snapshot)
+        internal int IndexOfSnapshot(SnapshotHeader snapshot)
         {
             for (int i = 0; i < snapshots.Length; i++)
             {
@@ -567,7 +566,7 @@ namespace Metadata
         /// <summary>
         /// Gets a boolean value whether the specified snapshot is contained within the session.
         /// </summary>
-        public bool ContainsSnapshot(SnapshotInfo snapshot)
+        public bool ContainsSnapshot(SnapshotHeader snapshot)
         {
             int index = IndexOfSnapshot(snapshot);
             return index >= 0;
@@ -591,14 +590,14 @@ namespace Metadata
             return flags;
         }
 
-        public bool Equals(SessionFile other)
+        public bool Equals(SessionFileHeader other)
         {
-            return other != null && ProfilerHost.PathEquals(other.filePath, filePath);
+            return other != null && string.Equals(other.filePath, filePath, StringComparison.OrdinalIgnoreCase);
         }
 
         public override bool Equals(object other)
         {
-            return Equals(other as SessionFile);
+            return Equals(other as SessionFileHeader);
         }
 
         /// <summary>
@@ -619,7 +618,7 @@ namespace Metadata
         /// rely on. A snapshot whose number is already present goes before the existing one.
         /// lastSnapshotNo takes the inserted number even when it is not the largest.
         /// </summary>
-        internal void InsertSnapshot(SnapshotInfo snapshot)
+        internal void InsertSnapshot(SnapshotHeader snapshot)
         {
             int insertAt = 0;
             for (int i = 0; i < snapshots.Length; i++)
@@ -630,7 +629,9 @@ namespace Metadata
                 }
                 insertAt = i + 1;
             }
-            snapshots = CollectionExtensions.Insert<SnapshotInfo>(snapshots, insertAt, snapshot);
+            List<SnapshotHeader> inserted = new List<SnapshotHeader>(snapshots);
+            inserted.Insert(insertAt, snapshot);
+            snapshots = inserted.ToArray();
             lastSnapshotNo = snapshot.SnapshotNo;
         }
 
@@ -638,17 +639,17 @@ namespace Metadata
         /// Returns false for any non-critical failure while getting or loading the file. Critical
         /// exceptions are rethrown.
         /// </summary>
-        public static bool TryOpen(ProfilerContext context, string filePath)
+        public static bool TryOpen(ISessionFileManager context, string filePath)
         {
             try
             {
-                SessionFile file = context.GetSessionFiles().Get(filePath);
+                SessionFileHeader file = context.LookupSessionFile(filePath);
                 file.EnsureLoaded();
                 return true;
             }
             catch (Exception ex)
             {
-                if (ExceptionPolicy.IsCritical(ex))
+                if (global::Metadata.ExceptionHelper.IsCritical(ex))
                 {
                     throw;
                 }
@@ -657,13 +658,13 @@ namespace Metadata
         }
 
         /// <summary>
-        /// Returns the last snapshot whose number is below snapshotNo, or SnapshotInfo.Empty when
+        /// Returns the last snapshot whose number is below snapshotNo, or SnapshotHeader.Empty when
         /// there is none or the array is empty.
         /// </summary>
-        internal SnapshotInfo FindSnapshotBefore(int snapshotNo)
+        internal SnapshotHeader FindSnapshotBefore(int snapshotNo)
         {
-            SnapshotInfo previous = SnapshotInfo.Empty;
-            foreach (SnapshotInfo snapshot in snapshots)
+            SnapshotHeader previous = SnapshotHeader.Empty;
+            foreach (SnapshotHeader snapshot in snapshots)
             {
                 if (snapshot.SnapshotNo >= snapshotNo)
                 {
@@ -678,7 +679,7 @@ namespace Metadata
         /// The last entry has the highest number, given the order kept by InsertSnapshot. Empty is
         /// returned when there are no snapshots.
         /// </summary>
-        public SnapshotInfo LastSnapshot
+        public SnapshotHeader LastSnapshot
         {
             get
             {
@@ -686,7 +687,7 @@ namespace Metadata
                 {
                     return snapshots[snapshots.Length - 1];
                 }
-                return SnapshotInfo.Empty;
+                return SnapshotHeader.Empty;
             }
         }
 
@@ -768,7 +769,7 @@ namespace Metadata
         {
             reader.BaseStream.Seek(offset, System.IO.SeekOrigin.Begin);
             int count = reader.ReadInt32();
-            snapshots = new SnapshotInfo[count];
+            snapshots = new SnapshotHeader[count];
             for (int i = 0; i < count; i++)
             {
                 string label = reader.ReadString();
@@ -776,20 +777,20 @@ namespace Metadata
                 int snapshotNo = reader.ReadInt32();
                 uint dataOffset = reader.ReadUInt32();
                 reader.ReadUInt32();
-                SnapshotCollectionKind collection = SnapshotCollectionKind.Unknown;
+                SnapshotCollection collection = SnapshotCollection.Undefined;
                 if (fileVersion >= 857)
                 {
-                    collection = (SnapshotCollectionKind)reader.ReadInt32();
+                    collection = (SnapshotCollection)reader.ReadInt32();
                     // A value outside the known kinds means this field is not stored for the
                     // entry. The reader steps back 4 bytes so those bytes are read again as the
-                    // next field, and the kind stays Unknown.
-                    if (collection != SnapshotCollectionKind.Full
-                        && collection != SnapshotCollectionKind.Heap
-                        && collection != SnapshotCollectionKind.Gc
-                        && collection != default(SnapshotCollectionKind)
-                        && collection != SnapshotCollectionKind.Auto)
+                    // next field, and the kind stays Undefined.
+                    if (collection != SnapshotCollection.FullGC
+                        && collection != SnapshotCollection.Gen0GC
+                        && collection != SnapshotCollection.None
+                        && collection != default(SnapshotCollection)
+                        && collection != SnapshotCollection.Peak)
                     {
-                        collection = SnapshotCollectionKind.Unknown;
+                        collection = SnapshotCollection.Undefined;
                         reader.BaseStream.Seek(-4, System.IO.SeekOrigin.Current);
                     }
                 }
@@ -827,12 +828,175 @@ namespace Metadata
                 reader.ReadInt32();
                 reader.ReadInt32();
                 reader.BaseStream.Seek(saved, System.IO.SeekOrigin.Begin);
-                SnapshotInfo snapshot = new SnapshotInfo(this, label, description, snapshotNo, collection, timeStart, dataSize, totalTime, timestamp, finalizerStatus);
+                SnapshotHeader snapshot = new SnapshotHeader(this, label, description, snapshotNo, collection, timeStart, dataSize, totalTime, timestamp, finalizerStatus);
                 snapshots[i] = snapshot;
             }
         }
 
-        private static readonly Logger2 logger = LogFactory.GetLogger("GaltaVan.Profiler.SessionFileHeader");
+        /// <summary>
+        /// Writes the session file to FilePath, replacing what is there, in the layout that
+        /// EnsureLoaded reads back.
+        /// </summary>
+        internal void Save()
+        {
+            using (System.IO.BinaryWriter writer = new System.IO.BinaryWriter(System.IO.File.Create(filePath)))
+            {
+                WriteHeader(writer);
+            }
+        }
+
+        /// <summary>
+        /// Writes the layout ReadHeader reads, at the current internal version: the fixed header,
+        /// one data block per snapshot, then the snapshot index whose offset the header holds.
+        /// Hidden snapshots are left out, as in ToFileHeader. A kind the reader does not know is
+        /// written as Undefined, which is what the reader would make of it.
+        /// </summary>
+        internal void WriteHeader(System.IO.BinaryWriter writer)
+        {
+            SnapshotHeader[] written = GetSnapshots(false);
+            writer.Write(1605480260);
+            writer.Write(1121);
+            writer.Write((int)flags);
+            writer.Write(0);
+            writer.Write(0);
+            long indexOffsetPosition = writer.BaseStream.Position;
+            writer.Write(0u);
+            writer.Write(0);
+            writer.Write(0);
+            uint[] dataOffsets = new uint[written.Length];
+            for (int i = 0; i < written.Length; i++)
+            {
+                dataOffsets[i] = (uint)writer.BaseStream.Position;
+                writer.Write(written[i].Name ?? "");
+                writer.Write(written[i].Comment ?? "");
+                writer.Write(written[i].RuntimeOnSnapshot.Ticks);
+                writer.Write(written[i].SnapshotTime.Ticks);
+                writer.Write(0);
+                writer.Write(0);
+            }
+            uint indexOffset = (uint)writer.BaseStream.Position;
+            writer.Write(written.Length);
+            for (int i = 0; i < written.Length; i++)
+            {
+                SnapshotHeader snapshot = written[i];
+                SnapshotCollection collection = snapshot.Collection;
+                if (collection != SnapshotCollection.FullGC
+                    && collection != SnapshotCollection.Gen0GC
+                    && collection != SnapshotCollection.None
+                    && collection != SnapshotCollection.Peak)
+                {
+                    collection = SnapshotCollection.Undefined;
+                }
+                writer.Write(snapshot.Name ?? "");
+                writer.Write(snapshot.Comment ?? "");
+                writer.Write(snapshot.SnapshotNo);
+                writer.Write(dataOffsets[i]);
+                writer.Write(0u);
+                writer.Write((int)collection);
+                writer.Write(0u);
+                writer.Write((int)snapshot.SnapshotSize);
+                writer.Write((uint)snapshot.InstanceDataSize);
+                writer.Write(snapshot.FinalizerInfo != null);
+                if (snapshot.FinalizerInfo != null)
+                {
+                    writer.Write(snapshot.FinalizerInfo.FinalizersTimedOut);
+                    writer.Write(snapshot.FinalizerInfo.SingleFinalizerTimedOut);
+                }
+            }
+            writer.BaseStream.Seek(indexOffsetPosition, System.IO.SeekOrigin.Begin);
+            writer.Write(indexOffset);
+            writer.BaseStream.Seek(0, System.IO.SeekOrigin.End);
+        }
+
+        /// <summary>
+        /// The serialized enum numbers Full and None the other way round (Full = 0, None = 2), so
+        /// the members are mapped by name, both ways.
+        /// </summary>
+        private static GaltaVan.NetMemProfiler.Core.Serialization.InstanceTracking ToSerialized(InstanceTracking tracking)
+        {
+            switch (tracking)
+            {
+                case InstanceTracking.Full:
+                    return GaltaVan.NetMemProfiler.Core.Serialization.InstanceTracking.Full;
+                case InstanceTracking.Limited:
+                    return GaltaVan.NetMemProfiler.Core.Serialization.InstanceTracking.Limited;
+                default:
+                    return GaltaVan.NetMemProfiler.Core.Serialization.InstanceTracking.None;
+            }
+        }
+
+        private static InstanceTracking FromSerialized(GaltaVan.NetMemProfiler.Core.Serialization.InstanceTracking tracking)
+        {
+            switch (tracking)
+            {
+                case GaltaVan.NetMemProfiler.Core.Serialization.InstanceTracking.Full:
+                    return InstanceTracking.Full;
+                case GaltaVan.NetMemProfiler.Core.Serialization.InstanceTracking.Limited:
+                    return InstanceTracking.Limited;
+                default:
+                    return InstanceTracking.None;
+            }
+        }
+
+        /// <summary>
+        /// The first of baseName + extension, baseName1 + extension, ... that does not exist in
+        /// the folder, which is created when missing.
+        /// </summary>
+        private static string CreateUniqueFileName(string folder, string baseName, string extension)
+        {
+            System.IO.Directory.CreateDirectory(folder);
+            string path = System.IO.Path.Combine(folder, baseName + extension);
+            for (int i = 1; System.IO.File.Exists(path); i++)
+            {
+                path = System.IO.Path.Combine(folder, baseName + i + extension);
+            }
+            return path;
+        }
+
+        /// <summary>
+        /// The path relative to the base folder (with ".." for each folder to go up). A path with
+        /// no common root with the base is returned as it is.
+        /// </summary>
+        private static string GetRelativePath(string baseFolder, string path)
+        {
+            char[] separators = new char[] { System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar };
+            string[] from = System.IO.Path.GetFullPath(baseFolder).Split(separators, StringSplitOptions.RemoveEmptyEntries);
+            string[] to = System.IO.Path.GetFullPath(path).Split(separators, StringSplitOptions.RemoveEmptyEntries);
+            int common = 0;
+            while (common < from.Length && common < to.Length - 1 && string.Equals(from[common], to[common], StringComparison.OrdinalIgnoreCase))
+            {
+                common++;
+            }
+            if (common == 0)
+            {
+                return path;
+            }
+            List<string> parts = new List<string>();
+            for (int i = common; i < from.Length; i++)
+            {
+                parts.Add("..");
+            }
+            for (int i = common; i < to.Length; i++)
+            {
+                parts.Add(to[i]);
+            }
+            return string.Join(System.IO.Path.DirectorySeparatorChar.ToString(), parts.ToArray());
+        }
+
+        /// <summary>
+        /// Resolves a relative path against the base folder; an absolute one is kept. A missing
+        /// relative path stays missing.
+        /// </summary>
+        private static string GetAbsolutePath(string baseFolder, string relativePath)
+        {
+            if (string.IsNullOrEmpty(relativePath))
+            {
+                return relativePath;
+            }
+            return System.IO.Path.GetFullPath(System.IO.Path.Combine(baseFolder ?? "", relativePath));
+        }
+
+        private static readonly ILogger logger = LoggerManager.GetLogger("GaltaVan.Profiler.SessionFileHeader");
         internal static readonly Version CurrentVersion = new Version(4, 6, 44);
     }
 }

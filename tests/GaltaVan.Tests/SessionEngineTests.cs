@@ -1,0 +1,162 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using GaltaVan.Profiler;
+using GaltaVan.Threading;
+using Microsoft.CSharp;
+using Xunit;
+
+namespace GaltaVan.Tests
+{
+	/// <summary>
+	/// The session engine (ProfilerSessionImpl) driven as LocalActiveSession drives it, profiling
+	/// real processes through the native profiler's stand-in.
+	/// </summary>
+	public class SessionEngineTests : IDisposable
+	{
+		private static readonly TimeSpan Long = TimeSpan.FromSeconds(60);
+
+		private readonly string folder;
+
+		public SessionEngineTests()
+		{
+			this.folder = Path.Combine(Path.GetTempPath(), "SessionEngineTests_" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(this.folder);
+		}
+
+		public void Dispose()
+		{
+			try
+			{
+				Directory.Delete(this.folder, true);
+			}
+			catch (IOException)
+			{
+			}
+		}
+
+		/// <summary>
+		/// A small managed program that sleeps for the milliseconds given as its argument.
+		/// </summary>
+		private string CompileSleeper()
+		{
+			string path = Path.Combine(this.folder, "Sleeper.exe");
+			CompilerParameters parameters = new CompilerParameters();
+			parameters.GenerateExecutable = true;
+			parameters.OutputAssembly = path;
+			CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters,
+				"class Sleeper { static void Main(string[] args) { System.Threading.Thread.Sleep(int.Parse(args[0])); } }");
+			Assert.False(results.Errors.HasErrors);
+			return path;
+		}
+
+		private static ProfilerSessionImpl CreateEngine(string programPath, string arguments, RecordingSnapshotManager snapshots)
+		{
+			ProfileProcessStartInfo startInfo = new ProfileProcessStartInfo(ProfilingType.Application, programPath);
+			startInfo.ProgramArguments = arguments;
+			return new ProfilerSessionImpl(new ProfileProcessStartInfo[] { startInfo }, new SessionSettings(), snapshots);
+		}
+
+		private static AsyncResult Wait(AsyncOp operation)
+		{
+			Assert.True(operation.FinishedHandle.WaitOne(Long));
+			return operation.Result;
+		}
+
+		[Fact]
+		public void StartRunsTheProgramUnderTheProfilerAndSnapshotsAreCollectedUntilTheStop()
+		{
+			RecordingSnapshotManager snapshots = new RecordingSnapshotManager();
+			using (ProfilerSessionImpl engine = CreateEngine(this.CompileSleeper(), "30000", snapshots))
+			{
+				AsyncResult started = Wait(engine.StartAsync(Long));
+
+				Assert.Null(started.Error);
+				Assert.Equal(ActiveSessionState.Running, engine.State);
+				ProfiledProcess process = Assert.Single(engine.GetProfiledProcesses());
+				Assert.NotNull(process.Runtime);
+				Assert.False(Process.GetProcessById(process.Info.Id).HasExited);
+
+				AsyncResult collected = Wait(engine.CollectSnapshotAsync(null, new SnapshotCollectOptions(SnapshotCollection.FullGC)));
+
+				Assert.Equal(1, Assert.IsType<AsyncResult<int>>(collected).Result);
+				SnapshotResult snapshot = Assert.Single(snapshots.Added);
+				Assert.Equal("#1", snapshot.Name);
+				Assert.True(snapshot.WorkingSet > 0);
+				Assert.Contains(snapshot.Modules, module => Path.GetFileName(module.Path) == "mscorlib.dll");
+
+				engine.CollectPeakSnapshotOnExit = true;
+				Assert.Null(Wait(engine.StopAsync()).Error);
+				Assert.Equal(ActiveSessionState.Stopped, engine.State);
+				Assert.Equal(ProfilerStopReason.Normal, engine.StopReason);
+				Assert.Equal(new string[] { "#1", "#2 Peak" }, snapshots.Added.ConvertAll(added => added.Name).ToArray());
+				Assert.Throws<ArgumentException>(() => Process.GetProcessById(process.Info.Id));
+			}
+		}
+
+		[Fact]
+		public void ProgramThatCannotBeStartedEndsTheSessionWithTheError()
+		{
+			string missing = Path.Combine(this.folder, "Missing.exe");
+			using (ProfilerSessionImpl engine = CreateEngine(missing, "", new RecordingSnapshotManager()))
+			{
+				AsyncResult started = Wait(engine.StartAsync(Long));
+
+				FileNotFoundException error = Assert.IsType<FileNotFoundException>(started.Error);
+				Assert.Equal(missing, error.FileName);
+				Assert.Equal(ActiveSessionState.Stopped, engine.State);
+				Assert.Empty(engine.GetProfiledProcesses());
+			}
+		}
+
+		[Fact]
+		public void CancellingAPendingStartStopsTheSession()
+		{
+			// A native program never loads the .NET runtime, so the start keeps waiting for it.
+			using (ProfilerSessionImpl engine = CreateEngine("/bin/sleep", "30", new RecordingSnapshotManager()))
+			{
+				ProfilerTask start = engine.StartAsync(TimeSpan.FromMilliseconds(-1));
+				DateTime deadline = DateTime.UtcNow + Long;
+				while (engine.GetProfiledProcesses().Length == 0 && DateTime.UtcNow < deadline)
+				{
+					Thread.Sleep(50);
+				}
+				ProfiledProcess process = Assert.Single(engine.GetProfiledProcesses());
+
+				start.Cancel();
+
+				Assert.IsType<OperationCanceledException>(Wait(start).Error);
+				deadline = DateTime.UtcNow + Long;
+				while (engine.State != ActiveSessionState.Stopped && DateTime.UtcNow < deadline)
+				{
+					Thread.Sleep(50);
+				}
+				Assert.Equal(ActiveSessionState.Stopped, engine.State);
+				Assert.Equal(ProfilerStopReason.StartCanceled, engine.StopReason);
+				Assert.Throws<ArgumentException>(() => Process.GetProcessById(process.Info.Id));
+			}
+		}
+
+		private sealed class RecordingSnapshotManager : ISessionSnapshotManager
+		{
+			internal readonly List<SnapshotResult> Added = new List<SnapshotResult>();
+
+			public void Reset()
+			{
+				this.Added.Clear();
+			}
+
+			public void Add(SnapshotResult snapshot, TaskProgress progress)
+			{
+				this.Added.Add(snapshot);
+			}
+
+			public void Update(SnapshotReference snapshot, SnapshotReference baseSnapshot, TaskProgress progress)
+			{
+			}
+		}
+	}
+}

@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using GaltaVan.Profiler;
+using Xunit;
+using Serialized = GaltaVan.NetMemProfiler.Core.Serialization;
+
+namespace GaltaVan.Tests
+{
+	public class SessionFileTests
+	{
+		private static Serialized.SnapshotHeader SerializedSnapshot(string name, int snapshotNo, Serialized.SnapshotCollection collection)
+		{
+			return new Serialized.SnapshotHeader
+			{
+				Name = name,
+				Comment = "",
+				SnapshotNo = snapshotNo,
+				SnapshotCollection = collection,
+				SnapshotTime = DateTime.UtcNow.ToString("u"),
+				AccumulatedRuntime = TimeSpan.FromSeconds(snapshotNo).ToString()
+			};
+		}
+
+		private static Serialized.SessionFileHeader SerializedHeader(string folder, params Serialized.SnapshotHeader[] snapshots)
+		{
+			return new Serialized.SessionFileHeader
+			{
+				Version = "4.6.44",
+				InternalVersion = 1121,
+				AbsolutePath = Path.Combine(folder, "Session.prfsession"),
+				RelativePath = "Session.prfsession",
+				SnapshotHeaders = snapshots
+			};
+		}
+
+		[Fact]
+		public void SessionFileIsWrittenAndReadBackWithItsSnapshotHeaders()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "GaltaVan.Tests", Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			try
+			{
+				// The header as a project holds it, with two snapshots; saved to its session file.
+				SessionFileHeader file = new SessionFileHeader(null, SerializedHeader(folder,
+					SerializedSnapshot("Before load", 1, Serialized.SnapshotCollection.FullGC),
+					SerializedSnapshot("After load", 2, Serialized.SnapshotCollection.Gen0GC)), folder);
+				file.Save();
+
+				// Opened again from the path alone, as the session file tracker looks it up.
+				SessionFileHeader reopened = new SessionFileHeader(null, file.FilePath);
+				reopened.EnsureLoaded();
+				SnapshotHeader[] snapshots = reopened.GetSnapshotHeaders();
+
+				Assert.Equal(new[] { "Before load", "After load" }, Array.ConvertAll(snapshots, s => s.Name));
+				Assert.Equal(new[] { 1, 2 }, Array.ConvertAll(snapshots, s => s.SnapshotNo));
+				Assert.Equal(SnapshotCollection.Gen0GC, snapshots[1].Collection);
+				Assert.Equal(TimeSpan.FromSeconds(2), snapshots[1].RuntimeOnSnapshot);
+				Assert.Same(reopened, snapshots[0].SessionFile);
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
+		public void InstanceTrackingKeepsItsMeaningThroughTheSerializedHeader()
+		{
+			// The serialized enum has Full = 0 and None = 2, the runtime one the other way round.
+			string folder = Path.GetTempPath();
+			Serialized.SessionFileHeader serialized = SerializedHeader(folder);
+			serialized.InstanceTracking = Serialized.InstanceTracking.Full;
+
+			SessionFileHeader file = new SessionFileHeader(null, serialized, folder);
+
+			Assert.Equal(InstanceTracking.Full, file.InstanceTracking);
+			Assert.Equal(Serialized.InstanceTracking.Full, file.ToFileHeader(folder).InstanceTracking);
+		}
+	}
+}
