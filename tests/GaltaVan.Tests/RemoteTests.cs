@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -14,7 +13,6 @@ using GaltaVan.Profiler.Remote;
 using GaltaVan.Profiler.Remote.Server;
 using GaltaVan.Profiler.Remote.Services;
 using GaltaVan.Threading;
-using Microsoft.CSharp;
 using Xunit;
 using SerializationSessionFileHeader = GaltaVan.NetMemProfiler.Core.Serialization.SessionFileHeader;
 
@@ -149,7 +147,7 @@ namespace GaltaVan.Tests
 		[Fact]
 		public void ClientCreatesASessionCollectsASnapshotAndReadsTheSyncDataBack()
 		{
-			string program = this.CompileSleeper();
+			string program = SessionTests.CompileSleeper(this.folder);
 			RemoteProfilingProvider provider = StartProvider();
 			SessionCallback callback = new SessionCallback();
 			DuplexChannelFactory<IProfilerSessionServiceClient> factory = provider.BindingInfo.CreateDuplexChannelFactory<IProfilerSessionServiceClient>(RemoteProfilingProvider.SessionServiceAddress, callback);
@@ -273,20 +271,6 @@ namespace GaltaVan.Tests
 			}
 		}
 
-		/// <summary>
-		/// A small managed program that sleeps for the milliseconds given as its argument.
-		/// </summary>
-		private string CompileSleeper()
-		{
-			string path = Path.Combine(this.folder, "Sleeper.exe");
-			CompilerParameters parameters = new CompilerParameters();
-			parameters.GenerateExecutable = true;
-			parameters.OutputAssembly = path;
-			CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters,
-				"class Sleeper { static void Main(string[] args) { System.Threading.Thread.Sleep(int.Parse(args[0])); } }");
-			Assert.False(results.Errors.HasErrors);
-			return path;
-		}
 
 		private static RemoteProfilingProvider StartProvider()
 		{

@@ -1,12 +1,10 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using GaltaVan.Profiler;
 using GaltaVan.Threading;
-using Microsoft.CSharp;
 using Xunit;
 
 namespace GaltaVan.Tests
@@ -38,20 +36,6 @@ namespace GaltaVan.Tests
 			}
 		}
 
-		/// <summary>
-		/// A small managed program that sleeps for the milliseconds given as its argument.
-		/// </summary>
-		private string CompileSleeper()
-		{
-			string path = Path.Combine(this.folder, "Sleeper.exe");
-			CompilerParameters parameters = new CompilerParameters();
-			parameters.GenerateExecutable = true;
-			parameters.OutputAssembly = path;
-			CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters,
-				"class Sleeper { static void Main(string[] args) { System.Threading.Thread.Sleep(int.Parse(args[0])); } }");
-			Assert.False(results.Errors.HasErrors);
-			return path;
-		}
 
 		private static ProfilerSessionImpl CreateEngine(string programPath, string arguments, RecordingSnapshotManager snapshots)
 		{
@@ -70,7 +54,7 @@ namespace GaltaVan.Tests
 		public void StartRunsTheProgramUnderTheProfilerAndSnapshotsAreCollectedUntilTheStop()
 		{
 			RecordingSnapshotManager snapshots = new RecordingSnapshotManager();
-			using (ProfilerSessionImpl engine = CreateEngine(this.CompileSleeper(), "30000", snapshots))
+			using (ProfilerSessionImpl engine = CreateEngine(SessionTests.CompileSleeper(this.folder), "30000", snapshots))
 			{
 				AsyncResult started = Wait(engine.StartAsync(Long));
 

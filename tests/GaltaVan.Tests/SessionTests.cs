@@ -29,7 +29,7 @@ namespace GaltaVan.Tests
 		{
 			Directory.CreateDirectory(this.folder);
 			HostOptions options = new HostOptions();
-			options.SetOption(SettingKeys.ProgramPath, this.CompileSleeper());
+			options.SetOption(SettingKeys.ProgramPath, CompileSleeper(this.folder));
 			options.SetOption(SettingKeys.ProgramArguments, "60000");
 			this.manager = new SessionManager(this.tracker, this.host, options, LoggerManager.NullLogger, false);
 			this.host.Manager = this.manager;
@@ -46,12 +46,12 @@ namespace GaltaVan.Tests
 		}
 
 		/// <summary>
-		/// The program to profile: a small managed program that sleeps for the milliseconds given as
-		/// its argument.
+		/// The program to profile, compiled into the folder: a small managed program that sleeps for
+		/// the milliseconds given as its argument.
 		/// </summary>
-		private string CompileSleeper()
+		internal static string CompileSleeper(string folder)
 		{
-			string path = Path.Combine(this.folder, "Sleeper.exe");
+			string path = Path.Combine(folder, "Sleeper.exe");
 			CompilerParameters parameters = new CompilerParameters();
 			parameters.GenerateExecutable = true;
 			parameters.OutputAssembly = path;

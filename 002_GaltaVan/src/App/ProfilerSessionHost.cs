@@ -84,7 +84,7 @@ namespace App
         }
         this.sessionManager.CloseSession();
       }
-      else if (this.sessionManager.RunSession(new CreateSessionDelegate(this.CreateSession), new SessionSettings(), new DataCollectionRuleCollection(true)) == CompressionMode.Optimal)
+      else if (this.sessionManager.RunSession(new CreateSessionDelegate(this.CreateSession), new SessionSettings(), new DataCollectionRuleCollection(true)))
       {
         SessionFileHeader sessionFile = this.sessionManager.ActiveSession.SessionFile;
         sessionFile.SnapshotsChanged += new EventHandler(this.OnSnapshotsChanged);
