@@ -77,7 +77,7 @@ namespace GaltaVan.Tests
 				Assert.Equal(ActiveSessionState.Stopped, engine.State);
 				Assert.Equal(ProfilerStopReason.Normal, engine.StopReason);
 				Assert.Equal(new string[] { "#1", "#2 Peak" }, snapshots.Added.ConvertAll(added => added.Name).ToArray());
-				Assert.Throws<ArgumentException>(() => Process.GetProcessById(process.Info.Id));
+				Assert.True(ExitsBefore(process.Info.Id, DateTime.UtcNow + Long));
 			}
 		}
 
@@ -120,8 +120,28 @@ namespace GaltaVan.Tests
 				}
 				Assert.Equal(ActiveSessionState.Stopped, engine.State);
 				Assert.Equal(ProfilerStopReason.StartCanceled, engine.StopReason);
-				Assert.Throws<ArgumentException>(() => Process.GetProcessById(process.Info.Id));
+				Assert.True(ExitsBefore(process.Info.Id, DateTime.UtcNow + Long));
 			}
+		}
+
+		/// <summary>
+		/// A killed child is gone from the process table only once it has been reaped.
+		/// </summary>
+		private static bool ExitsBefore(int processId, DateTime deadline)
+		{
+			while (DateTime.UtcNow < deadline)
+			{
+				try
+				{
+					Process.GetProcessById(processId).Dispose();
+				}
+				catch (ArgumentException)
+				{
+					return true;
+				}
+				Thread.Sleep(50);
+			}
+			return false;
 		}
 
 		private sealed class RecordingSnapshotManager : ISessionSnapshotManager
