@@ -14,11 +14,11 @@ namespace App {
         public static readonly DuplicatedHandle Invalid =
             new DuplicatedHandle();
 
-        private readonly global::GaltaVan.WinInterop.SafeProcessHandle processHandle;
+        private readonly SafeProcessHandle processHandle;
 
         internal DuplicatedHandle(
             IntPtr handle,
-            global::GaltaVan.WinInterop.SafeProcessHandle processHandle)
+            SafeProcessHandle processHandle)
             : base ( true )
         {
             // The process handle must be stored before SetHandle so release can always reach it.

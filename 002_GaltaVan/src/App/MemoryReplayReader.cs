@@ -3,6 +3,7 @@ namespace App
     using System.Collections.Generic;
 
     using GaltaVan.Profiler.Memory;
+    using TypeInstanceId = Graph.InstanceId;
 
     /// <summary>
     /// Holds type instance ids as an array, plus an index into them for the entry marked fully held
@@ -20,7 +21,7 @@ namespace App
             this.Instances = instanceIds as TypeInstanceId[];
             if (this.Instances == null)
             {
-                this.Instances = EnumerableHelpers.ToArray<TypeInstanceId>(instanceIds);
+                this.Instances = CollectionConverter.ToArray<TypeInstanceId>(instanceIds);
             }
 
             // -1 means no instance is marked as fully holding; valid indexes start at 0.

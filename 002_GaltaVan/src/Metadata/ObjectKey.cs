@@ -1,3 +1,5 @@
+using App.Analysis;
+
 namespace Metadata
 {
     internal struct ObjectKey:System.IEquatable<ObjectKey>

@@ -5,13 +5,15 @@ using System.IO;
 using System.Reflection;
 using Microsoft.Win32;
 using GaltaVan.WinInterop.Msi;
+using GaltaVan.Diagnostics;
+using Metadata;
 
-namespace Metadata
+namespace GaltaVan.Profiler
 {
     /// <summary>
     /// The static class containing the folders and settings used for symbols and profiler data.
     /// </summary>
-    public static class ProfilerPaths
+    public static class ProfilerFolders
     {
         /// <summary>
         /// Initializes the profiler folders from the command line arguments and the
@@ -304,7 +306,7 @@ namespace Metadata
             get
             {
                 // Machine-wide folder, shared by all users.
-                string allUsersAppData = ProfilerHost.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                string allUsersAppData = FolderPaths.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                 return Path.Combine(allUsersAppData, @"GaltaVan\MemProfiler4\SymbolsCache");
             }
         }
@@ -316,7 +318,7 @@ namespace Metadata
         {
             get
             {
-                string allUsersAppData = ProfilerHost.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                string allUsersAppData = FolderPaths.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 return Path.Combine(allUsersAppData, @"GaltaVan\MemProfiler4");
             }
         }
@@ -328,7 +330,7 @@ namespace Metadata
         {
             get
             {
-                string allUsersAppData = ProfilerHost.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                string allUsersAppData = FolderPaths.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 return Path.Combine(allUsersAppData, @"GaltaVan\MemProfiler4");
             }
         }
@@ -376,7 +378,7 @@ namespace Metadata
         public static string GetBasePath()
         {
             // In debug mode a per-user override is checked before the machine setting.
-            if (ProfilerOptions.DebugMode && string.IsNullOrEmpty(profilerBasePath))
+            if (ProfilerSettings.DebugMode && string.IsNullOrEmpty(profilerBasePath))
             {
                 using (RegistryKey settingsKey = Registry.CurrentUser.OpenSubKey("Software\\GaltaVan\\MemProfiler4", false))
                 {
@@ -412,7 +414,7 @@ namespace Metadata
         /// <param name="basePath32"></param>
         public static void InitializeBasePath(string basePath, string basePath32)
         {
-            Guard.RequireNonNull(basePath, "basePath");
+            Guard.NotNull(basePath, "basePath");
 
             // The base path may be set once; setting the same value again is allowed, a different
             // one throws.
@@ -435,9 +437,9 @@ namespace Metadata
             string basePath = GetBasePath();
             // Debug mode looks under the build output layout, choosing Debug or Release by
             // IsDebuggable.
-            if (ProfilerOptions.DebugMode)
+            if (ProfilerSettings.DebugMode)
             {
-                if (!ProfilerOptions.IsDebuggable())
+                if (!ProfilerSettings.IsDebuggable())
                     basePath = Path.Combine(basePath, @"Whidbey\Debug");
                 else
                     basePath = Path.Combine(basePath, @"Whidbey\Release");
@@ -481,7 +483,7 @@ namespace Metadata
         /// <summary>
         /// Gets the data files in the internal application data folder that match the pattern.
         /// </summary>
-        internal static string[] GetDataFiles(string pattern, SearchOptions options)
+        internal static string[] GetDataFiles(string pattern, SearchOption options)
         {
             if (string.IsNullOrEmpty(pattern))
                 throw new ArgumentNullException("pattern");
@@ -508,7 +510,7 @@ namespace Metadata
             catch (Exception e)
             {
                 // Non-critical IO errors are treated as no files found; critical ones propagate.
-                if (ExceptionPolicy.IsCritical(e))
+                if (ExceptionHelper.IsCritical(e))
                     throw;
             }
 
@@ -542,7 +544,7 @@ namespace Metadata
                 if (commonComponent != null)
                     return new InstalledComponent[] { commonComponent };
                 else
-                    return GaltaVan.Internal.Collections.ArrayUtilities<InstalledComponent>.Empty;
+                    return GaltaVan.Collections.ArrayUtilities<InstalledComponent>.Empty;
             }
         }
 
@@ -636,7 +638,7 @@ namespace Metadata
                 if (settingsKey != null)
                 {
                     // The per-user internal data path is only honoured in debug mode.
-                    if (ProfilerOptions.DebugMode && string.IsNullOrEmpty(applicationDataDir))
+                    if (ProfilerSettings.DebugMode && string.IsNullOrEmpty(applicationDataDir))
                     {
                         applicationDataDir = settingsKey.GetValue("InternalApplicationData") as string;
                     }
@@ -694,7 +696,7 @@ namespace Metadata
                     // May throw if no base path can be found, leaving settingsLoaded false so the
                     // next call retries.
                     string basePath = GetBasePath();
-                    if (ProfilerOptions.DebugMode)
+                    if (ProfilerSettings.DebugMode)
                         applicationDataDir = Path.Combine(basePath, "Application data");
                     else
                         applicationDataDir = Path.Combine(basePath, "Application data");
@@ -724,7 +726,7 @@ namespace Metadata
         static ReadOnlyCollection<string> _symbolFoldersAll;
         static ReadOnlyCollection<string> _symbolFoldersLocal;
 
-        static Logger2 log = LogFactory.GetLogger("GaltaVan.Profiler.ProfilerFolders");
+        static ILogger log = LoggerManager.GetLogger("GaltaVan.Profiler.ProfilerFolders");
 
         static string cachedStoreLocalCacheFolder = "";
         static string[] cachedAdditionalSymbolFolders = new string[0];

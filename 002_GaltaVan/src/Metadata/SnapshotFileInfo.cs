@@ -1,3 +1,5 @@
+using SnapshotInfo = GaltaVan.Profiler.SnapshotHeader;
+
 namespace Metadata
 {
     /// <summary>

@@ -4,24 +4,24 @@ using System.ComponentModel;
 
 namespace Profiling
 {
-	using Settings = ProfilerSettingsStore;
+	using Settings = GaltaVan.Profiler.ProfilerSettingsProvider;
 
 
 	public class StackWalkOptions : INotifyPropertyChanged
 	{
-		private static readonly Settings.SettingEntry[] DefaultSettings = new Settings.SettingEntry[]
+		private static readonly Settings.Entry[] DefaultSettings = new Settings.Entry[]
 		{
-			new Settings.SettingEntry("PerformNativeStackWalk", true),
-			new Settings.SettingEntry("HookAllExportedFunctions", false),
-			new Settings.SettingEntry("MaxStackWalkDepth", int.MaxValue),
-			new Settings.SettingEntry("MaxNativeFrames", int.MaxValue),
-			new Settings.SettingEntry("MaxStackDepth", 25),
-			new Settings.SettingEntry("PerformManagedEntryStackWalk", false),
-			new Settings.SettingEntry("ManagedFramesLevel", 4),
-			new Settings.SettingEntry("NativeFramesLevel", 4),
-			new Settings.SettingEntry("EnableStackReducer", true),
-			new Settings.SettingEntry("MaxSkippableFrames", 5000000),
-			new Settings.SettingEntry("SkipRecursiveFunctions", false)
+			new Settings.Entry("PerformNativeStackWalk", true),
+			new Settings.Entry("HookAllExportedFunctions", false),
+			new Settings.Entry("MaxStackWalkDepth", int.MaxValue),
+			new Settings.Entry("MaxNativeFrames", int.MaxValue),
+			new Settings.Entry("MaxStackDepth", 25),
+			new Settings.Entry("PerformManagedEntryStackWalk", false),
+			new Settings.Entry("ManagedFramesLevel", 4),
+			new Settings.Entry("NativeFramesLevel", 4),
+			new Settings.Entry("EnableStackReducer", true),
+			new Settings.Entry("MaxSkippableFrames", 5000000),
+			new Settings.Entry("SkipRecursiveFunctions", false)
 		};
 
 		private Settings settings;
@@ -43,10 +43,10 @@ namespace Profiling
 			{
 				this.settings = new Settings();
 			}
-			string autoSaveFolder = PathHelper.X(Environment.SpecialFolder.Personal);
+			string autoSaveFolder = GaltaVan.Profiler.FolderPaths.GetFolderPath(Environment.SpecialFolder.Personal);
 
-			this.settings.X(DefaultSettings);
-			this.settings.V += this.OnSettingsPropertyChanged;
+			this.settings.Initialize(DefaultSettings);
+			this.settings.PropertyChanged += this.OnSettingsPropertyChanged;
 		}
 
 		private void OnSettingsPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -64,7 +64,7 @@ namespace Profiling
 				throw new ArgumentNullException("other");
 			}
 
-			return this.settings.J(other.settings, DefaultSettings);
+			return this.settings.CopyFrom(other.settings, DefaultSettings);
 		}
 
 		/// <summary>

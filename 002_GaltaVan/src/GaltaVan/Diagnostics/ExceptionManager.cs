@@ -11,5 +11,13 @@ namespace GaltaVan.Diagnostics
 		{
 			return global::Metadata.ExceptionHelper.IsCritical(exception);
 		}
+
+		/// <summary>
+		/// Reports an exception no handler expected: it is logged as an error.
+		/// </summary>
+		public static void UnexpectedException(Exception exception)
+		{
+			LoggerManager.GetLogger(typeof(ExceptionManager).FullName).Error("Unexpected exception.", exception);
+		}
 	}
 }

@@ -30,7 +30,8 @@ namespace GaltaVan.NetMemProfiler
 	public enum ProfilerTaskBehaviour
 	{
 		Normal = 0,
-		BlocksMainThread = 1
+		BlocksMainThread = 1,
+		PauseTargetForDebugging = 2
 	}
 
 	[System.Flags]

@@ -12,7 +12,10 @@ namespace GaltaVan.Profiler
 		ReleaseBuild,
 		LogPath,
 		Enabled,
-		FeatureEnabled
+		FeatureEnabled,
+		NativeProfilerPath,
+		ProfilerPath,
+		ApplicationDataPath
 	}
 
 	/// <summary>

@@ -302,7 +302,7 @@ namespace GaltaVan.Profiler {
         /// HKLM, unless the user has special rights, typically an administrator.
         /// </param>
         /// <returns>true if the call succeded</returns>
-        private static bool SetInRegistry(string subKeyPath, string key, object value, bool storeInLocalMachine) {
+        internal static bool SetInRegistry(string subKeyPath, string key, object value, bool storeInLocalMachine) {
             try {
                 // A null or empty path writes nothing and still returns true.
                 if (subKeyPath != null && subKeyPath.Length > 0) {

@@ -298,6 +298,18 @@ namespace GaltaVan.Profiler
             }
         }
 
+        /// <summary>
+        /// True for the file made for a session (under the temp folder), false for a session file
+        /// opened by its path.
+        /// </summary>
+        public bool IsTemporaryFile
+        {
+            get
+            {
+                return source != null;
+            }
+        }
+
         internal void RaiseChanged(EventArgs e)
         {
             EventHandler handler = SnapshotsChanged;

@@ -27,7 +27,7 @@ namespace GaltaVan.Threading
 		public void WaitForFinished(AsyncOp operation, ErrorAction errorAction)
 		{
 			IAsyncOpWaiter waiter = this.scheduler.AsyncWaiter;
-			waiter.WaitForOperations(new AsyncOp[] { operation }, WaitBehavior.Default, Timeout.InfiniteTimeSpan, null);
+			waiter.WaitForOperations(new AsyncOp[] { operation }, this.scheduler.SynchronousWait ? WaitBehavior.SynchronousWait : WaitBehavior.Default, Timeout.InfiniteTimeSpan, null);
 			AsyncResult result = operation.Result;
 			if (result == null || result.Error == null || result.Error is OperationCanceledException)
 			{

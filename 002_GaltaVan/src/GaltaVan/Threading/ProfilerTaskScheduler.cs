@@ -9,8 +9,9 @@ namespace GaltaVan.Threading
 	public class ProfilerTaskScheduler : ITaskScheduler
 	{
 		private readonly object syncRoot = new object();
-		private readonly IAsyncOpWaiter asyncWaiter;
+		private IAsyncOpWaiter asyncWaiter;
 		private readonly EventInvoker eventInvoker;
+		private readonly bool synchronousWait;
 		private bool hasActiveTask;
 
 		/// <summary>
@@ -21,6 +22,17 @@ namespace GaltaVan.Threading
 		{
 			this.asyncWaiter = asyncWaiter;
 			this.eventInvoker = new EventInvoker(System.Threading.SynchronizationContext.Current);
+		}
+
+		/// <summary>
+		/// A task context raising through the given invoker (a session window's); the waiter may be
+		/// set later. With synchronousWait the task's waits ask the waiter for a synchronous wait.
+		/// </summary>
+		public ProfilerTaskScheduler(EventInvoker eventInvoker, IAsyncOpWaiter asyncWaiter, bool synchronousWait)
+		{
+			this.asyncWaiter = asyncWaiter;
+			this.eventInvoker = eventInvoker;
+			this.synchronousWait = synchronousWait;
 		}
 
 		public EventInvoker EventInvoker
@@ -39,9 +51,15 @@ namespace GaltaVan.Threading
 			}
 		}
 
-		internal IAsyncOpWaiter AsyncWaiter
+		public IAsyncOpWaiter AsyncWaiter
 		{
 			get { return this.asyncWaiter; }
+			set { this.asyncWaiter = value; }
+		}
+
+		internal bool SynchronousWait
+		{
+			get { return this.synchronousWait; }
 		}
 
 		/// <summary>

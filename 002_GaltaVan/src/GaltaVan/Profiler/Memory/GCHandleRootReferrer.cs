@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 
+using TypeInstanceId = Graph.InstanceId;
+
 namespace GaltaVan.Profiler.Memory
 {
     /// <summary>
@@ -22,7 +24,7 @@ namespace GaltaVan.Profiler.Memory
         {
             // Only the handle's instance id is written here; flags and type roots belong to the
             // base class.
-            dataWriter.Write(gcHandleInstanceId.ToValue());
+            dataWriter.Write(gcHandleInstanceId.GetValue());
         }
 
         public override bool Matches(RootReferrer other)

@@ -4,6 +4,7 @@ namespace GaltaVan.Profiler.Memory
 	using System.ComponentModel;
 	using System.Globalization;
 	using GaltaVan.Metadata.Managed;
+	using TypeInstanceId = Graph.InstanceId;
 
 	/// <summary>
 	/// Converter used for binding TypeInstanceId properties to TextControls and vice versa.
@@ -63,7 +64,7 @@ namespace GaltaVan.Profiler.Memory
 
 				if (typeof(String).Equals(destinationType))
 				{
-					return inst.ToString("", culture);
+					return inst.GetValue().ToString("", culture);
 				}
 			}
 

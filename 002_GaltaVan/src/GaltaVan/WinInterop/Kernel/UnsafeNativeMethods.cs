@@ -23,6 +23,12 @@ namespace GaltaVan.WinInterop.Kernel
 		FILE_FLAG_DELETE_ON_CLOSE = 0x04000000
 	}
 
+	[Flags]
+	public enum DuplicateHandleOptions : uint
+	{
+		DUPLICATE_CLOSE_SOURCE = 0x00000001
+	}
+
 	/// <summary>
 	/// kernel32 functions; they exist on Windows only.
 	/// </summary>
@@ -31,5 +37,10 @@ namespace GaltaVan.WinInterop.Kernel
 		[DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
 		internal static extern SafeFileHandle CreateFile(string fileName, AccessRights desiredAccess, FileShare shareMode, IntPtr securityAttributes,
 			CreateDisposition creationDisposition, CreateFileFlags flagsAndAttributes, IntPtr templateFile);
+
+		[DllImport("kernel32.dll", SetLastError = true)]
+		[return: MarshalAs(UnmanagedType.Bool)]
+		internal static extern bool DuplicateHandle(IntPtr sourceProcessHandle, IntPtr sourceHandle, IntPtr targetProcessHandle,
+			IntPtr targetHandle, uint desiredAccess, [MarshalAs(UnmanagedType.Bool)] bool inheritHandle, uint options);
 	}
 }

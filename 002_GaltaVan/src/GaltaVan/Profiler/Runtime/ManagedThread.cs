@@ -1,0 +1,9 @@
+namespace GaltaVan.Profiler.Runtime
+{
+	/// <summary>
+	/// A managed thread of the profiled process.
+	/// </summary>
+	public class ManagedThread
+	{
+	}
+}

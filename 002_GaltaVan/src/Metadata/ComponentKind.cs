@@ -1,0 +1,11 @@
+namespace Metadata
+{
+	/// <summary>
+	/// Which installed component an <see cref="InstalledComponent"/> denotes.
+	/// </summary>
+	public enum ComponentKind
+	{
+		Whidbey,
+		Marshal
+	}
+}
