@@ -2,8 +2,9 @@ using GaltaVan.Diagnostics;
 using GaltaVan.NetMemProfiler;
 using GaltaVan.Profiler;
 using GaltaVan.Profiler.VsIntegration;
+using GaltaVan.NetMemProfiler.Utility;
 using GaltaVan.Threading;
-using GaltaVan.Windows.IO;
+using App;
 
 using System;
 using System.Collections.Generic;
@@ -67,7 +68,7 @@ namespace A
                     // stay last.
                     var processInfo = ProcessInfo.StartProcess(startInfo, true);
                     processInitializer(processInfo);
-                    procInfo = profilerApp.VsService.AttachDebugger(processInfo.ToV1(), processType);
+                    procInfo = profilerApp.VsService.AttachDebugger(processInfo.ToAppProcessInfo(), processType);
                     processInfo.ResumePrimaryThread();
                 }
                 else
@@ -90,7 +91,7 @@ namespace A
             }
 
             // Null when the handler did not rethrow an error.
-            return procInfo?.ProcessInfo.ToV2();
+            return ProcessInfoConverter.Convert(procInfo?.ProcessInfo);
         }
 
         public ProcessInfo? LaunchAppPackage(WinStoreApp app,
@@ -124,7 +125,7 @@ namespace A
 
                 var concreteProcInfo = procInfo.ProcessInfo;
 
-                return concreteProcInfo?.ToV2();
+                return ProcessInfoConverter.Convert(concreteProcInfo);
             }
         }
 
@@ -138,7 +139,7 @@ namespace A
             {
                 try
                 {
-                    startedProc = profilerApp.VsService.AttachDebugger(procInfo.ToV1(), processType);
+                    startedProc = profilerApp.VsService.AttachDebugger(procInfo.ToAppProcessInfo(), processType);
                     AddStartedProcess(startedProc);
                 }
                 catch (Exception ex)
@@ -154,12 +155,12 @@ namespace A
                 }
             }
 
-            eventInvoker.SyncContext.Invoke(invoker);
+            eventInvoker.SyncContext.Send(_ => invoker(), null);
 
             if (exception != null)
                 throw exception;
 
-            return startedProc?.ProcessInfo.ToV2();
+            return ProcessInfoConverter.Convert(startedProc?.ProcessInfo);
         }
 
         public void BeginCollectSnapshot(int processId)
@@ -263,7 +264,7 @@ namespace A
             {
                 foreach (var tmpFile in procInfo.TemporaryFiles)
                 {
-                    TmpFilesMonitor.ReleaseFile(tmpFile);
+                    TempTracker.DeleteFileAndUntrack(tmpFile);
                 }
             }
         }

@@ -16,7 +16,7 @@ namespace A
     /// <para>This sync context also supports reentrancy by automatically allowing previously
     /// invoked functions complete.</para>
     /// </remarks>
-    internal class RT : SynchronizationContext, IReentrantSyncContext, ISyncContextEx
+    internal class RT : GaltaVan.Profiler.VsIntegration.OutOfProc.DirectCallDispatcher, IReentrantSyncContext, ISyncContextEx
     {
         /// <summary>
         /// Create a new RT instance tied to the specified WPF dispatcher.
@@ -24,7 +24,7 @@ namespace A
         internal RT(Dispatcher dispatcher, IExceptionHandler exceptionHandler)
         {
             this.dispatcher = dispatcher;
-            syncContext = new DispatcherSynchronizationContext(this.dispatcher);
+            syncContext = new DispatcherPostContext(this.dispatcher);
             ExceptionHandler = exceptionHandler;
             // Both callbacks are created once here so each post reuses the same delegate instead
             // of allocating a new one per call.
@@ -407,7 +407,7 @@ namespace A
         /// queue, so a worker that calls back onto this thread is served rather than deadlocked.
         /// Returns only after the action ends and rethrows its exception here.
         /// </summary>
-        internal void InvokeOnWorkerThread(Action action)
+        internal override void InvokeOnWorkerThread(Action action)
         {
             // Raised on the calling thread before the worker starts.
             PreSyncCall?.Invoke(this, EventArgs.Empty);

@@ -29,6 +29,7 @@ using GaltaVan.Profiler.VsIntegration.OutOfProc;
 using System.ServiceModel;
 using GaltaVan.Profiler.Remote;
 using GaltaVan.Profiler.Remote.Client;
+using EltenorOutOfProcWindowHost;
 
 namespace A
 {
@@ -49,7 +50,7 @@ namespace A
         private string vsTheme;
         private IOutOfProcVsService outOfProcVsService;
         private IOutOfProcWindowHostService windowHostService;
-        private HF windowManager;
+        private OutOfProcWindowManager windowManager;
         private RT mainThreadInvoker;
         private ProfilerMainPresenter testSessionPresenter;
         private ActiveSession testSession;
@@ -84,7 +85,7 @@ namespace A
                 // nothing.
                 if (currentPresenter != value)
                 {
-                    WindowManager.O(value);
+                    WindowManager.ActivateWindow(value);
                 }
 			}
 		}
@@ -240,7 +241,7 @@ namespace A
         }
 
         
-        internal HF WindowManager
+        internal OutOfProcWindowManager WindowManager
         {
             get
             {
@@ -321,10 +322,10 @@ namespace A
                     switch (activeProject.StartInfo.ProfilingType)
                     {
                         case ProfilingType.None:
-                        case ProfilingType.MsTest:
+                        case ProfilingType.TestRunner:
                             return;
-                        case ProfilingType.VisualStudio:
-                            SessionStartSettings startInfo = new SessionStartSettings { Project = activeProject, LoadSymbols = (loadSymbols != SymbolLoad.Disabled) };
+                        case ProfilingType.StartupSolutionTarget:
+                            SessionStartSettings startInfo = new SessionStartSettings { Project = activeProject, LoadSymbols = (loadSymbols != SymbolLoad.Never) };
                             var _ = WD(VsService.GetStartupProjects(), true, null, startInfo, BB.I);
                             SM.I(_, exceptionHandler.UnhandledException);
                             return;
@@ -356,7 +357,7 @@ namespace A
                 if (project != null)
                     loadSymbols = project.Settings.LoadSymbols;
 
-                var startInfo = new SessionStartSettings { LoadSymbols = (loadSymbols != SymbolLoad.Disabled), Project = project };
+                var startInfo = new SessionStartSettings { LoadSymbols = (loadSymbols != SymbolLoad.Never), Project = project };
                 var _ = WD(projects, buildSolution, null, startInfo, startMode);
                 SM.I(_, exceptionHandler.UnhandledException);
             }
@@ -376,8 +377,8 @@ namespace A
             ProfilerProject ap = this.ActiveProject;
             if (ap != null)
             {
-                if (ap.StartInfo.ProfilingType == ProfilingType.MsTest ||
-                    ap.StartInfo.ProfilingType == ProfilingType.VisualStudio)
+                if (ap.StartInfo.ProfilingType == ProfilingType.TestRunner ||
+                    ap.StartInfo.ProfilingType == ProfilingType.StartupSolutionTarget)
                 {
                     enabled = (projects != null && projects.Length > 0);
                 }
@@ -389,22 +390,22 @@ namespace A
             return enabled;
         }
 
-        private void OnWindowActivated(object sender, YF e)
+        private void OnWindowActivated(object sender, OutOfProcWindowEventArgs e)
         {
             QD(e.Window.WindowData as ProfilerMainPresenter);
         }
 
-        private void OnWindowClosed(object sender, YF e)
+        private void OnWindowClosed(object sender, OutOfProcWindowEventArgs e)
         {
             BD(e.Window.WindowData as ProfilerMainPresenter);
         }
 
-        private void OnNoWindowActive(object sender, YF e)
+        private void OnNoWindowActive(object sender, OutOfProcWindowEventArgs e)
         {
             QD(null);
         }
 
-        private void OnWindowClosing(object sender, IS e)
+        private void OnWindowClosing(object sender, OutOfProcWindowCancelEventArgs e)
         {
             // A null window means the whole host is closing. Save is offered only after all active
             // sessions have been ended, and refusing either prompt cancels the close.
@@ -428,9 +429,9 @@ namespace A
                         return;
                     }
 
-                    if (e.Window.H is GaltaVan.Profiler.VsIntegration.EditorWpfControl ewc)
+                    if (e.Window.Content is GaltaVan.Profiler.VsIntegration.EditorWpfControl ewc)
                     {
-                        ewc.R();
+                        ewc.Disconnect();
                     }
                 }
             }
@@ -453,7 +454,7 @@ namespace A
                         try
                         {
                             var si = vsService.ExtractProcessStartInfo(startupProject);
-                            startInfo = FK.I(si);
+                            startInfo = si != null ? new ProfileProcessStartInfo(si) : null;
                         }
                         catch (FaultException<OutOfProcFault> ex)
                         {
@@ -468,7 +469,7 @@ namespace A
                         {
                             // This type is refused only for BB.Q. With other modes it is profiled
                             // normally.
-                            if (startInfo.ProfilingType == ProfilingType.ManagedStandAloneAndIsolatedApp && startMode == BB.Q)
+                            if (startInfo.ProfilingType == ProfilingType.AzureComputeEmulator && startMode == BB.Q)
                             {
                                 MessageBoxService.ShowMessage("Debug profiling is not supported for Azure compute emulator projects.", ".NET Memory Profiler",
                                     MessageButton.OK, MessageIcon.Error);
@@ -548,10 +549,10 @@ namespace A
         {
             // Both target types rebuild the whole solution and start from the host's startup
             // projects. Any other type is rejected.
-            if (profilingType == ProfilingType.VisualStudio) {
+            if (profilingType == ProfilingType.StartupSolutionTarget) {
                 return WD(VsService.GetStartupProjects(), true, presenter, startSettings, startMode);
             }
-            else if (profilingType == ProfilingType.MsTest) { 
+            else if (profilingType == ProfilingType.TestRunner) { 
                 return WD(VsService.GetStartupProjects(), true, presenter, startSettings, startMode);
             }
             else
@@ -593,7 +594,7 @@ namespace A
                         // passed, symbol loading follows the application defaults.
                         if (startSettings == null)
                         {
-                            startSettings = new SessionStartSettings { LoadSymbols = (base.DefaultSettings.LoadSymbols != SymbolLoad.Disabled) };
+                            startSettings = new SessionStartSettings { LoadSymbols = (base.DefaultSettings.LoadSymbols != SymbolLoad.Never) };
                         }
 
                         // The process starter is bound to the presenter's comparison invoker, so a
@@ -614,9 +615,9 @@ namespace A
         private ProfileProcessStartInfo ResolveStartInfo(ProfileProcessStartInfo startInfo)
         {
             // If profiling a Win Store app from the start info, we retrieve the Win Store app first.
-            if (startInfo != null && startInfo.ProfilingType == ProfilingType.ManagedWinStoreApp && startInfo.WinStoreApp == null)
+            if (startInfo != null && startInfo.ProfilingType == ProfilingType.WinStoreApp && startInfo.WinStoreApp == null)
             {
-                WinStoreApp app = WinStoreHelper.Default.GetAppFromFolder(startInfo.ProgramPath);
+                WinStoreApp app = WinStoreHelper.GetAppFromFolder(startInfo.ProgramPath);
                 if (app != null)
                 {
                     ProfileProcessStartInfo appInfo = new ProfileProcessStartInfo(app);
@@ -633,7 +634,7 @@ namespace A
 
         private bool IsWinStoreApp(ProfileProcessStartInfo startInfo)
         {
-            return (startInfo != null && startInfo.ProfilingType == ProfilingType.ManagedWinStoreApp);
+            return (startInfo != null && startInfo.ProfilingType == ProfilingType.WinStoreApp);
         }
 
         private bool IsWinStoreProject(Tuple<VsProject, ProfileProcessStartInfo> projectStartInfo)
@@ -655,15 +656,15 @@ namespace A
             {
                 switch (profilingType)
                 {
-                    case ProfilingType.WpfBrowserApp:
+                    case ProfilingType.WpfBrowserApplication:
                         if (string.IsNullOrEmpty(GaltaVan.Profiler.WpfBrowserHelper.RetrieveWpfPresentationHost()))
                             return;
                         break;
-                    case ProfilingType.ManagedSilverlightApp:
+                    case ProfilingType.Silverlight:
                         if (!CanProfileSilverlight)
                             return;
                         break;
-                    case ProfilingType.ManagedWinStoreApp:
+                    case ProfilingType.WinStoreApp:
                         if (!CanProfileWinStore)
                         {
                             MessageBoxService.ShowMessage("Windows Store app profiling is not available.", ".NET Memory Profiler",
@@ -671,8 +672,8 @@ namespace A
                             return;
                         }
                         break;
-                    case ProfilingType.ProcessDump:
-                    case ProfilingType.DumpFile:
+                    case ProfilingType.Attach:
+                    case ProfilingType.MemoryDumpImport:
                         if (!TD())
                             return;
                         break;
@@ -770,12 +771,12 @@ namespace A
 				var existingSession = testSession;
 				// An existing test session is reused unless it has closed. testSession is nulled
 				// before the new start, so a failed start leaves no stale session behind.
-				if (existingSession == null || existingSession.State == ActiveSessionState.Closed)
+				if (existingSession == null || existingSession.State == ActiveSessionState.Stopped)
 				{
 					IProfilerMainPresenter presenter = await CreateSessionPresenterAsync(CancellationToken.None);
 					testSessionPresenter = (ProfilerMainPresenter)presenter;
 
-					ProfileProcessStartInfo startInfo = new ProfileProcessStartInfo(ProfilingType.SecondaryProcess, null);
+					ProfileProcessStartInfo startInfo = new ProfileProcessStartInfo(ProfilingType.TestRunner, null);
 
 					ActiveSession session = null;
 					testSession = null;
@@ -789,7 +790,7 @@ namespace A
 							session = CreateLocalSession(project, startInfo, null, null, null, testSessionPresenter.Comparison, true, null);
 							session.SessionCallbacks = testSessionPresenter.CreateSessionCallbacks();
 							session.StateChanged += OnTestSessionStateChanged;
-							session.AutoStop = false;
+							session.Settings.AutoStopSession = false;
 							OpInfo opInfo = new OpInfo();
 							await session.StartAsync(TimeSpan.MaxValue, opInfo.Token);
 							// The pipe name is captured before testSession is published, so QM
@@ -827,7 +828,7 @@ namespace A
 			// On close, the environment is cleared and the references dropped first. QM(false)
 			// then resets isProfilingTests, which is still true, and clears the environment a
 			// second time.
-			if (e.State == ActiveSessionState.Closed)
+			if (e.State == ActiveSessionState.Stopped)
 			{
 				MM();
 				testSessionPresenter = null;
@@ -921,7 +922,7 @@ namespace A
 
         private void StartExe()
         {
-            StartProfilingWizard(ProfilingType.StandAlone, "Profile Application");
+            StartProfilingWizard(ProfilingType.Application, "Profile Application");
         }
 
         private bool CanStartExe()
@@ -931,7 +932,7 @@ namespace A
 
         private void StartAspNet()
         {
-            StartProfilingWizard(ProfilingType.AspNet, "Profile ASP.NET");
+            StartProfilingWizard(ProfilingType.IIS, "Profile ASP.NET");
         }
 
         private bool CanStartAspNet()
@@ -951,7 +952,7 @@ namespace A
 
         private void StartWpfApp()
         {
-            StartProfilingWizard(ProfilingType.WpfBrowserApp, "Profile WPF Browser Application");
+            StartProfilingWizard(ProfilingType.WpfBrowserApplication, "Profile WPF Browser Application");
         }
 
         private bool CanStartWpfApp()
@@ -963,7 +964,7 @@ namespace A
 
         private void StartSilverlight()
         {
-            StartProfilingWizard(ProfilingType.ManagedSilverlightApp, "Profile Silverlight Application");
+            StartProfilingWizard(ProfilingType.Silverlight, "Profile Silverlight Application");
         }
 
         private bool CanStartSilverlight()
@@ -973,7 +974,7 @@ namespace A
 
         private void StartWinStore()
         {
-            StartProfilingWizard(ProfilingType.ManagedWinStoreApp, "Profile Windows App");
+            StartProfilingWizard(ProfilingType.WinStoreApp, "Profile Windows App");
         }
 
         private bool CanStartWinStore()
@@ -983,7 +984,7 @@ namespace A
 
         private void ImportDump(NewCommandData commandData)
         {
-            StartProfilingWizard(ProfilingType.DumpFile, null);
+            StartProfilingWizard(ProfilingType.MemoryDumpImport, null);
         }
 
         private bool CanImportDump(NewCommandData commandData)
@@ -996,7 +997,7 @@ namespace A
 
         private void Attach(NewCommandData commandData)
         {
-            StartProfilingWizard(ProfilingType.ProcessDump, null);
+            StartProfilingWizard(ProfilingType.Attach, null);
         }
 
         private bool CanAttach(NewCommandData commandData)
@@ -1078,7 +1079,7 @@ namespace A
 
 		protected override GaltaVan.Profiler.IProcessStarterFactory CreateProcessStarterFactory()
 		{
-            return new QB(outOfProcHost, outOfProcExceptionHandler);
+            return new VsProfileProcessStarterFactory(outOfProcHost, outOfProcExceptionHandler);
 		}
 
         protected override ProfilerApplicationViewModel CreateViewModel()
@@ -1141,11 +1142,11 @@ namespace A
         {
             using (Logger.LogScope(log, "CreateView"))
             {
-                var editorPresentation = WindowManager.L();
+                var editorPresentation = WindowManager.CreateWindow();
                 // This is the synchronous counterpart of CreateSessionPresenterAsync. It waits on
                 // the host call and does not use the blocking-operation bracket.
-                WindowHostService.CreateEditorWindowHostAsync(editorPresentation.IQ, "ProfilerSession", true).Wait();
-                return (ProfilerMainPresenter)WindowManager.W(editorPresentation, "ProfilerSession");
+                WindowHostService.CreateEditorWindowHostAsync(editorPresentation.Id, "ProfilerSession", true).Wait();
+                return (ProfilerMainPresenter)WindowManager.CreateWindowContent(editorPresentation, "ProfilerSession");
             }
         }
 
@@ -1159,11 +1160,11 @@ namespace A
             foreach (ProfilerMainPresenter presenter in presenters)
             {
                 ActiveSession session = presenter.Session as ActiveSession;
-                if (session != null && session.State == ActiveSessionState.Active)
+                if (session != null && session.State == ActiveSessionState.Running)
                 {
                     foreach (ProfiledProcess process in session.GetProfiledProcesses())
                     {
-                        ProcessInfo info = session.GetProcessInfo(process.Id);
+                        ProcessInfo info = process.Info;
                         if (info != null && info.Id == processId)
                             return presenter;
                     }
@@ -1176,9 +1177,9 @@ namespace A
         {
             // Visual Studio targets rebuild and start the host's startup projects. All other
             // targets use the base launch.
-            if (project != null && project.StartInfo.ProfilingType == ProfilingType.VisualStudio)
+            if (project != null && project.StartInfo.ProfilingType == ProfilingType.StartupSolutionTarget)
             {
-                var startInfo = new SessionStartSettings { Project = project, LoadSymbols = (project.Settings.LoadSymbols != SymbolLoad.Disabled) };
+                var startInfo = new SessionStartSettings { Project = project, LoadSymbols = (project.Settings.LoadSymbols != SymbolLoad.Never) };
                 var _ = WD(VsService.GetStartupProjects(), true, null, startInfo, BB.I);
                 SM.I(_, HandleException);
             }
@@ -1190,10 +1191,10 @@ namespace A
         {
             if (WindowManager != null)
             {
-                WindowManager.S -= OnWindowActivated;
-                WindowManager.G -= OnNoWindowActive;
-                WindowManager.K -= OnWindowClosed;
-                WindowManager.P -= OnWindowClosing;
+                WindowManager.WindowActivated -= OnWindowActivated;
+                WindowManager.WindowDeactivated -= OnNoWindowActive;
+                WindowManager.WindowClosed -= OnWindowClosed;
+                WindowManager.WindowClosing -= OnWindowClosing;
 
                 WindowManager.Dispose();
             }
@@ -1226,14 +1227,14 @@ namespace A
             VsService = outOfProcHost.QQ;
             WindowHostService = outOfProcHost.OQ;
 
-            WindowManager.S += OnWindowActivated;
-            WindowManager.G += OnNoWindowActive;
-            WindowManager.K += OnWindowClosed;
-            WindowManager.P += OnWindowClosing;
+            WindowManager.WindowActivated += OnWindowActivated;
+            WindowManager.WindowDeactivated += OnNoWindowActive;
+            WindowManager.WindowClosed += OnWindowClosed;
+            WindowManager.WindowClosing += OnWindowClosing;
 
             decompilerService = new JB(outOfProcHost);
 
-            GaltaVan.Services.DialogServices.InitDialogOwnerService(new ZN(outOfProcHost, mainThreadInvoker));
+            GaltaVan.Services.DialogServices.InitDialogOwnerService(new OutOfProcDialogOwnerService(outOfProcHost, mainThreadInvoker));
         }
 
         /// <summary>
@@ -1241,12 +1242,12 @@ namespace A
         /// </summary>
         protected override void BeginBlockingOperation()
         {
-            mainThreadInvoker?.Z();
+            mainThreadInvoker?.CreateNonblockingScope();
         }
 
         protected override void EndBlockingOperation()
         {
-            mainThreadInvoker?.U();
+            mainThreadInvoker?.EndNonblockingScope();
         }
 
         /// <summary>
@@ -1254,10 +1255,10 @@ namespace A
         /// </summary>
         protected override async Task<bool> AllowOpenSessionAsync(ProfilerMainPresenter presenter, string fileName)
         {
-            RF editorPresentation = WindowManager.U(presenter);
+            OutOfProcWindow editorPresentation = WindowManager.FindWindowByData(presenter);
             if (editorPresentation != null)
             {
-                if (!await editorPresentation.MQ(fileName, true))
+                if (!await editorPresentation.TrySetCaptionAsync(fileName, true))
                 {
                     MessageBoxService.ShowMessage("Cannot open session file. File may be open in another document window.",
                         "Open session file", MessageButton.OK, MessageIcon.Warning);
@@ -1322,15 +1323,15 @@ namespace A
 
         public override bool CanStartProfiling(IProfilerMainPresenter presenter, ProfilingType profilingType)
         {
-            if (profilingType == ProfilingType.MsTest ||
-                profilingType == ProfilingType.VisualStudio)
+            if (profilingType == ProfilingType.TestRunner ||
+                profilingType == ProfilingType.StartupSolutionTarget)
             {
                 log.Info("Begin  CanStartProfiling");
                 try
                 {
                     // While a build is running, startup projects are not queried and the answer is
                     // false.
-                    var result = mainThreadInvoker.R(VsService, s =>
+                    var result = mainThreadInvoker.InvokeStructRes(VsService, s =>
                     {
                         log.Info("Begin reentrant CanStartProfiling");
                         try
@@ -1373,7 +1374,7 @@ namespace A
                 return;
 
             ActiveSession session = basePresenter.Comparison.PrimarySession as ActiveSession;
-            if (session == null || session.State != ActiveSessionState.Active || session.Comparison.IsModifying)
+            if (session == null || session.State != ActiveSessionState.Running || basePresenter.Comparison.IsModifying)
                 return;
 
             // A halted target gets ProfilerTaskBehaviour.PauseTargetForDebugging. Otherwise the
@@ -1396,7 +1397,7 @@ namespace A
             {
                 foreach (ProfiledProcess pid in session.GetProfiledProcesses())
                 {
-                    ProcessInfo process = session.GetProcessInfo(pid.Id);
+                    ProcessInfo process = pid.Info;
                     if (process != null)
                     {
                         if (VsService.IsDebuggingProcess(process.Id))
@@ -1419,19 +1420,19 @@ namespace A
                 return Task.FromResult<bool>(false);
 
             ActiveSession session = basePresenter.Comparison.PrimarySession as ActiveSession;
-            if (session == null || session.State != ActiveSessionState.Active || session.Comparison.IsModifying)
+            if (session == null || session.State != ActiveSessionState.Running || basePresenter.Comparison.IsModifying)
                 return Task.FromResult<bool>(false);
 
             var shouldPauseDebug = ShouldPauseDebug(session);
             if (shouldPauseDebug)
             {
                 // While a debugged target is halted, a MemoryAllocations request is downgraded to
-                // GcHandleAlloc and collected with ProfilerTaskBehaviour.None. Other collection
+                // GcHandleAlloc and collected with ProfilerTaskBehaviour.Normal. Other collection
                 // kinds pass through unchanged.
-                if (snapshotCollection == SnapshotCollection.MemoryAllocations)
-                    snapshotCollection = SnapshotCollection.GcHandleAlloc;
+                if (snapshotCollection == SnapshotCollection.FullGC)
+                    snapshotCollection = SnapshotCollection.DebugSnapshot;
 
-                return CollectSnapshotImplAsync(basePresenter, name, snapshotProcesses, snapshotCollection, ProfilerTaskBehaviour.None);
+                return CollectSnapshotImplAsync(basePresenter, name, snapshotProcesses, snapshotCollection, ProfilerTaskBehaviour.Normal);
             }
             else
                 return base.CollectSnapshotAsync(basePresenter, name, snapshotProcesses, snapshotCollection);
@@ -1452,8 +1453,8 @@ namespace A
                 if (vsProfilingType != null)
                     throw new InvalidOperationException("Can only specify a single process when profiling Visual Studio target.");
 
-                if (pi.ProfilingType == ProfilingType.MsTest ||
-                    pi.ProfilingType == ProfilingType.VisualStudio)
+                if (pi.ProfilingType == ProfilingType.TestRunner ||
+                    pi.ProfilingType == ProfilingType.StartupSolutionTarget)
                 {
                     vsProfilingType = pi.ProfilingType;
                 }
@@ -1479,10 +1480,10 @@ namespace A
                 BeginBlockingOperation();
                 try
                 {
-                    var editorPresentation = WindowManager.L();
-                    await WindowHostService.CreateEditorWindowHostAsync(editorPresentation.IQ, "ProfilerSession", true);
+                    var editorPresentation = WindowManager.CreateWindow();
+                    await WindowHostService.CreateEditorWindowHostAsync(editorPresentation.Id, "ProfilerSession", true);
                     cancellationToken.ThrowIfCancellationRequested();
-                    return (ProfilerMainPresenter)WindowManager.W(editorPresentation, "ProfilerSession");
+                    return (ProfilerMainPresenter)WindowManager.CreateWindowContent(editorPresentation, "ProfilerSession");
                 }
                 finally
                 {

@@ -3,6 +3,7 @@ using GaltaVan.NetMemProfiler;
 
 using GaltaVan.NetMemProfiler.Presenters;
 using GaltaVan.Profiler.VsIntegration.OutOfProc;
+using GaltaVan.Threading;
 
 using System;
 using System.Collections.Generic;
@@ -123,7 +124,7 @@ namespace EltenorOutOfProcWindowHost
                         profilerTaskScheduler.AsyncWaiter = asyncWaiterService;
 
                         editorWpfControl.DataContext = presenter.ViewModel;
-                        SessionCommandHandler sessionCommandHandler = new SessionCommandHandler(editorWpfControl, editorWpfControl.MainViewControl, presenter.ViewModel, window.Id, this.hostService);
+                        GaltaVan.Profiler.VsIntegration.VsProfilerWindowCommandsManager sessionCommandHandler = new GaltaVan.Profiler.VsIntegration.VsProfilerWindowCommandsManager(editorWpfControl, editorWpfControl.MainViewControl, presenter.ViewModel, window.Id, this.hostService);
                         window.SetContent(editorWpfControl, sessionCommandHandler, presenter);
                         // If the window became active before its content existed, the activation
                         // is raised now so the new presenter receives it.
@@ -220,9 +221,9 @@ namespace EltenorOutOfProcWindowHost
 
         private void updateProjectCaption(OutOfProcWindow window, GaltaVan.Profiler.Settings.SettingsEditorPresenter presenter)
         {
-            if (!string.IsNullOrEmpty(presenter.Project?.FilePath))
+            if (!string.IsNullOrEmpty(presenter.Project?.ProjectFilePath))
             {
-                window.SetCaption(presenter.Project.FilePath, true);
+                window.SetCaption(presenter.Project.ProjectFilePath, true);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 
 using GaltaVan.Diagnostics;
@@ -283,6 +284,77 @@ namespace GaltaVan.Profiler
 			return this.process != null ? this.process.GetProfiledProcesses() : new ProfiledProcess[0];
 		}
 
+		/// <summary>
+		/// The profiled process with the system's process id; null when the session profiles no
+		/// such process.
+		/// </summary>
+		public ProfiledProcess GetProcessFromOsPid(int processId)
+		{
+			foreach (ProfiledProcess profiledProcess in this.GetProfiledProcesses())
+			{
+				if (profiledProcess.Info.Id == processId)
+				{
+					return profiledProcess;
+				}
+			}
+
+			return null;
+		}
+
+		/// <summary>
+		/// True while the latest snapshot of the process (by its system process id) is a debug
+		/// snapshot, as the engine records it.
+		/// </summary>
+		public bool HasDebugSnapshot(int processId)
+		{
+			return this.process != null && this.process.GetProcessFlag(processId);
+		}
+
+		/// <summary>
+		/// The debug snapshot of the process: the latest debug snapshot in the session file while
+		/// the process has one; null otherwise.
+		/// </summary>
+		public SnapshotHeader GetDebugSnapshot(int processId)
+		{
+			if (!this.HasDebugSnapshot(processId) || base.SessionFile == null)
+			{
+				return null;
+			}
+
+			SnapshotHeader[] headers = base.SessionFile.GetSnapshotHeaders();
+			for (int i = headers.Length - 1; i >= 0; i--)
+			{
+				if (headers[i].Collection == SnapshotCollection.DebugSnapshot)
+				{
+					return headers[i];
+				}
+			}
+
+			return null;
+		}
+
+		/// <summary>
+		/// The process has run on (e.g. the debugger continued it), so its debug snapshot no longer
+		/// shows it; the engine drops it only while the session runs.
+		/// </summary>
+		public void InvalidateDebugSnapshot(int processId)
+		{
+			if (this.process != null)
+			{
+				this.process.ClearProcessFlag(processId);
+			}
+		}
+
+		/// <summary>
+		/// The environment variables a process started by another program needs to be profiled by
+		/// this session. The engine's launcher (the native profiler stand-in) profiles only the
+		/// processes it starts itself and needs none, so there are none.
+		/// </summary>
+		public IDictionary<string, string> GetProfilerEnvironment(ProfileProcessStartInfo startInfo)
+		{
+			return new Dictionary<string, string>();
+		}
+
 		private void RaiseStateChanged(SessionStateEventArgs e)
 		{
 			this.modifyLock.EventInvoker.Invoke(this.StateChanged, this, e);
@@ -378,6 +450,17 @@ namespace GaltaVan.Profiler
 			}
 		}
 
+		/// <summary>
+		/// The session's own copies of the start infos it profiles; null until it is initialized.
+		/// </summary>
+		public ProfileProcessStartInfo[] StartProcesses
+		{
+			get
+			{
+				return this.startInfos;
+			}
+		}
+
 		public string DisplayName
 		{
 			get
@@ -393,6 +476,11 @@ namespace GaltaVan.Profiler
 				return this.sessionSettings;
 			}
 		}
+
+		/// <summary>
+		/// The callbacks of the user interface that shows this session (a session window's presenter).
+		/// </summary>
+		public ISessionCallbacks SessionCallbacks { get; set; }
 
 		public DataCollectionRuleCollection DataCollectionRules
 		{

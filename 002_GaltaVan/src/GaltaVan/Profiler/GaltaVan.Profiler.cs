@@ -118,7 +118,7 @@ namespace GaltaVan.Profiler
 
 		void EndCollectSnapshot();
 
-		GaltaVan.Diagnostics.ProcessInfo LaunchAppPackage(WinStoreApp app, StringDictionary environment, ProcessInitializer processInitializer);
+		GaltaVan.Diagnostics.ProcessInfo LaunchAppPackage(WinStoreApp app, IDictionary<string, string> environment, ProcessInitializer processInitializer);
 
 		void SessionConnected(GaltaVan.Diagnostics.ProcessInfo profiledProcess, long debuggerExchangeEntryPoint);
 

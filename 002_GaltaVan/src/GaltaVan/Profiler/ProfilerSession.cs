@@ -31,6 +31,18 @@ namespace GaltaVan.Profiler
 		}
 
 		/// <summary>
+		/// True when the session file has snapshots added or removed that it has not written
+		/// since.
+		/// </summary>
+		public bool IsModified
+		{
+			get
+			{
+				return this.sessionFile != null && this.sessionFile.IsModified;
+			}
+		}
+
+		/// <summary>
 		/// Frees what the session holds; the session file itself stays.
 		/// </summary>
 		internal virtual void Release()

@@ -34,6 +34,7 @@ namespace GaltaVan.Profiler
         private bool callStacksEnabled;
         private string absoluteProjectPath;
         private string relativeProjectPath;
+        private bool isModified;
 
         public event EventHandler SnapshotsChanged;
 
@@ -557,6 +558,7 @@ namespace GaltaVan.Profiler
                     List<SnapshotHeader> remaining = new List<SnapshotHeader>(snapshots);
                     remaining.RemoveAt(i);
                     snapshots = remaining.ToArray();
+                    isModified = true;
                     return true;
                 }
             }
@@ -645,6 +647,15 @@ namespace GaltaVan.Profiler
             inserted.Insert(insertAt, snapshot);
             snapshots = inserted.ToArray();
             lastSnapshotNo = snapshot.SnapshotNo;
+            isModified = true;
+        }
+
+        /// <summary>
+        /// Set when a snapshot is inserted or removed; cleared when the header is written.
+        /// </summary>
+        internal bool IsModified
+        {
+            get { return isModified; }
         }
 
         /// <summary>
@@ -866,6 +877,7 @@ namespace GaltaVan.Profiler
         internal void WriteHeader(System.IO.BinaryWriter writer)
         {
             SnapshotHeader[] written = GetSnapshots(false);
+            isModified = false;
             writer.Write(1605480260);
             writer.Write(1121);
             writer.Write((int)flags);

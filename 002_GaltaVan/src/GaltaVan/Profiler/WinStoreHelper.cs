@@ -1,3 +1,7 @@
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
 namespace GaltaVan.Profiler
 {
 	/// <summary>
@@ -16,6 +20,23 @@ namespace GaltaVan.Profiler
 				return null;
 
 			return new WinStoreApp(new WinStorePackage(packageId), appUserModelId, appUserModelId);
+		}
+
+		/// <summary>
+		/// Gets the first app of the package laid out in <paramref name="folder"/> (its
+		/// AppxManifest.xml), or null when the folder holds no manifest. The package name stands
+		/// for the package family name in the user model id (the publisher hash is not computed).
+		/// </summary>
+		internal static WinStoreApp GetAppFromFolder(string folder)
+		{
+			string manifestPath = Path.Combine(folder ?? string.Empty, "AppxManifest.xml");
+			if (!File.Exists(manifestPath))
+				return null;
+
+			XElement package = XDocument.Load(manifestPath).Root;
+			string packageName = (string)package.Elements().FirstOrDefault(e => e.Name.LocalName == "Identity")?.Attribute("Name");
+			string appId = (string)package.Descendants().FirstOrDefault(e => e.Name.LocalName == "Application")?.Attribute("Id");
+			return appId == null ? null : GetAppFromId(packageName, packageName + "!" + appId);
 		}
 	}
 }

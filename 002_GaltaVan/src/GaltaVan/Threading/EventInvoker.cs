@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace GaltaVan.Threading
 {
@@ -34,6 +35,24 @@ namespace GaltaVan.Threading
 			{
 				this.syncContext = SynchronizationContext.Current;
 			}
+		}
+
+		/// <summary>
+		/// Ends once the handlers posted to the synchronization context before this call have run
+		/// (a marker posted after them is reached); without a context no handler is pending.
+		/// </summary>
+		public Task AwaitPendingActionsAsync()
+		{
+			if (this.syncContext == null)
+			{
+				return Task.FromResult(true);
+			}
+			TaskCompletionSource<bool> reached = new TaskCompletionSource<bool>();
+			this.syncContext.Post(delegate(object state)
+			{
+				reached.SetResult(true);
+			}, null);
+			return reached.Task;
 		}
 
 		/// <summary>

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
 using GaltaVan.NetMemProfiler;
 
 namespace GaltaVan.Threading
@@ -13,6 +17,7 @@ namespace GaltaVan.Threading
 		private readonly EventInvoker eventInvoker;
 		private readonly bool synchronousWait;
 		private bool hasActiveTask;
+		private readonly Queue<Action> queuedActions = new Queue<Action>();
 
 		/// <summary>
 		/// The events of the sessions run in this context go to the synchronization context of the
@@ -81,11 +86,63 @@ namespace GaltaVan.Threading
 			return new ProfilerAsyncTask(this);
 		}
 
-		internal void EndTask()
+		/// <summary>
+		/// Runs the session action as this context's task: at once when no task is active,
+		/// otherwise after the active task and the actions queued before it have ended (on the
+		/// thread that ends the task before it). The returned task ends with the action's.
+		/// </summary>
+		public Task QueueSessionActionIfNecessaryAsync(Func<Task> action)
 		{
+			TaskCompletionSource<bool> completion = new TaskCompletionSource<bool>();
+			Action run = async delegate()
+			{
+				try
+				{
+					using (ProfilerAsyncTask task = new ProfilerAsyncTask(this))
+					{
+						await action();
+					}
+					completion.SetResult(true);
+				}
+				catch (Exception ex)
+				{
+					completion.SetException(ex);
+				}
+			};
 			lock (this.syncRoot)
 			{
-				this.hasActiveTask = false;
+				if (this.hasActiveTask)
+				{
+					this.queuedActions.Enqueue(run);
+					return completion.Task;
+				}
+				this.hasActiveTask = true;
+			}
+			this.eventInvoker.BindToCurrentContext();
+			run();
+			return completion.Task;
+		}
+
+		/// <summary>
+		/// A queued session action, if any, becomes the active task.
+		/// </summary>
+		internal void EndTask()
+		{
+			Action next = null;
+			lock (this.syncRoot)
+			{
+				if (this.queuedActions.Count > 0)
+				{
+					next = this.queuedActions.Dequeue();
+				}
+				else
+				{
+					this.hasActiveTask = false;
+				}
+			}
+			if (next != null)
+			{
+				next();
 			}
 		}
 	}

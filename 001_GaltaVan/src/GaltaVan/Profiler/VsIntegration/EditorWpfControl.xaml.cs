@@ -57,7 +57,7 @@ namespace GaltaVan.Profiler.VsIntegration
         {
             // The first folder holding a layout file wins; a non-fatal error in one folder moves
             // on to the next. With no file at all, the XAML defaults stay.
-            var dirs = ProfilerFolders.LocalApplicationDataFolders;
+            var dirs = ProfilerFolders.LocalSearchPaths;
             foreach (var dir in dirs)
             {
                 try
@@ -100,7 +100,7 @@ namespace GaltaVan.Profiler.VsIntegration
         private void SaveDockLayout()
         {
             // Saved to this one folder only, under the same file name LoadDockLayout looks for.
-            var layoutPath = Path.Combine(ProfilerFolders.LocalApplicationDataFolder,
+            var layoutPath = Path.Combine(ProfilerFolders.LocalProfilerFolder,
                 "DevEnvDockWindowsLayout2.xml");
             layoutPath = FileUtilities.ValidateFilePath(layoutPath, true);
             // An empty validated path skips the save, and save errors are ignored; the grid and

@@ -14,7 +14,6 @@ using GaltaVan.Profiler.VsIntegration;
 using GaltaVan.Profiler.VsIntegration.OutOfProc;
 using GaltaVan.Profiler.VsIntegration.OutOfProc.Server;
 using GaltaVan.Threading;
-using GaltaVan.Threading.Composition;
 using GaltaVan.Util;
 
 namespace GaltaVan.Profiler.VsIntegration
@@ -26,9 +25,9 @@ namespace GaltaVan.Profiler.VsIntegration
     /// </summary>
     internal class VsProfilerCommandsManager : OutOfProcProfilerCommandManager
     {
-        private readonly VsProfilerApplication profilerViewModel;
+        private readonly A.UB profilerViewModel;
 
-        public VsProfilerCommandsManager( VsProfilerApplication vm,
+        public VsProfilerCommandsManager( A.UB vm,
             IOutOfProcWindowHostService outOfProcService )
             : base( EltenorRibbonTabs.Default, null, null, OutOfProcWindowId.Empty,
                 outOfProcService, vm.DoInitialize )
@@ -100,10 +99,10 @@ namespace GaltaVan.Profiler.VsIntegration
     /// </summary>
     class VsProfileProcessStarterFactory : StandardProcessStarterFactory
     {
-        private RuntimeNetworkServices hostRuntimeNetworkService;
+        private A.RN hostRuntimeNetworkService;
         private IExceptionHandler exceptionHandler;
 
-        internal VsProfileProcessStarterFactory(RuntimeNetworkServices hostRuntimeNetworkService,
+        internal VsProfileProcessStarterFactory(A.RN hostRuntimeNetworkService,
             IExceptionHandler exceptionHandler)
         {
             this.hostRuntimeNetworkService = hostRuntimeNetworkService;
@@ -127,12 +126,12 @@ namespace GaltaVan.Profiler.VsIntegration
         private static readonly string[] OldExcludedDotNetCoreHostProcesses = new string[] { "iisexpresstray.exe" };
 
         private ActiveSession session;
-        private RuntimeNetworkServices hostRuntimeNetworkService;
+        private A.RN hostRuntimeNetworkService;
         private IExceptionHandler exceptionHandler;
         private EltenorProcessStartInfo eltenorStartInfo;
 
         public VsProfileProcessStarter(ActiveSession session, 
-            RuntimeNetworkServices hostRuntimeNetworkService,
+            A.RN hostRuntimeNetworkService,
             IExceptionHandler exceptionHandler,
             EltenorProcessStartInfo eltenorStartInfo)
             :base(eltenorStartInfo)
@@ -154,7 +153,7 @@ namespace GaltaVan.Profiler.VsIntegration
             ProcessClassification classification = base.GetProcessClassification(processInfo, startedProcessInfo);
             if (classification == ProcessClassification.NativeHostProcess)
             {
-                string process = processInfo.ProcessName;
+                string process = processInfo.Name;
 
                 // The list is chosen by IsDotNetCore on the start info.
                 string[] nativeHosts = this.eltenorStartInfo.IsDotNetCore ?
@@ -180,7 +179,7 @@ namespace GaltaVan.Profiler.VsIntegration
         /// </summary>
         protected override async Task StartProcessAsync(bool resourceTrackerEnabled, GaltaVan.Threading.OpInfoToken opInfo)
         {
-            IOutOfProcVsService service = this.hostRuntimeNetworkService?.VsService;
+            IOutOfProcVsService service = this.hostRuntimeNetworkService?.QQ;
             if (service == null)
                 throw new InvalidOperationException("VsService not available (not connected or disconnected).");
 
@@ -188,7 +187,7 @@ namespace GaltaVan.Profiler.VsIntegration
             {
                 // There's normally no reason to wait for the operation to be completed, so we use ConfigureAwait(false) here.
                 await service.StartProjectAsync(this.session.Id.ToString(), this.eltenorStartInfo.Project,
-                    this.CustomStarter is DelayedProcessStarter, resourceTrackerEnabled).ConfigureAwait(false);
+                    this.CustomStarter is A.HT, resourceTrackerEnabled).ConfigureAwait(false);
             }
             catch (Exception x)
             {
@@ -202,10 +201,10 @@ namespace GaltaVan.Profiler.VsIntegration
             // process.
             base.NotifyProcessConnected(startedProcess, process);
 
-            if (this.CustomStarter is DelayedProcessStarter delayedStarter)
+            if (this.CustomStarter is A.HT delayedStarter)
             {
                 var vsStartedProcess = startedProcess as VsStartedProcess;
-                delayedStarter.NotifyProcessConnected(new StartedProcessInfo()
+                delayedStarter.AddStartedProcess(new StartedProcessInfo()
                 {
                     LaunchAction = vsStartedProcess?.DbgLaunchAction ?? DbgLaunchAction.None,
                     ProcessInfo = process.ToAppProcessInfo()
@@ -220,9 +219,9 @@ namespace GaltaVan.Profiler.VsIntegration
         /// </summary>
         internal void NotifyProcessConnected(StartedProcessInfo connectedProcess)
         {
-            if (this.CustomStarter is DelayedProcessStarter delayedStarter)
+            if (this.CustomStarter is A.HT delayedStarter)
             {
-                delayedStarter.NotifyProcessConnected(connectedProcess);
+                delayedStarter.AddStartedProcess(connectedProcess);
             }
         }
 

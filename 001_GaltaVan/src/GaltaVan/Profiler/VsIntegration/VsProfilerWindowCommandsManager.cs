@@ -5,11 +5,9 @@ using GaltaVan.Diagnostics;
 using GaltaVan.Profiler.VsIntegration;
 using GaltaVan.Profiler.VsIntegration.OutOfProc;
 using GaltaVan.NetMemProfiler;
-using GaltaVan.NetMemProfiler.Composition;
 using GaltaVan.NetMemProfiler.ViewModels;
 using GaltaVan.Profiler;
 using GaltaVan.Mvvm.Commands;
-using GaltaVan.Threading.Composition;
 using GaltaVan.Util;
 using GaltaVan.Threading;
 

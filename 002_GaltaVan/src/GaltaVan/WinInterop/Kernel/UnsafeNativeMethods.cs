@@ -30,6 +30,44 @@ namespace GaltaVan.WinInterop.Kernel
 	}
 
 	/// <summary>
+	/// How CreateProcess shows the new process's first window (only the fields set are read).
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+	internal class STARTUPINFO
+	{
+		public int cb;
+		public string lpReserved;
+		public string lpDesktop;
+		public string lpTitle;
+		public int dwX;
+		public int dwY;
+		public int dwXSize;
+		public int dwYSize;
+		public int dwXCountChars;
+		public int dwYCountChars;
+		public int dwFillAttribute;
+		public int dwFlags;
+		public short wShowWindow;
+		public short cbReserved2;
+		public IntPtr lpReserved2;
+		public IntPtr hStdInput;
+		public IntPtr hStdOutput;
+		public IntPtr hStdError;
+	}
+
+	/// <summary>
+	/// The process and primary thread CreateProcess made, with their handles.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
+	internal class PROCESS_INFORMATION
+	{
+		public IntPtr hProcess;
+		public IntPtr hThread;
+		public int dwProcessId;
+		public int dwThreadId;
+	}
+
+	/// <summary>
 	/// kernel32 functions; they exist on Windows only.
 	/// </summary>
 	internal static class UnsafeNativeMethods
@@ -42,5 +80,20 @@ namespace GaltaVan.WinInterop.Kernel
 		[return: MarshalAs(UnmanagedType.Bool)]
 		internal static extern bool DuplicateHandle(IntPtr sourceProcessHandle, IntPtr sourceHandle, IntPtr targetProcessHandle,
 			IntPtr targetHandle, uint desiredAccess, [MarshalAs(UnmanagedType.Bool)] bool inheritHandle, uint options);
+
+		internal const int CREATE_SUSPENDED = 0x4;
+
+		[DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+		[return: MarshalAs(UnmanagedType.Bool)]
+		internal static extern bool CreateProcess(string applicationName, string commandLine, IntPtr processAttributes, IntPtr threadAttributes,
+			[MarshalAs(UnmanagedType.Bool)] bool inheritHandles, int creationFlags, IntPtr environment, string currentDirectory,
+			[In] STARTUPINFO startupInfo, [Out] PROCESS_INFORMATION processInformation);
+
+		[DllImport("kernel32.dll", SetLastError = true)]
+		internal static extern int ResumeThread(IntPtr thread);
+
+		[DllImport("kernel32.dll", SetLastError = true)]
+		[return: MarshalAs(UnmanagedType.Bool)]
+		internal static extern bool CloseHandle(IntPtr handle);
 	}
 }

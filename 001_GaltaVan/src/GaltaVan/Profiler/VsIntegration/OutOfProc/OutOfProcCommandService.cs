@@ -24,7 +24,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
     public class OutOfProcCommandService : IOutOfProcCommandService
     {
         private readonly IProfilerOutOfProcVsContext context;
-        private readonly WindowDeployment windowDeployment;
+        private readonly EltenorOutOfProcWindowHost.IOutOfProcWindowManager windowDeployment;
         /// <summary>
         /// Number of commands scheduled by ExecuteCommand that have not yet finished. Calls may run
         /// concurrently on several threads, so it is changed only through Interlocked and read
@@ -43,7 +43,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
         /// Creates a new instance.
         /// </summary>
         public OutOfProcCommandService()
-            : this( (IProfilerOutOfProcVsContext)OutOfProcApp.Instance )
+            : this( (IProfilerOutOfProcVsContext)A.RN.Instance )
         {
         }
 
@@ -80,7 +80,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
             // the handler null, so the command is refused.
             if (windowId != OutOfProcWindowId.Empty)
             {
-                var windowData = this.windowDeployment.FindById(windowId);
+                var windowData = this.windowDeployment.FindWindow(windowId);
                 cmdService = windowData?.CommandHandler;
             } else
             {
@@ -147,7 +147,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
             OutOfProcCommandHandler cmdService;
             if (windowId != OutOfProcWindowId.Empty)
             {
-                var windowData = this.windowDeployment.FindById(windowId);
+                var windowData = this.windowDeployment.FindWindow(windowId);
                 cmdService = windowData?.CommandHandler;
             } else
             {

@@ -24,7 +24,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
         /// method therefore goes through syncContext.
         /// </summary>
         readonly IProfilerOutOfProcVsContext context;
-        readonly WindowDeployment windowDeployment;
+        readonly EltenorOutOfProcWindowHost.IOutOfProcWindowManager windowDeployment;
         readonly IReentrantSyncContext syncContext;
 
         internal OutOfProcService( IProfilerOutOfProcVsContext context, IReentrantSyncContext syncContext )

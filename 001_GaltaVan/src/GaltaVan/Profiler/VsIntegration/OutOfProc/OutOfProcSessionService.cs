@@ -14,6 +14,8 @@ using GaltaVan.NetMemProfiler.Presenters;
 using GaltaVan.Profiler.Memory;
 using GaltaVan.Profiler.VsIntegration;
 using GaltaVan.Threading;
+using EltenorOutOfProcWindowHost;
+using TypeInstanceId = Graph.InstanceId;
 
 namespace GaltaVan.Profiler.VsIntegration.OutOfProc
 {
@@ -49,8 +51,8 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
         /// </summary>
         public OutOfProcSessionService()
             : this(GaltaVan.NetMemProfiler.ProfilerApplication.Current,  
-                  (OutOfProcWindowManager)RealTimeProfilerPackage.Instance.WindowManager,
-                  (IReentrantSyncContext)RealTimeProfilerPackage.Instance.NetMemProfilerCtx)
+                  (OutOfProcWindowManager)A.RN.Instance.WindowManager,
+                  (IReentrantSyncContext)A.RN.Instance.SyncContext)
         {
         }
 
@@ -83,19 +85,19 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
         /// </summary>
         public Task<GaltaVan.Profiler.VsIntegration.OutOfProc.OutOfProcStartProcessContext> BeginStartProcessAsync(string sessionId, bool expectProcInfo, GaltaVan.Profiler.VsIntegration.DbgLaunchAction dbgLaunchAction)
         {
-            var activeSession = this.sessionManager.GetActiveSession(new SessionId(sessionId));
+            var activeSession = this.sessionManager.GetActiveSession(new SessionId(new Guid(sessionId)));
             if (activeSession == null)
                 throw new ArgumentException($"Unknown session: {sessionId}");
 
-            var processStarter = activeSession.ActiveProcessStarter;
+            var processStarter = activeSession.GetActiveProcessStarter();
             if (processStarter == null)
                 throw new InvalidOperationException($"Session has no active process starter: {sessionId}");
 
             ProcessStarter.StartProcessContext startProcessContext;
-            var attacher = processStarter as LocalProcessAttacher;
+            var attacher = processStarter as VsProfileProcessStarter;
             if (attacher != null)
             {
-                startProcessContext = attacher.BeginStartProcessWithLaunchAction(expectProcInfo, dbgLaunchAction);
+                startProcessContext = attacher.BeginStartProcess(expectProcInfo, dbgLaunchAction);
             }
             else
             {
@@ -133,7 +135,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
             if (entry != null)
             {
                 var session = entry.ProfilerSession;
-                var processStarter = session.ActiveProcessStarter;
+                var processStarter = session.GetActiveProcessStarter();
                 // This check sits outside the try, so it reaches the client as an exception rather
                 // than a false result.
                 if (processStarter == null)
@@ -142,9 +144,9 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
                 try
                 {
                     // The process info is disposed once InjectCallback returns.
-                    using (var procInfo = ProcessInfo.FromProcessId(processId))
+                    using (var procInfo = ProcessInfo.GetProcessById(processId))
                     {
-                        return Task.FromResult(entry.ProfilerSession.ActiveProcessStarter.InjectCallback(procInfo, entry.StartProcessContext.GetProfilerEnvironment()));
+                        return Task.FromResult(entry.ProfilerSession.GetActiveProcessStarter().InjectCallback(procInfo, entry.StartProcessContext.GetProfilerEnvironment()));
                     }
                 }
                 catch (Exception x)
@@ -158,13 +160,13 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
 
         public bool IsSessionAvailable(string sessionId)
         {
-            var activeSession = this.sessionManager.GetActiveSession(new SessionId(sessionId.ToString()));
+            var activeSession = this.sessionManager.GetActiveSession(new SessionId(new Guid(sessionId.ToString())));
             var procs = activeSession?.StartProcesses;
 
             // A session is available only while paused and only if one of its start processes is a
             // VsOutOfProcWorker.
-            if (procs != null && activeSession.State == ActiveSessionState.Paused)
-                return procs.Any(p => p.ProfilingType == ProfilingType.VsOutOfProcWorker);
+            if (procs != null && activeSession.State == ActiveSessionState.Starting)
+                return procs.Any(p => p.ProfilingType == ProfilingType.TestRunner);
 
             return false;
         }
@@ -176,7 +178,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
 
         public bool IsSessionModified(OutOfProcWindowId windowId)
         {
-            var session = this.wndManager.FindPresenter(windowId) as ProfilerMainPresenter;
+            var session = this.wndManager.GetWindowData(windowId) as ProfilerMainPresenter;
             return session?.Session?.IsModified ?? false;
         }
 
@@ -184,7 +186,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
         {
             return await profilerSyncCtx.InvokeAsync( async () =>
             {
-                ProfilerMainPresenter session = this.wndManager.FindPresenter(windowId) as ProfilerMainPresenter;
+                ProfilerMainPresenter session = this.wndManager.GetWindowData(windowId) as ProfilerMainPresenter;
                 if (session != null)
                 {
                     try
@@ -208,7 +210,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
             // found or saving throws.
             return this.profilerSyncCtx.Invoke(() =>
             {
-                var presenter = this.wndManager.FindPresenter(windowId) as ProfilerMainPresenter;
+                var presenter = this.wndManager.GetWindowData(windowId) as ProfilerMainPresenter;
                 if (presenter != null)
                 {
                     try
@@ -237,10 +239,10 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
                 try
                 {
                     ProcessInfo procInfo = startedProcessInfo != null ? ProcessInfoConverter.Convert(startedProcessInfo.ProcessInfo) : null;
-                    var procStarter = entry.ProfilerSession.ActiveProcessStarter as LocalProcessAttacher;
+                    var procStarter = entry.ProfilerSession.GetActiveProcessStarter() as VsProfileProcessStarter;
                     if (startedProcessInfo != null)
                     {
-                        procStarter?.SetLocalDebuggerPropertyValues(startedProcessInfo);
+                        procStarter?.NotifyProcessConnected(startedProcessInfo);
                     }
 
                     entry.StartProcessContext?.NotifyStarted(procInfo);
@@ -332,7 +334,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
             if (entry != null)
             {
                 var session = entry.ProfilerSession;
-                var processStarter = session.ActiveProcessStarter;
+                var processStarter = session.GetActiveProcessStarter();
                 if (processStarter == null)
                     throw new InvalidOperationException($"Session has no active process starter: {session.DisplayName}");
 
@@ -366,7 +368,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
 
                     }
                     startInfo.UseShellExecute = useShellExecute;
-                    processStarter.StartProcessFromStartInfo(startInfo, ProcessType.Standalone, entry.StartProcessContext, null);
+                    processStarter.StartProcessFromStartInfo(startInfo, ProcessType.Any, entry.StartProcessContext, null);
                 }
                 catch (Exception x)
                 {
@@ -391,11 +393,11 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
                 using (var scope = Logger.LogScope(logger, "CreateSession"))
                 {
                     var presenter = this.wndManager
-                       .FindPresenter(windowId) as ProfilerMainPresenter;
+                       .GetWindowData(windowId) as ProfilerMainPresenter;
 
                     if (presenter != null)
                     {
-                        var startInfo = new ProfileProcessStartInfo(ProfilingType.VsOutOfProcWorker, title ?? "Test session");
+                        var startInfo = new ProfileProcessStartInfo(ProfilingType.TestRunner, title ?? "Test session");
 
                         ActiveSession session = null;
 
@@ -416,7 +418,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
                                 session.SessionCallbacks = presenter.CreateSessionCallbacks();
 
                                 // Do not automatically stop session
-                                session.AutoStop = false;
+                                session.Settings.AutoStopSession = false;
 
                                 var opInfo = new OpInfo();
                                 // TimeSpan.MaxValue leaves the start without a time limit. Nothing
@@ -472,7 +474,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
             // Returns false for an unknown session id or when stopping throws.
             return this.profilerSyncCtx.InvokeAsync(async () =>
             {
-                var activeSession = this.sessionManager.GetActiveSession(new SessionId(sessionId.ToString()));
+                var activeSession = this.sessionManager.GetActiveSession(new SessionId(new Guid(sessionId.ToString())));
                 if (activeSession != null)
                 {
                     try
@@ -491,7 +493,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
                         }
                         else
                         {
-                            await activeSession.StopAsync().Task;
+                            await activeSession.StopAsync().AsTask();
                         }
 
                         // If we have a session, it means that the process has been stopped.
@@ -598,7 +600,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
         {
             return this.profilerSyncCtx.Invoke<FieldSet[]>(() =>
             {
-                ProfilerMainPresenter session = this.wndManager.FindPresenter(windowId) as ProfilerMainPresenter;
+                ProfilerMainPresenter session = this.wndManager.GetWindowData(windowId) as ProfilerMainPresenter;
                 // Null when the window has no main presenter.
                 var fieldSets = session?.GetAvailableFieldSets();
                 if (fieldSets != null)
@@ -614,7 +616,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
         {
             return this.profilerSyncCtx.Invoke<FieldSet?>(() =>
             {
-                ProfilerMainPresenter session = this.wndManager.FindPresenter(windowId) as ProfilerMainPresenter;
+                ProfilerMainPresenter session = this.wndManager.GetWindowData(windowId) as ProfilerMainPresenter;
                 var fieldSet = session?.PresenterSettings?.FieldSet;
 
                 return fieldSet.HasValue ? (FieldSet?)fieldSet.Value : null;
@@ -625,7 +627,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
         {
             profilerSyncCtx.BeginInvokeAlways(() =>
             {
-                ProfilerMainPresenter session = this.wndManager.FindPresenter(windowId) as ProfilerMainPresenter;
+                ProfilerMainPresenter session = this.wndManager.GetWindowData(windowId) as ProfilerMainPresenter;
                 session?.PresenterSettings?.SetFieldSet(fieldSet, isSingleFieldSet);
             });
         }
@@ -634,7 +636,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
         {
             return profilerSyncCtx.InvokeAsync<SessionStatus>(() =>
             {
-                ProfilerMainPresenter session = this.wndManager.FindPresenter(windowId) as ProfilerMainPresenter;
+                ProfilerMainPresenter session = this.wndManager.GetWindowData(windowId) as ProfilerMainPresenter;
                 // A missing or closing presenter yields null.
                 if( session != null && !session.IsClosing)
                 {

@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+
+namespace A
+{
+	/// <summary>
+	/// The options of the out-of-process UI, keyed by <see cref="PM"/>.
+	/// </summary>
+	internal enum PM
+	{
+		/// <summary>
+		/// The name of the connection to the host (Visual Studio) that started this process.
+		/// </summary>
+		FM
+	}
+
+	/// <summary>
+	/// The options the application object is created with, read from the command line. An option
+	/// is written /Name:value or -Name=value, the name being a <see cref="PM"/> member (case
+	/// ignored).
+	/// </summary>
+	internal sealed class CM
+	{
+		private readonly Dictionary<PM, object> options = new Dictionary<PM, object>();
+
+		/// <summary>
+		/// Throws ArgumentException for an argument that is not a known option with a value.
+		/// </summary>
+		internal static CM Read(string[] args)
+		{
+			CM options = new CM();
+			foreach (string arg in args)
+			{
+				string name = arg.Length > 1 && (arg[0] == '/' || arg[0] == '-') ? arg.Substring(1) : null;
+				int separator = name != null ? name.IndexOfAny(new char[] { ':', '=' }) : -1;
+				PM key;
+				if (separator <= 0 || separator == name.Length - 1
+					|| !Enum.TryParse(name.Substring(0, separator), true, out key) || !Enum.IsDefined(typeof(PM), key))
+				{
+					throw new ArgumentException("Unknown option: '" + arg + "'.");
+				}
+				options.options[key] = name.Substring(separator + 1);
+			}
+			return options;
+		}
+
+		/// <summary>
+		/// The value of the option, null when it is not given.
+		/// </summary>
+		internal object SQ(PM key)
+		{
+			object value;
+			options.TryGetValue(key, out value);
+			return value;
+		}
+	}
+}
