@@ -66,7 +66,7 @@ namespace A
         /// Plain dispatcher post: the action bypasses the reentrant queue, so a thread waiting in
         /// InvokeOnWorkerThread will not run it early.
         /// </summary>
-        public void BeginInvokeAlways(Action action) => dispatcher.BeginInvoke(action);
+        public void BeginInvokeAlways(Action action) => dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
 
         public void BeginInvokeReentrant(Action action)
         {
@@ -269,7 +269,7 @@ namespace A
             }
             // Queued and posted, so the wrapper runs from the normal dispatcher loop or from a
             // thread pumping the reentrant queue, whichever comes first.
-            dispatcher.BeginInvoke(dispatchAction);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, dispatchAction);
 
             lock (queueMutex)
             {
