@@ -20,7 +20,6 @@ namespace GaltaVan.Tests.OutOfProc
     {
         private readonly string hostConnectionName;
         private ServiceHost host;
-        private int updateUICount;
 
         public VisualStudioStandIn(string hostConnectionName)
         {
@@ -31,11 +30,6 @@ namespace GaltaVan.Tests.OutOfProc
         /// What GetIsBuilding answers: whether a build of the solution is running.
         /// </summary>
         public bool IsBuilding { get; set; }
-
-        public int UpdateUICount
-        {
-            get { return System.Threading.Volatile.Read(ref this.updateUICount); }
-        }
 
         public void Open()
         {
@@ -71,7 +65,6 @@ namespace GaltaVan.Tests.OutOfProc
 
         public void UpdateUI()
         {
-            System.Threading.Interlocked.Increment(ref this.updateUICount);
         }
 
         #region Not part of the stand-in

@@ -111,7 +111,7 @@ namespace GaltaVan.Tests.OutOfProc
 			}
 		}
 
-		private sealed class RecordingMessageBox : IMessageBoxService
+		internal sealed class RecordingMessageBox : IMessageBoxService
 		{
 			internal readonly List<string> Texts = new List<string>();
 

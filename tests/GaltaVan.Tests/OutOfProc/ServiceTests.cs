@@ -30,7 +30,7 @@ namespace GaltaVan.Tests.OutOfProc
 		private readonly VisualStudioStandIn visualStudio;
 		private readonly Thread mainThread;
 		private readonly ManualResetEventSlim started = new ManualResetEventSlim();
-		private readonly RecordingMessageBox messages = new RecordingMessageBox();
+		private readonly ApplicationTests.RecordingMessageBox messages = new ApplicationTests.RecordingMessageBox();
 		private Dispatcher dispatcher;
 		private RT mainThreadInvoker;
 		private Exception startError;
@@ -144,17 +144,6 @@ namespace GaltaVan.Tests.OutOfProc
 			{
 				this.DialogServices.MessageBoxService = messages;
 				this.Init();
-			}
-		}
-
-		private sealed class RecordingMessageBox : IMessageBoxService
-		{
-			internal readonly System.Collections.Generic.List<string> Texts = new System.Collections.Generic.List<string>();
-
-			public MessageResult ShowMessage(string messageBoxText, string caption, MessageButton button, MessageIcon icon)
-			{
-				Texts.Add(messageBoxText);
-				return MessageResult.OK;
 			}
 		}
 

@@ -149,26 +149,8 @@ namespace GaltaVan.Profiler
 		/// </summary>
 		public class StartedProcess
 		{
-			private readonly ProcessStarter starter;
-			private readonly bool expectProcessInfo;
-
 			protected internal StartedProcess(ProcessStarter starter, bool expectProcessInfo)
 			{
-				this.starter = starter;
-				this.expectProcessInfo = expectProcessInfo;
-			}
-
-			public ProcessStarter Starter
-			{
-				get { return starter; }
-			}
-
-			/// <summary>
-			/// True when the process info is told with <see cref="StartProcessContext.NotifyStarted"/>.
-			/// </summary>
-			public bool ExpectProcessInfo
-			{
-				get { return expectProcessInfo; }
 			}
 
 			public GaltaVan.Diagnostics.ProcessInfo ProcessInfo { get; internal set; }
@@ -192,11 +174,6 @@ namespace GaltaVan.Profiler
 			public StartedProcess StartedProcess
 			{
 				get { return startedProcess; }
-			}
-
-			public bool IsAborted
-			{
-				get { return aborted; }
 			}
 
 			/// <summary>
