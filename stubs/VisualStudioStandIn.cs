@@ -19,6 +19,7 @@ namespace GaltaVan.Tests.OutOfProc
     public sealed class VisualStudioStandIn : IOutOfProcVsService, IOutOfProcWindowHostService, IDisposable
     {
         private readonly string hostConnectionName;
+        private readonly List<ICommunicationObject> channelFactories = new List<ICommunicationObject>();
         private ServiceHost host;
 
         public VisualStudioStandIn(string hostConnectionName)
@@ -46,11 +47,21 @@ namespace GaltaVan.Tests.OutOfProc
         public T ConnectTo<T>(string serviceName)
         {
             var factory = new ChannelFactory<T>(A.RN.CreateBinding(this.hostConnectionName), new EndpointAddress(A.RN.GetServiceAddress(this.hostConnectionName, serviceName)));
+            this.channelFactories.Add(factory);
             return factory.CreateChannel();
         }
 
+        /// <summary>
+        /// Aborts the channels to the program's services, which ends their sessions there, so
+        /// that the program's service hosts can close, then this stand-in's own host.
+        /// </summary>
         public void Dispose()
         {
+            foreach (ICommunicationObject factory in this.channelFactories)
+            {
+                factory.Abort();
+            }
+            this.channelFactories.Clear();
             if (this.host != null)
             {
                 this.host.Abort();

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using GaltaVan.Profiler;
 using Xunit;
 using Serialized = GaltaVan.NetMemProfiler.Core.Serialization;
@@ -60,6 +63,38 @@ namespace GaltaVan.Tests
 			finally
 			{
 				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
+		public void SessionsStartedAtOnceEachReserveTheirOwnSessionFile()
+		{
+			// Each profiling session takes the first free ActiveSessionN.prfsession in the temp folder.
+			const int count = 8;
+			Barrier barrier = new Barrier(count);
+			Task<SessionFileHeader>[] starts = new Task<SessionFileHeader>[count];
+			for (int i = 0; i < count; i++)
+			{
+				starts[i] = Task.Factory.StartNew(() =>
+				{
+					barrier.SignalAndWait();
+					return new SessionFileHeader((ActiveSession)null, true, false);
+				}, TaskCreationOptions.LongRunning);
+			}
+			try
+			{
+				Task.WaitAll(starts);
+				string[] paths = Array.ConvertAll(starts, start => start.Result.FilePath);
+				Assert.All(paths, path => Assert.True(File.Exists(path)));
+				Assert.Equal(count, new HashSet<string>(paths).Count);
+			}
+			finally
+			{
+				foreach (Task<SessionFileHeader> start in starts)
+				{
+					if (start.Status == TaskStatus.RanToCompletion)
+						File.Delete(start.Result.FilePath);
+				}
 			}
 		}
 

@@ -75,12 +75,6 @@ namespace GaltaVan.Profiler
             {
                 flags |= SessionFlags.ReuseActiveSnapshots;
             }
-            if (profilingSession)
-            {
-                // Reserves the unique name. GetTempFileName has already created the file of any
-                // other session.
-                System.IO.File.Create(filePath).Dispose();
-            }
             snapshots = new SnapshotHeader[0];
             isInitialized = true;
         }
@@ -964,17 +958,24 @@ namespace GaltaVan.Profiler
 
         /// <summary>
         /// The first of baseName + extension, baseName1 + extension, ... that does not exist in
-        /// the folder, which is created when missing.
+        /// the folder, which is created when missing. The file is created empty to reserve the
+        /// name; when another session has created it first, the next number is taken.
         /// </summary>
         private static string CreateUniqueFileName(string folder, string baseName, string extension)
         {
             System.IO.Directory.CreateDirectory(folder);
-            string path = System.IO.Path.Combine(folder, baseName + extension);
-            for (int i = 1; System.IO.File.Exists(path); i++)
+            for (int i = 0; ; i++)
             {
-                path = System.IO.Path.Combine(folder, baseName + i + extension);
+                string path = System.IO.Path.Combine(folder, baseName + (i == 0 ? "" : i.ToString()) + extension);
+                try
+                {
+                    new System.IO.FileStream(path, System.IO.FileMode.CreateNew).Dispose();
+                    return path;
+                }
+                catch (System.IO.IOException) when (System.IO.File.Exists(path))
+                {
+                }
             }
-            return path;
         }
 
         /// <summary>
