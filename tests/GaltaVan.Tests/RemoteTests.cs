@@ -253,6 +253,11 @@ namespace GaltaVan.Tests
 		{
 			RemoteProfilingProvider provider = StartProvider();
 			Assert.True(provider.IsRunning);
+			// A call first, as a client makes: Mono's service host loses a Close that comes before
+			// its listener loop has started, and then waits out its whole close timeout.
+			ChannelFactory<ISilverlightProviderServiceClient> client = provider.BindingInfo.CreateChannelFactory<ISilverlightProviderServiceClient>(RemoteProfilingProvider.SilverlightProviderAddress);
+			client.CreateChannel().GetIsSilverlightInstalled();
+			client.Abort();
 
 			provider.Stop();
 
