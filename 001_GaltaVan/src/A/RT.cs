@@ -54,7 +54,7 @@ namespace A
             {
                 // Open scopes are counted, so scopes may nest; queued non-blocking actions run
                 // only after the count returns to zero.
-                nonblockingCount++;
+                Interlocked.Increment(ref nonblockingCount);
                 // Wakes any TryInvokeNonBlocking caller waiting on queueMutex so it sees the new
                 // scope before its action starts.
                 Monitor.PulseAll(queueMutex);
@@ -236,6 +236,7 @@ namespace A
             bool running = false;
             bool nonblockingPending = false;
             bool nonblockingAborted = false;
+            Exception? actionException = null;
             // The wrapper checks under queueMutex whether the caller has given up and then signals
             // the abort instead of running, so the action never runs after false is returned.
             Action currentInvoke = () =>
@@ -251,13 +252,22 @@ namespace A
                     running = true;
                 }
 
-                action();
-
-                lock (queueMutex)
+                try
                 {
-                    running = false;
-                    finished = true;
-                    Monitor.PulseAll(queueMutex);
+                    action();
+                }
+                catch (Exception ex)
+                {
+                    actionException = ex;
+                }
+                finally
+                {
+                    lock (queueMutex)
+                    {
+                        running = false;
+                        finished = true;
+                        Monitor.PulseAll(queueMutex);
+                    }
                 }
             };
 
@@ -279,6 +289,8 @@ namespace A
                     {
                         if (finished)
                         {
+                            if (actionException != null)
+                                throw actionException;
                             return true;
                         }
                         else if (nonblockingAborted)
