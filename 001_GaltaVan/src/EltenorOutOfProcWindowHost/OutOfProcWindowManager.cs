@@ -243,7 +243,12 @@ namespace EltenorOutOfProcWindowHost
         {
             // WindowClosed fires only for a window still registered, so closing twice raises it
             // once. The native window is closed either way.
-            if (this.windows.Remove(window.Id))
+            bool removed;
+            lock (this.syncRoot)
+            {
+                removed = this.windows.Remove(window.Id);
+            }
+            if (removed)
             {
                 this.WindowClosed?.Invoke(this, new OutOfProcWindowEventArgs(window));
             }
