@@ -480,7 +480,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
                     try
                     {
                         var presenter = (ProfilerMainPresenter)System.Linq.Enumerable.FirstOrDefault(this.profilerApplication.GetAllPresenters(),
-                            p => ((ProfilerMainPresenter)p).Session == activeSession);
+                            p => p.Session == activeSession);
 
                         if (presenter != null)
                         {
