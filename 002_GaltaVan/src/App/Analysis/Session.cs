@@ -223,8 +223,8 @@ namespace App.Analysis
                 CallStacksEnabled = this.mCallStacksEnabled,
                 Flags = (int)mBinDetailsFlags,
                 HasInstanceAddress = mHasInstanceAddress,
-                AbsoluteProjectPath = null,
-                RelativeProjectPath = null,
+                AbsoluteProjectPath = this.mAbsoluteProjectPath,
+                RelativeProjectPath = this.mRelativeProjectPath,
             };
 
             return retval;
