@@ -121,6 +121,7 @@ namespace App.Analysis
             this.genericMethod = other.genericMethod;
             this.containingType = other.containingType;
             this.baseType = other.baseType;
+            this.genericTypeDefinition = other.genericTypeDefinition;
             if (other.baseFields != null)
             {
                 // Share instance fields between all runtime types, just to save memory.
