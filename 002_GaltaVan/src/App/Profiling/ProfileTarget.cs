@@ -732,6 +732,7 @@ namespace App.Profiling
             this.m_FriendlyName = other.m_FriendlyName;
             this.m_AllowedProcesses = other.m_AllowedProcesses;
             this.m_AllowedAppPoolNames = other.m_AllowedAppPoolNames;
+            this.m_webServerKind = other.m_webServerKind;
 
             this.m_RequestPath = other.m_RequestPath;
             this.m_ProgramArguments = other.m_ProgramArguments;
@@ -751,8 +752,7 @@ namespace App.Profiling
             this.m_RunAs64 = other.m_RunAs64;
 
             this.m_ConnectAction = other.m_ConnectAction;
-            // When the source has no start info, the target's existing start info is kept rather
-            // than cleared.
+            // When the source has no start info, the target's existing start info is cleared.
             if(other.m_processStartInfo != null)
             {
                 ProcessStartInfo otherInfo = other.m_processStartInfo;
@@ -796,6 +796,8 @@ namespace App.Profiling
                 this.m_processStartInfo.StandardOutputEncoding = otherInfo.StandardOutputEncoding;
                 this.m_processStartInfo.UserName = otherInfo.UserName;
             }
+            else
+                this.m_processStartInfo = null;
 
             this.m_RequestUrl = other.m_RequestUrl;
 
