@@ -21,8 +21,10 @@ namespace App.Profiling {
 				}
 
 				isGenerating = true;
-				items = pendingItems;
-				pendingItems = new List<SyncItem>();
+				items = collectStreams ? pendingItems : null;
+				if (collectStreams) {
+					pendingItems = new List<SyncItem>();
+				}
 			}
 
 			try {
