@@ -38,7 +38,7 @@ namespace App.Remoting.Tcp
             {
                 // A duplex channel carries calls back into callbackHandler, so the proxy must be
                 // initialized with the session and relay tokens before it is returned.
-                IProfilerSessionCallbackClient proxy = threadResources.DuplexChannelFactory<IProfilerSessionCallbackClient>("RelayProfilerSessionCallback", callbackHandler);
+                IProfilerSessionCallbackClient proxy = tr.DuplexChannelFactory<IProfilerSessionCallbackClient>("RelayProfilerSessionCallback", callbackHandler);
                 proxy.InitAgent(sessionToken, relayToken);
                 // Fault handlers go on before the proxy is handed out, so a fault on first use is
                 // still caught.
@@ -60,7 +60,7 @@ namespace App.Remoting.Tcp
                 tr = this.threadResources;
             if (tr != null)
             {
-                ISessionSyncProducerServiceClient proxy = threadResources.ChannelFactory<ISessionSyncProducerServiceClient>("RelaySessionSyncProducerService");
+                ISessionSyncProducerServiceClient proxy = tr.ChannelFactory<ISessionSyncProducerServiceClient>("RelaySessionSyncProducerService");
                 SetFaultHandlers((IClientChannel)proxy);
                 return proxy;
             }
