@@ -36,7 +36,7 @@ namespace Caching.Storage
             m_metanodes = new Dictionary<LabelKey, LabelNode<TKey>>();
 
             // Only create the root node if it isn't the default value.
-            if (!root.Equals(default(TKey)))
+            if (!EqualityComparer<TKey>.Default.Equals(root, default(TKey)))
             {
                 AddNode(root, EdgeFlags.Root, 0, out m_root);
                 m_eGraphType = EdgeFlags.Root;
