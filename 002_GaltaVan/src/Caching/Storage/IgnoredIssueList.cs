@@ -173,20 +173,11 @@ namespace Caching.Storage
         /// </summary>
         public void Add(IgnoredIssueEntry item)
         {
-            Guard.k(item, "item");
             // The event is raised after the lock is released so that handlers cannot deadlock
             // against other threads.
             lock (this.syncRoot)
             {
-                List<IgnoredIssueEntry> entries;
-                if (!issuesById.TryGetValue(item.f, out entries))
-                {
-                    entries = new List<IgnoredIssueEntry>();
-                    issuesById[item.f] = entries;
-                }
-
-                entries.Add(item);
-                ++itemCount;
+                AddEntry(item);
             }
 
             this.OnChanged();
@@ -195,14 +186,34 @@ namespace Caching.Storage
         public void AddRange(ICollection<IgnoredIssueEntry> items)
         {
             Guard.k(items, "items");
+            Int32 added = 0;
             lock (this.syncRoot)
             {
                 foreach (IgnoredIssueEntry item in items)
                 {
-                    // Each Add raises Changed on its own, so one range gives one event per item.
-                    Add(item);
+                    // Each item raises Changed on its own after the lock is released, so one range
+                    // gives one event per item.
+                    AddEntry(item);
+                    ++added;
                 }
             }
+
+            for (Int32 i = 0; i < added; i++)
+                this.OnChanged();
+        }
+
+        private void AddEntry(IgnoredIssueEntry item)
+        {
+            Guard.k(item, "item");
+            List<IgnoredIssueEntry> entries;
+            if (!issuesById.TryGetValue(item.f, out entries))
+            {
+                entries = new List<IgnoredIssueEntry>();
+                issuesById[item.f] = entries;
+            }
+
+            entries.Add(item);
+            ++itemCount;
         }
 
         public void Clear()
