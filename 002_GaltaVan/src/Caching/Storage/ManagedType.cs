@@ -33,7 +33,7 @@ namespace Caching.Storage
         /// <summary>
         /// Holds each dependent at most once; AddDependent checks before adding.
         /// </summary>
-        private ItemSet<TypeInstance> dependents;
+        private ItemSet<TypeInstance> dependents = new ItemSet<TypeInstance>();
 
         /// <summary>Writes this type to <paramref name="output" />.</summary>
         /// <param name="output">The location to write to.</param>
@@ -430,8 +430,8 @@ namespace Caching.Storage
                 }
             }
 
-            // Only the listed kinds get keyword names; others use the resolved name as stored,
-            // which is null when only an unresolved name was set.
+            // Only the listed kinds get keyword names; others use the resolved name, which is
+            // resolved first when only an unresolved name was set.
             switch(this.kind)
             {
                 case TypeKind.Boolean:
@@ -463,7 +463,7 @@ namespace Caching.Storage
                 case TypeKind.Object:
                     return "object";
                 default:
-                    return this.resolvedName;
+                    return this.Name;
             }
         }
 
