@@ -245,8 +245,9 @@ namespace Caching.Storage
                 {
                     // Example: region 0x1000..0x5000, start 0x2000, next event 0x3000 gives size
                     // 0x1000.
-                    ulong size = Math.Min(nextEventPosition, region.C() + region.i()) - start;
-                    return new MemoryRegion(region.a(), region.j(), start, size, region.e(), region.F());
+                    ulong sectionBase = Math.Max(start, region.C());
+                    ulong size = Math.Min(nextEventPosition, region.C() + region.i()) - sectionBase;
+                    return new MemoryRegion(region.a(), region.j(), sectionBase, size, region.e(), region.F());
                 }
             }
             else
@@ -440,7 +441,7 @@ namespace Caching.Storage
                 else if (regionStart < wsStart)
                 {
                     sectionStart = regionStart;
-                    sectionEnd = Math.Min(regionEnd, wsStart);
+                    sectionEnd = Math.Min(Math.Min(regionEnd, wsStart), end);
                 }
                 else
                 {
