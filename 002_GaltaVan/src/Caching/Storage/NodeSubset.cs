@@ -166,8 +166,8 @@ namespace Caching.Storage
         {
             get
             {
-                // This reads the cached count without calling computeAssignments first, so it
-                // relies on an earlier read of Edges, NodeCount, Count or Weight having filled it.
+                // The cached count is brought up to date by computeAssignments before it is read.
+                computeAssignments();
                 if (m_uiNumActiveNodes == 1)
                 {
                     // With exactly one owned node, the first node passing the ownership test is
