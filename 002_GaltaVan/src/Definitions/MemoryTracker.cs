@@ -328,9 +328,9 @@ namespace Definitions
         }
 
         /// <summary>
-        /// Returns the managed heap or module that covers start, trimmed so it starts at start and
-        /// ends at the next boundary or its own end, whichever comes first. Returns null when
-        /// nothing covers the address before end.
+        /// Returns the managed heap or module that covers start, trimmed so it starts at start (or
+        /// at its own start when that is later) and ends at the next boundary or its own end,
+        /// whichever comes first. Returns null when nothing covers the address before end.
         /// </summary>
         private MemoryRegion FindRegion(ulong start, ulong end)
         {
@@ -370,8 +370,9 @@ namespace Definitions
                 }
                 else
                 {
-                    ulong size = (Math.Min(nextBoundary, selected.GetStart() + selected.GetSize()) - start);
-                    return new MemoryRegion(selected.GetOwner(), selected.GetRegionType(), start, size, selected.GetTag(), selected.IsTransient());
+                    ulong regionStart = Math.Max(start, selected.GetStart());
+                    ulong size = (Math.Min(nextBoundary, selected.GetStart() + selected.GetSize()) - regionStart);
+                    return new MemoryRegion(selected.GetOwner(), selected.GetRegionType(), regionStart, size, selected.GetTag(), selected.IsTransient());
                 }
             }
 
@@ -888,7 +889,7 @@ namespace Definitions
                 ulong next;
                 for (ulong address = region.GetStart(); address < region.GetEnd(); address = next)
                 {
-                    if (address >= point.Address)
+                    while (address >= point.Address)
                     {
                         point = points[++pointIndex];
                     }
@@ -1084,6 +1085,7 @@ namespace Definitions
         {
             get
             {
+                InitWorkingSet();
                 InitCommittedRegions();
                 return summary;
             }
