@@ -343,8 +343,8 @@ namespace Definitions
 			sessionFileHeader.CallStacksEnabled = this.callStacksEnabled;
 			sessionFileHeader.Flags = (int)this.flags;
 			sessionFileHeader.HasInstanceAddress = this.hasInstanceAddress;
-			sessionFileHeader.AbsoluteProjectPath = null;
-			sessionFileHeader.RelativeProjectPath = null;
+			sessionFileHeader.AbsoluteProjectPath = this.absoluteProjectPath;
+			sessionFileHeader.RelativeProjectPath = this.relativeProjectPath;
 			return sessionFileHeader;
 		}
 
