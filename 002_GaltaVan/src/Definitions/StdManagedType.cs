@@ -18,7 +18,7 @@ namespace Definitions
 		private ManagedType baseType;
 		private ManagedType elementType;
 		private int size;
-		private TypeList<StdManagedType> derivedTypes;
+		private TypeList<StdManagedType> derivedTypes = new TypeList<StdManagedType>();
 
 		private ReadOnlyCollection<CustomAttributeData> customAttributes = ArrayUtilities<CustomAttributeData>.EmptyCollection;
 		private ReadOnlyCollection<ImplementedInterface> interfaceImpls = ArrayUtilities<ImplementedInterface>.EmptyCollection;
@@ -324,7 +324,7 @@ namespace Definitions
 				foreach (ManagedType argument in GenericArguments) {
 					// An element type is checked too, so arrays or pointers over generic types
 					// also count as generic instances.
-					if (argument.v || argument.IsGenericInstance) {
+					if (argument != null && (argument.v || argument.IsGenericInstance)) {
 						return true;
 					}
 				}
