@@ -192,8 +192,7 @@ namespace GaltaVan.NetMemProfiler
             this.webDevVersion = other.webDevVersion;
             this.site = other.site;
             this.connectAction = other.connectAction;
-            // A null source ConnectStartInfo leaves the target's current ConnectStartInfo in place
-            // rather than clearing it.
+            // A null source ConnectStartInfo clears the target's current ConnectStartInfo.
             if( other.connectStartInfo != null )
             {
                 ProcessStartInfo otherConnectStartInfo = other.connectStartInfo;
@@ -234,6 +233,8 @@ namespace GaltaVan.NetMemProfiler
                 this.connectStartInfo.StandardOutputEncoding = otherConnectStartInfo.StandardOutputEncoding;
                 this.connectStartInfo.UserName = otherConnectStartInfo.UserName;
             }
+            else
+                this.connectStartInfo = null;
 
             this.requestUrl = other.requestUrl;
             this.silverlightStartType = other.silverlightStartType;
