@@ -252,7 +252,7 @@ namespace GaltaVan.Profiler.Memory {
 		/// The default options when retrieving references. This is also the normal options to use when 
 		/// retrieving references.
 		/// </summary>
-		Default = IncludeAdditional | IncludeOther,
+		Default = IncludeHidden | IncludeAdditional,
 
 
 		/// <summary>
