@@ -194,6 +194,12 @@ namespace GaltaVan.Profiler.Remote
                 data.PeakSnapshotChangeCount = this.PeakSnapshotChangeCount;
             }
 
+            if (this.PerfCountersChangeCount > knownChangeCount)
+            {
+                data.CollectedPerfCounters = this.CollectedPerfCounters;
+                data.PerfCountersChangeCount = this.PerfCountersChangeCount;
+            }
+
             if (this.StreamsInfo != null)
             {
                 // When streams exist, a filtered object is always attached, even if all its lists
