@@ -220,6 +220,7 @@ namespace Graph
 
         public void TakeSnapshot()
         {
+            ApplyPendingSettings();
             TakeSnapshotCore(true, null, null);
         }
 
