@@ -163,7 +163,7 @@ public class ManagedType : doj {
     public override bool HasUnresolvedDependencies {
         get {
             foreach (doj argument in GenericArguments) {
-                if (argument.V || argument.HasUnresolvedDependencies) {
+                if (argument == null || argument.V || argument.HasUnresolvedDependencies) {
                     return true;
                 }
             }
