@@ -130,8 +130,9 @@ public partial class MemoryInfoCollector {
                 return region;
             }
             {
-                ulong size = Math.Min(activeRegionsEnd, region.GetBaseAddress() + region.GetRegionSize()) - address;
-                return new MemoryRegion(region.GetProcess(), region.GetRegion(), address, size, region.GetTag(), region.IsFlagged());
+                ulong start = Math.Max(address, region.GetBaseAddress());
+                ulong size = Math.Min(activeRegionsEnd, region.GetBaseAddress() + region.GetRegionSize()) - start;
+                return new MemoryRegion(region.GetProcess(), region.GetRegion(), start, size, region.GetTag(), region.IsFlagged());
             }
         }
         return null;
@@ -358,7 +359,7 @@ public partial class MemoryInfoCollector {
                 partEnd = Math.Min(workingSetEnd, regionStart);
             } else if (regionStart < workingSetStart) {
                 partStart = regionStart;
-                partEnd = Math.Min(regionEnd, workingSetStart);
+                partEnd = Math.Min(Math.Min(regionEnd, workingSetStart), end);
             } else {
                 partStart = workingSetStart;
                 partEnd = Math.Min(workingSetEnd, regionEnd);
