@@ -85,6 +85,7 @@ public sealed class Snapshot : INotifyPropertyChanged {
         reportedInstancesCount = source.reportedInstancesCount;
         maxInstanceId = source.maxInstanceId;
         minInstanceId = source.minInstanceId;
+        maxDuplicatesDepth = source.maxDuplicatesDepth;
     }
     /// <summary>
     /// Only used for Empty; it has no environment, so raising PropertyChanged on it would fail,
