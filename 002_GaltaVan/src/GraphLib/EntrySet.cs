@@ -104,9 +104,10 @@ namespace GraphLib {
 			{
 			get
 				{
-				// This relies on C without calling Y(), so a stale count is possible here. If the
+				// Y() is called first so that C is current here. If the
 				// one member is owned elsewhere, or C is not 1, the empty value InstanceKey.t is
 				// returned.
+				Y();
 				if (C == 1)
 				  foreach(InstanceKey _ in anb)
 				    { var c = this.n[_];
