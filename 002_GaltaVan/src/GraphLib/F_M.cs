@@ -91,31 +91,42 @@ namespace GraphLib
 
                     // The bitmap here is sized from the raw key count, but the value blocks below
                     // are sized from the maximum instance id.
-                    m_Keys = new BitArray(m_Log.GetRawKeyCount() + 1 - 1 /*DeserializeIdOffset*/);
+                    BitArray keys = new BitArray(m_Log.GetRawKeyCount() + 1 - 1 /*DeserializeIdOffset*/);
                     uint maxInstanceId = m_Log.GetMaxInstanceId() + 1 - 1 /*DeserializeIdOffset */;
-                    m_ValueBlocks = new TValue[(maxInstanceId + ValueBlockSize - 1) >> 16][];
-                    // Convert the existing dictionary to an array.
+                    TValue[][] valueBlocks = new TValue[(maxInstanceId + ValueBlockSize - 1) >> 16][];
+                    bool known = true;
+                    // Convert the existing dictionary to an array, when the log knows every key.
                     foreach (KeyValuePair<uint, TValue> item in m_Values)
                     {
                         // Entries are placed by their instance index, not by id. Index 0 means "no
                         // instance", so the slot used is index - 1.
                         int instanceIndex = m_Log.GetInstanceIndex( item.Key ); 
+                        if (instanceIndex == 0)
+                        {
+                            known = false;
+                            break;
+                        }
                         int index = instanceIndex - 1 /*DeserializeIdOffset*/ ;
-                        m_Keys[index] = true;
+                        keys[index] = true;
 
-                        TValue[] valueBlock = m_ValueBlocks[index >> 16];
+                        TValue[] valueBlock = valueBlocks[index >> 16];
                         if(valueBlock == null)
                         {
                             valueBlock = new TValue[ValueBlockSize];
-                            m_ValueBlocks[index >> 16] = valueBlock;
+                            valueBlocks[index >> 16] = valueBlock;
                         }
                         valueBlock[index & 0xffff] = item.Value;
                     }
 
-                    // The count has to be taken before m_Values is dropped. In array mode, Count
-                    // reads m_Count.
-                    m_Count = m_Values.Count;
-                    m_Values = null;
+                    if (known)
+                    {
+                        m_Keys = keys;
+                        m_ValueBlocks = valueBlocks;
+                        // The count has to be taken before m_Values is dropped. In array mode, Count
+                        // reads m_Count.
+                        m_Count = m_Values.Count;
+                        m_Values = null;
+                    }
                 }
                 finally
                 {
