@@ -1005,6 +1005,7 @@ namespace GraphLib
             writer = other.writer;
             reader = other.reader;
             baseType = other.baseType;
+            enclosing = other.enclosing;
             if (other.members != null)
             {
                 members = other.members;
@@ -1747,7 +1748,7 @@ namespace GraphLib
             {
                 foreach (ManagedType argument in GenericArguments)
                 {
-                    if (argument.IsGenericParameter || argument.IsConstructed)
+                    if (argument != null && (argument.IsGenericParameter || argument.IsConstructed))
                     {
                         return true;
                     }
