@@ -22,7 +22,7 @@ namespace GraphLib
             groupNodes = new Dictionary<NodeKey, GroupNode<TNode>>();
 
             // The root is added at level 0 with both start and end bounds set to 0.
-            if (!root.Equals(default(TNode)))
+            if (!EqualityComparer<TNode>.Default.Equals(root, default(TNode)))
             {
                 AddNodeAtLevel(root, NodeFlags.k, 0, out rootNode);
                 flags = NodeFlags.k;
