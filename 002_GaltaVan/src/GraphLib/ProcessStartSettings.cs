@@ -185,6 +185,8 @@ namespace GraphLib
 	            m_ConnectStartInfo.StandardOutputEncoding = startInfo.StandardOutputEncoding;
 	            m_ConnectStartInfo.UserName = startInfo.UserName;
 	        }
+	        else
+	            m_ConnectStartInfo = null;
 	        m_RequestUrl = other.m_RequestUrl;
             m_SilverlightStartType = other.m_SilverlightStartType;
 			m_ProcessId = other.m_ProcessId;
