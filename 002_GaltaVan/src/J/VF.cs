@@ -334,7 +334,9 @@ namespace J {
 					// Records per process whether its latest snapshot was of kind xs.w.
 					// L(processId) reports this flag, and h(processId) clears it while the state
 					// is ii.K.
-					this.k[session.p().a_] = kind == xs.w;
+					lock(this.xH()) {
+						this.k[session.p().a_] = kind == xs.w;
+					}
 
 					if(compare) {
 						collected = result.t();
@@ -503,7 +505,7 @@ namespace J {
 				bool hasPeak = false;
 				foreach(Ve v in sessions) {
 					sw collected = this.FindSession(v);
-					if(collected.Sw() && v.ad_ != null && !v.ac_) {
+					if(collected != null && collected.Sw() && v.ad_ != null && !v.ac_) {
 						hasPeak = true;
 					}
 				}
@@ -551,6 +553,9 @@ namespace J {
 		private bool CollectPeakSnapshot(Ve item, bool compare, rM progress) {
 			ig snapshot = null;
 			sw session = this.FindSession(item);
+			if(session == null) {
+				return false;
+			}
 			session.t(progress);
 			if(base.A != null) {
 				base.A.x(session.p().a_);
