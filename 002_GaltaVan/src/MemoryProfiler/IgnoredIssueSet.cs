@@ -231,13 +231,20 @@ namespace MemoryProfiler
         {
             Guard.y(other, "other");
 
+            List<IgnoreRule> rules;
+            lock (other.SyncRoot) {
+                rules=new List<IgnoreRule>(other);
+            }
             lock (SyncRoot) {
                 suppressNotify=true;
-                issueGroups.Clear();
-                count=0;
-                foreach (IgnoreRule i in other)
-                    Add(i);
-                suppressNotify=false;
+                try {
+                    issueGroups.Clear();
+                    count=0;
+                    foreach (IgnoreRule i in rules)
+                        Add(i);
+                } finally {
+                    suppressNotify=false;
+                }
             }
             OnChanged();
         }
@@ -245,7 +252,9 @@ namespace MemoryProfiler
         public IgnoredIssueSet Duplicate()
         {
             IgnoredIssueSet other=new IgnoredIssueSet();
-            other.AddRange(this);
+            lock (syncLock) {
+                other.AddRange(this);
+            }
             return other;
         }
 
