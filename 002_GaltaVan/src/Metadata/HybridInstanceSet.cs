@@ -42,7 +42,7 @@ namespace Metadata {
                 storageSession.G();
             }
         }
-        public void AddIds(System.Collections.Generic.IEnumerable<InstanceId> instances) {
+        public void RemoveRange(System.Collections.Generic.IEnumerable<InstanceId> instances) {
             storageSession.s(version);
             try {
                 foreach (InstanceId instance in instances) {
