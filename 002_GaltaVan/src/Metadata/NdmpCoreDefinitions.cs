@@ -12,7 +12,7 @@ namespace Metadata
         private ManagedType declaringType;
         private ManagedType elementType;
         private int rank;
-        private ItemCollection<TypeDefinition> nestedTypes;
+        private ItemCollection<TypeDefinition> nestedTypes = new ItemCollection<TypeDefinition>();
         private ReadOnlyCollection<FieldDefinition> fields = GaltaVan.Internal.Collections.ArrayUtilities<FieldDefinition>.EmptyCollection;
         private ReadOnlyCollection<MethodDefinition> methods = GaltaVan.Internal.Collections.ArrayUtilities<MethodDefinition>.EmptyCollection;
         private ReadOnlyCollection<ManagedType> genericArguments = GaltaVan.Internal.Collections.ArrayUtilities<ManagedType>.EmptyCollection;
@@ -278,7 +278,7 @@ namespace Metadata
         public override bool IsModuleType {
             get {
                 foreach (ManagedType argument in GenericArguments) {
-                    if (argument.IsGenericInstance || argument.IsModuleType)
+                    if (argument != null && (argument.IsGenericInstance || argument.IsModuleType))
                         return true;
                 }
 
