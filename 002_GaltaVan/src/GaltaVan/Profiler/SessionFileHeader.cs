@@ -388,8 +388,8 @@ namespace GaltaVan.Profiler
                     CallStacksEnabled = callStacksEnabled,
                     Flags = (int)flags,
                     HasInstanceAddress = hasInstanceAddress,
-                    AbsoluteProjectPath = null,
-                    RelativeProjectPath = null,
+                    AbsoluteProjectPath = absoluteProjectPath,
+                    RelativeProjectPath = relativeProjectPath,
                 };
             }
         }
