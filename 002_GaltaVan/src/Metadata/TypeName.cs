@@ -484,7 +484,7 @@ namespace Metadata
 					{
 						if (suffix != '[')
 						{
-							continue;
+							TypeName.ThrowInvalidTypeName(text);
 						}
 						position = TypeName.ParseArrayRank(text, position, end - position, out arrayRank);
 						result = new TypeName(current, ElementKind.g, arrayRank);
