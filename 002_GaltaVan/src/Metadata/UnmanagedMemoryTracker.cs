@@ -234,8 +234,8 @@ public class UnmanagedMemoryTracker : IDisposable {
     /// <param name="start"> The base address for the region for which ownership information is desired. </param>
     /// <param name="end"> Endpoint + 1 of the range of memory</param>
     /// <returns>
-    /// MemoryRegion object which identifies the block containing the requested blocks.  The returned block starts at the
-    /// starting address.  Null if the block is not found.
+    /// MemoryRegion object which identifies the block containing the requested blocks.  The returned block starts no earlier
+    /// than the starting address.  Null if the block is not found.
     /// </returns>
     private
         MemoryRegion
@@ -263,11 +263,11 @@ public class UnmanagedMemoryTracker : IDisposable {
                 owner = activeRegions[0];
             }
             // The stored region is returned as is only when it matches the queried span exactly.
-            // Otherwise a clipped copy is made, starting at start and ending at the earlier of
-            // activeEnd and the owner's end.
+            // Otherwise a clipped copy is made, starting at the later of start and the owner's
+            // start and ending at the earlier of activeEnd and the owner's end.
             if (owner.GetStart() == start && ((owner.GetStart() + owner.GetSize()) == activeEnd))
                 return owner;
-            else return new MemoryRegion(owner.GetSource(), owner.GetKind(), start, Math.Min(activeEnd, (owner.GetStart() + owner.GetSize())) - start, owner.GetTag(), owner.IsSynthetic());
+            else return new MemoryRegion(owner.GetSource(), owner.GetKind(), Math.Max(start, owner.GetStart()), Math.Min(activeEnd, (owner.GetStart() + owner.GetSize())) - Math.Max(start, owner.GetStart()), owner.GetTag(), owner.IsSynthetic());
         }
         return null;
     }
@@ -824,8 +824,8 @@ public class UnmanagedMemoryTracker : IDisposable {
         ExtraInfo
         Stats {
         get {
-            // Reading Stats triggers the full address-space walk, but not InitWorkingSet. If this
-            // runs first, the split uses an unloaded working set.
+            // Reading Stats loads the working set and triggers the full address-space walk.
+            InitWorkingSet();
             InitCommittedRegions();
             return stats;
         }
@@ -1104,7 +1104,7 @@ public class UnmanagedMemoryTracker : IDisposable {
                 committedRegions[s];
             ulong next;
             for (ulong address = region.GetStart(); address < region.GetEnd(); address = next) {
-                if (address >= range.endAddress) {
+                while (address >= range.endAddress) {
                     // Assumes the ranges reach maxAddress, and that region ends never exceed that
                     // last range's end.
                     range = ranges[++n];
