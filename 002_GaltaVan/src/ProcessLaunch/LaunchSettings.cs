@@ -711,6 +711,8 @@ namespace ProcessLaunch
 				this.connectStartInfo.StandardOutputEncoding = psi.StandardOutputEncoding;
 				this.connectStartInfo.UserName = psi.UserName;
 			}
+			else
+				this.connectStartInfo = null;
 			this.requestUrl = other.requestUrl;
 			this.silverlightStartType = other.silverlightStartType;
 			this.processId = other.processId;
@@ -719,6 +721,9 @@ namespace ProcessLaunch
 			this.useDumpFile = other.useDumpFile;
 			this.attachType = other.attachType;
 			this.winStoreApp = other.winStoreApp;
+			this.allowedProcesses = other.allowedProcesses;
+			this.allowedAppPoolNames = other.allowedAppPoolNames;
+			this.extraOptions = other.extraOptions;
 			return true;
 		}
 
