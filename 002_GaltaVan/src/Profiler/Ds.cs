@@ -979,8 +979,8 @@ namespace Profiler
         TKey id;
         int minDepth;
         int maxDepth;
-        TrackedList<GraphItem<TKey>> children;
-        TrackedList<GraphItem<TKey>> parents;
+        TrackedList<GraphItem<TKey>> children = new TrackedList<GraphItem<TKey>>(new List<GraphItem<TKey>>());
+        TrackedList<GraphItem<TKey>> parents = new TrackedList<GraphItem<TKey>>(new List<GraphItem<TKey>>());
         bool pending;
 
         public TKey Id
