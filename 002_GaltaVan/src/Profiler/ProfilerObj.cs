@@ -595,10 +595,12 @@ namespace Profiler {
                     session = new ug(this, sessionInfo);
                     li launcher = null;
                     // If several launch entries match the process id, the last matching one wins.
-                    foreach (JJ launch in this.vf) {
-                        GaltaVan.Diagnostics.ProcessInfo launched = launch.p.u();
-                        if (launched != null && launched.C == processId) {
-                            launcher = launch.p;
+                    lock (this.vf) {
+                        foreach (JJ launch in this.vf) {
+                            GaltaVan.Diagnostics.ProcessInfo launched = launch.p.u();
+                            if (launched != null && launched.C == processId) {
+                                launcher = launch.p;
+                            }
                         }
                     }
                     process = new pp(session, info, launcher, data);
