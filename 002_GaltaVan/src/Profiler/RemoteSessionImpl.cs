@@ -27,16 +27,18 @@ namespace Profiler {
 
                 isGeneratingUploadData = true;
 
-                eventCopy = events;
+                eventCopy = complete ? events : null;
                 // Create new event list
-                events = new List<SyncItem>();
+                if (complete) {
+                    events = new List<SyncItem>();
+                }
             }
 
             try {
                 GaltaVan.Profiler.Remote.SessionSyncStreamsInfo uploadSyncStreams = null;
                 SyncStreams uploadStackRepository = null;
-                // Events are processed only for a complete upload; otherwise the taken events are
-                // dropped and only state and position are sent.
+                // Events are processed only for a complete upload; otherwise the pending events
+                // stay queued and only state and position are sent.
                 if (complete) {
                     var info=ProcessNewEvents(eventCopy, status == SessionState.Stopped, SessionContext.Default);
                     uploadSyncStreams = info.SyncData;
