@@ -29,13 +29,27 @@ namespace Profiler
 		}
 
 		/// <summary>
-		/// The result of HasSameValuesAs is discarded, so no values are copied from settings and
-		/// the copy holds only defaults. The filter built from targetApplications is not used.
+		/// Every stored value is copied from settings over the registered defaults. The filter
+		/// built from targetApplications is not used.
 		/// </summary>
 		internal SessionSettings(SessionSettings settings, string[] targetApplications)
 		{
 			this.InitializeDefaults();
 			this.HasSameValuesAs(settings);
+			foreach(string key in new string[]{
+				"EnableDelayedObjectCleanup", "EnableRootIdentification", "CollectRealTime",
+				"MaxCollectedMemory", "MaxUncollectedMemory", "EnableDisposeTracker", "DisableInlining",
+				"EnableResourceTracker", "HookAllUnmanagedFunctions", "UseCodeInjection",
+				"EnableNativeProfiling", "InstanceTracking", "TrackHeapUtilization", "SessionEndAction",
+				"AutosaveFolder", "AutosaveFilePattern", "MemoryLeakAction", "EnableLowTrust2",
+				"CollectFullSnapshot", "StartUI", "StopSession", "HaltThread", "EnableAllocationCallStacks",
+				"AutomaticallySaveSnapShots", "IncludeInstanceData", "MaxTriggeredSnapShots",
+				"SelectSaveSnapShots", "LoadSymbols", "AutoCollectSnapshots", "AutoCollectInterval",
+				"AutoCollectStopCount", "AutoStopSession", "TrackPeakMemory", "PeakMemoryTreshold",
+				"AppDomainThreadTracking"})
+			{
+				this.settings[key] = settings.settings[key];
+			}
 
 			if(targetApplications != null && targetApplications.Length > 0)
 			{
@@ -572,8 +586,7 @@ namespace Profiler
 
 		#pragma warning disable 1744
 		/// <summary>
-		/// Shares the copy constructor with Copy, so a clone holds defaults and does not reproduce
-		/// this instance's values.
+		/// Shares the copy constructor with Copy, so a clone reproduces this instance's values.
 		/// </summary>
 		object ICloneable.Clone()
 		{
