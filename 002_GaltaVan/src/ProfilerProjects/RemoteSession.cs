@@ -41,7 +41,8 @@ namespace ProfilerProjects {
                     throw new InvalidOperationException("Session sync upload data is already being generated.");
                 this.generatingSyncEvents = true;
                 sessionParameterCopy = this.sessionParameters;
-                this.sessionParameters = new List<EK>();
+                if (lastThread)
+                    this.sessionParameters = new List<EK>();
             }
 
             try
@@ -68,7 +69,7 @@ namespace ProfilerProjects {
                     peakOffset = this.YR();
                     upload = v(syncData, peakOffset, this.offset);
                     if (syncData != null)
-                        this.accumSessionBlob = this.accumSessionBlob.Merge(syncData);
+                        this.accumSessionBlob = this.accumSessionBlob == null ? syncData : this.accumSessionBlob.Merge(syncData);
                 }
                 this.S.v(new xv(upload, snapshot, null));
 
@@ -108,8 +109,11 @@ namespace ProfilerProjects {
 
         protected override void OnDataAdded(EK obj, xM generationType)
         {
-            // Added without the lock; the swap in NotifySessionSyncThread holds it.
-            this.sessionParameters.Add(obj);
+            // Added under the same lock that the swap in NotifySessionSyncThread holds.
+            lock (this.hp())
+            {
+                this.sessionParameters.Add(obj);
+            }
         }
 
         protected override void OnDataChanged(Os oldSessionBlob, Os newSessionBlob, xM generationType)
