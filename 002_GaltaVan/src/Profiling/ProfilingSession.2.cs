@@ -1087,7 +1087,7 @@ namespace Profiling
 					ProcessInfoBuilder builder = null;
 					ProcessRun run = null;
 
-					foreach (ProcessEntry entry in this.sessionProcesses)
+					foreach (ProcessEntry entry in entries)
 					{
 						ProcessInfo runProcess = entry.Run.GetProcessInfo();
 						ProfileProcessInfo info = entry.Info;
@@ -1148,7 +1148,7 @@ namespace Profiling
 					ProcessSession session = this.FindProcessSession(target);
 					// Nothing starts, and no finishing events are raised, unless at least one
 					// target has an uncollected peak.
-					if (session.CanCollectPeak() && target.PeakSnapshot != null && !target.IsCollected)
+					if (session != null && session.CanCollectPeak() && target.PeakSnapshot != null && !target.IsCollected)
 					{
 						hasPendingPeak = true;
 					}
@@ -1188,6 +1188,10 @@ namespace Profiling
 		{
 			SnapshotResult result = null;
 			ProcessSession session = this.FindProcessSession(target);
+			if (session == null)
+			{
+				return false;
+			}
 			session.BeginCollect(monitor, false);
 			ProcessInfo processInfo = session.GetProcessInfo();
 			if (base.Executer != null && processInfo != null)
