@@ -174,7 +174,7 @@ namespace Profiling
 			this.kind = SnapshotKind.Default;
 			// This must stay in step with the "u" format written by ToSnapshotHeader. Invariant
 			// culture keeps the round trip independent of the machine's locale.
-			this.time = DateTime.Parse(serializedInfo.SnapshotTime, System.Globalization.CultureInfo.InvariantCulture);
+			this.time = DateTime.Parse(serializedInfo.SnapshotTime, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
 
 			// Files at version 1280 or later keep one header per process. Older files keep a
 			// single process's figures directly in the snapshot header, so they are rebuilt below
