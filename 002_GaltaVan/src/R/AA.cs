@@ -36,29 +36,36 @@ namespace R
         internal void L(uint id, AH value, bool unique)
         {
             // The first insert that reaches the threshold moves every hashed entry into the paged
-            // layout, after which the dictionary is no longer used.
+            // layout when the map knows every id, after which the dictionary is no longer used.
             if (this.u == null && this.bpt.Count >= this.K)
             {
                 this.bpw.yj(this.bpy);
                 try
                 {
-                    this.u = new BitArray(this.w.KW());
+                    BitArray bits = new BitArray(this.w.KW());
                     uint size = this.w.N();
-                    this.bpu = new AH[(size + 65535) >> 16][];
+                    AH[][] pages = new AH[(size + 65535) >> 16][];
+                    bool known = true;
                     foreach (KeyValuePair<uint, AH> pair in this.bpt)
                     {
                         // Positions from the map are 1-based, with 0 meaning the id is unknown, so
                         // one is subtracted to get the slot.
                         int index = this.w.OG(pair.Key) - 1;
-                        this.u[index] = true;
-                        AH[] page = this.bpu[index >> 16];
+                        if (index < 0) { known = false; break; }
+                        bits[index] = true;
+                        AH[] page = pages[index >> 16];
                         // Pages are allocated lazily, so sparse ids only cost the pages they
                         // touch.
-                        if (page == null) { page = new AH[65536]; this.bpu[index >> 16] = page; }
+                        if (page == null) { page = new AH[65536]; pages[index >> 16] = page; }
                         page[index & 65535] = pair.Value;
                     }
-                    this.bpv = this.bpt.Count;
-                    this.bpt = null;
+                    if (known)
+                    {
+                        this.u = bits;
+                        this.bpu = pages;
+                        this.bpv = this.bpt.Count;
+                        this.bpt = null;
+                    }
                 }
                 finally { this.bpw.mZ(); }
             }
