@@ -518,8 +518,9 @@ namespace R
                     // For example, an allocation at 0x1000 with size 0x3000, from = 0x2000 and
                     // simultaneousAddressEnd = 0x5000 gives min(0x5000, 0x4000) - 0x2000 = 0x2000
                     // bytes.
-                    ulong size = (Math.Min(simultaneousAddressEnd, alloc.Start + alloc.Size)) - from;
-                    return new MemoryRegion(alloc.Type, alloc.Category, from, size, alloc.CategoryDetails, alloc.IsKnownWorkingSet);
+                    ulong start = Math.Max(from, alloc.Start);
+                    ulong size = (Math.Min(simultaneousAddressEnd, alloc.Start + alloc.Size)) - start;
+                    return new MemoryRegion(alloc.Type, alloc.Category, start, size, alloc.CategoryDetails, alloc.IsKnownWorkingSet);
                 }
             }
             else
@@ -840,7 +841,7 @@ namespace R
                 else if (regionStart < workingSetStart)
                 {
                     subAddress = regionStart;
-                    subAddressEnd = Math.Min(regionEnd, workingSetStart);
+                    subAddressEnd = Math.Min(Math.Min(regionEnd, workingSetStart), endAddress);
                 }
                 else
                 {
