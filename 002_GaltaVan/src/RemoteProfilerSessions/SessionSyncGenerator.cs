@@ -47,11 +47,12 @@ namespace RemoteProfilerSessions
                 if (uploadInProgress)
                     throw new InvalidOperationException("Session sync upload data is already being generated.");
 
-                // The sample list is swapped for a fresh one under the write lock, so samples
-                // recorded while this upload runs go to the next segment.
+                // When stream info is generated, the sample list is swapped for a fresh one under the
+                // write lock, so samples recorded while this upload runs go to the next segment.
                 uploadInProgress = true;
                 readSamples = nextSamples!;
-                nextSamples = new List<TransientSampleInternal>();
+                if (generateStreamsInfo)
+                    nextSamples = new List<TransientSampleInternal>();
             }
 
             try
