@@ -280,8 +280,9 @@ namespace g {
 					return region;
 				}
 				else {
-					ulong size = (Math.Min(this.nextMapAddress, (region.T() + region.Y())) - beginRegion);
-					return new giU(region.c(), region.V(), beginRegion, size, region.U(), region.Q());
+					ulong start = Math.Max(beginRegion, region.T());
+					ulong size = (Math.Min(this.nextMapAddress, (region.T() + region.Y())) - start);
+					return new giU(region.c(), region.V(), start, size, region.U(), region.Q());
 				}
 				
 			}
@@ -713,7 +714,7 @@ namespace g {
 			foreach (giU memRegion in this.committedRegions) {
 				ulong next;
 				for (ulong current = memRegion.T(); (current < memRegion.i()); current = next) {
-					if ((current >= wsNode.End)) {
+					while ((current >= wsNode.End)) {
 						wsNode = wsNodes[++wsNodesIndex];
 					}
 					
@@ -899,6 +900,7 @@ namespace g {
 		/// </summary>
 		public gix W {
 			get {
+				this.InitWorkingSet();
 				this.InitCommittedRegions();
 				return this.statistics;
 			}
