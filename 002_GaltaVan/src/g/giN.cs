@@ -94,9 +94,10 @@ namespace g
         internal void T(giN t)
         {
             // Data is copied into this instance so that references already pointing at it see the
-            // full type. The id and the nesting type are kept. Member data is taken only if the
+            // full type. The id is kept. Member data is taken only if the
             // source has any.
             this.definition = t.definition;
+            this.nestingType = t.nestingType;
             this.location = t.location;
             this.typeName = t.typeName;
             this.baseType = t.baseType;
