@@ -53,11 +53,13 @@ namespace g
             this.C = owner;
             this.byv = new jU(reader, format_version);
             // Files before version 1024 store the older record layout. It is read and discarded so
-            // the reader stays aligned, which leaves byw and k unset on this path.
+            // the reader stays aligned, and byw and k start empty on this path.
             if (format_version < 1024)
             {
                 this.K(reader, format_version);
                 reader.T();
+                this.byw = new wj(0);
+                this.k = new wx(0);
             }
             else
             {
