@@ -225,6 +225,9 @@ namespace App {
             if (origin == SeekOrigin.Begin) {
                 return inner.Seek(baseOffset + offset, origin) - baseOffset;
             }
+            if (origin == SeekOrigin.End && length != null) {
+                return inner.Seek(baseOffset + length.Value + offset, SeekOrigin.Begin) - baseOffset;
+            }
             return inner.Seek(offset, origin) - baseOffset;
         }
         public override void SetLength(long value) {
