@@ -78,6 +78,7 @@ namespace GaltaVan.Profiler
             this.m_reportedInstanceCount = other.m_reportedInstanceCount;
             this.m_maxInstanceId = other.m_maxInstanceId;
             this.m_minInstanceId = other.m_minInstanceId;
+            this.m_maxDuplicatesDepth = other.m_maxDuplicatesDepth;
         }
 
         private SnapshotHeader()
