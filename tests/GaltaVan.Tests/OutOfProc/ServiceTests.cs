@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Threading;
 
 using A;
@@ -117,6 +118,11 @@ namespace GaltaVan.Tests.OutOfProc
 
 			// An unknown id is refused: the service returns false and UpdateCommandResult.None for it.
 			Assert.False(handler.IsCommandEnabled(new CommandID(CommandSet, 0x7FFF)));
+
+			// A command query that throws on the main thread (the service's TryInvokeNonBlocking)
+			// reaches the service's thread instead of leaving it waiting.
+			var failed = Assert.Throws<AggregateException>(() => Task.Run(() => this.mainThreadInvoker.TryInvokeNonBlocking(() => throw new InvalidOperationException())).Wait(TimeSpan.FromSeconds(10)));
+			Assert.IsType<InvalidOperationException>(failed.InnerException);
 		}
 
 		[Fact]
