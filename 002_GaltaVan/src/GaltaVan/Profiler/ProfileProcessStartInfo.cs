@@ -595,6 +595,8 @@ namespace GaltaVan.Profiler
                 connectStartInfo.StandardOutputEncoding = otherConnectStartInfo.StandardOutputEncoding;
                 connectStartInfo.UserName = otherConnectStartInfo.UserName;
             }
+            else
+                connectStartInfo = null;
             requestUrl = other.requestUrl;
 
             silverlightStartType = other.silverlightStartType;
