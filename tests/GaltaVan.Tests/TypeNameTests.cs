@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using GaltaVan.Metadata;
 using GaltaVan.Metadata.Managed;
 using Xunit;
@@ -33,6 +34,9 @@ namespace GaltaVan.Tests
 			// Unbalanced brackets fail before anything else is parsed.
 			Assert.Throws<ArgumentException>(() => TypeName.Parse("Sample.List`1[[System.Int32]"));
 			Assert.Throws<ArgumentException>(() => TypeName.Parse("Sample.Widget]"));
+			// Text after a suffix is refused rather than parsed forever.
+			var afterArray = Assert.Throws<AggregateException>(() => Task.Run(() => TypeName.Parse("System.Int32[]x")).Wait(TimeSpan.FromSeconds(10)));
+			Assert.IsType<ArgumentException>(afterArray.InnerException);
 		}
 
 		[Fact]

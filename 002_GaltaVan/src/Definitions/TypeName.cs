@@ -413,6 +413,7 @@ namespace Metadata
                         result = new TypeName(current, CorElementType.ARRAY, arrayRank);
                         break;
                     default:
+                        ThrowInvalidTypeName(text);
                         break;
                 }
             }
