@@ -94,9 +94,9 @@ namespace GaltaVan.Profiler.Remote.Server
         }
 
         /// <summary>
-        /// Packages pending snapshot changes and sends them to the client. The pending list is
-        /// swapped for a fresh one under the sync lock, so snapshots reported during packaging go
-        /// to the next package. Only one package may be built at a time; a second call throws
+        /// Packages pending snapshot changes and sends them to the client. For a full sync the
+        /// pending list is swapped for a fresh one under the sync lock, so snapshots reported
+        /// during packaging go to the next package; otherwise they stay pending. Only one package may be built at a time; a second call throws
         /// instead of waiting.
         /// </summary>
         private void UpdateClientSessionSync(bool full)
@@ -108,8 +108,9 @@ namespace GaltaVan.Profiler.Remote.Server
                     throw new InvalidOperationException("Session sync upload data is already being generated.");
 
                 newDataThreadActive = true;
-                changeList = currentPerThreadData;
-                currentPerThreadData = new List<SnapshotResult>();
+                changeList = full ? currentPerThreadData : null;
+                if (full)
+                    currentPerThreadData = new List<SnapshotResult>();
             }
 
             try
