@@ -78,6 +78,12 @@ namespace GaltaVan.Tests
 				Assert.Equal(ProfilerStopReason.Normal, engine.StopReason);
 				Assert.Equal(new string[] { "#1", "#2 Peak" }, snapshots.Added.ConvertAll(added => added.Name).ToArray());
 				Assert.True(ExitsBefore(process.Info.Id, DateTime.UtcNow + Long));
+
+				// A peak collection that comes after the close, when the process has no session
+				// any more, collects nothing.
+				engine.Close();
+				engine.CollectPeakSnapshots(true, new ProfiledProcess[] { process }, TaskProgress.None);
+				Assert.Equal(2, snapshots.Added.Count);
 			}
 		}
 

@@ -388,6 +388,9 @@ namespace GaltaVan.Profiler {
 		/// </summary>
 		private bool CollectProcessPeakSnapshot(ProfiledProcess process, bool isPeak, TaskProgress progress) {
 			ProfilerSessionProcess sessionProcess = this.FindSessionProcess(process);
+			if (sessionProcess == null) {
+				return false;
+			}
 			SnapshotResult result = new SnapshotResult(process.SessionProcessId, process.Info.Name, SnapshotCollection.Peak);
 			bool collected = false;
 			try {

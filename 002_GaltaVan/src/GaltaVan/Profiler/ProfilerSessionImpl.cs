@@ -543,7 +543,7 @@ namespace GaltaVan.Profiler {
 				ProfilerSessionProcess sessionProcess;
 				foreach (ProfiledProcess process in processes) {
 					sessionProcess = FindSessionProcess(process);
-					if (sessionProcess.IsProfilingStarted() && process.Runtime != null && !process.IsDetached) {
+					if (sessionProcess != null && sessionProcess.IsProfilingStarted() && process.Runtime != null && !process.IsDetached) {
 						hasProfiledProcess = true;
 					}
 				}
