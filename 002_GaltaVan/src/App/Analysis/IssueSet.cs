@@ -139,9 +139,17 @@ namespace App.Analysis
 
         public void Add(IssueEntry item)
         {
-            Guard.NotNull(item, nameof(item));
             // Changed is raised outside the lock so handlers that read the set, or run on another
             // thread, do not run while it is held.
+            if (this.AddEntry(item))
+            {
+                this.RaiseChanged();
+            }
+        }
+
+        private bool AddEntry(IssueEntry item)
+        {
+            Guard.NotNull(item, nameof(item));
             bool flag = false;
             object lockObject = this.syncRoot;
             lock (lockObject)
@@ -160,25 +168,28 @@ namespace App.Analysis
                     flag = true;
                 }
             }
-
-            if (flag)
-            {
-                this.RaiseChanged();
-            }
+            return flag;
         }
 
         public void AddRange(System.Collections.Generic.ICollection<IssueEntry> items)
         {
             Guard.NotNull(items, nameof(items));
-            // The lock is re-entrant, so each nested Add takes it again; holding it here keeps the
-            // range insertion atomic for other threads. Changed still fires once per newly added
-            // entry.
+            // Holding the lock keeps the range insertion atomic for other threads. Changed fires
+            // once per newly added entry, after the lock is released.
+            int added = 0;
             lock (this.syncRoot)
             {
                 foreach (IssueEntry item in items)
                 {
-                    this.Add(item);
+                    if (this.AddEntry(item))
+                    {
+                        added++;
+                    }
                 }
+            }
+            for (int i = 0; i < added; i++)
+            {
+                this.RaiseChanged();
             }
         }
 
@@ -283,20 +294,27 @@ namespace App.Analysis
         public void ReplaceWith(IgnoredIssueCollection other)
         {
             Guard.NotNull(other, nameof(other));
+            List<IssueEntry> entries;
+            lock (other.SyncRoot)
+            {
+                entries = new List<IssueEntry>(other);
+            }
             lock (this.syncRoot)
             {
-                // Set and cleared inside the lock; if enumerating other or an Add throws, the flag
-                // stays true and later changes raise no events.
                 this.suppressChanged = true;
-                this.issues.Clear();
-                this.count = 0;
-                // Replacing the set with itself empties it before enumerating, so the result is
-                // empty.
-                foreach (IssueEntry entry in other)
+                try
                 {
-                    this.Add(entry);
+                    this.issues.Clear();
+                    this.count = 0;
+                    foreach (IssueEntry entry in entries)
+                    {
+                        this.Add(entry);
+                    }
                 }
-                this.suppressChanged = false;
+                finally
+                {
+                    this.suppressChanged = false;
+                }
             }
             // One event for the whole replacement, raised even when nothing actually differs.
             this.RaiseChanged();
@@ -308,7 +326,10 @@ namespace App.Analysis
         public IgnoredIssueCollection Duplicate()
         {
             IgnoredIssueCollection copy = new IgnoredIssueCollection();
-            copy.AddRange(this);
+            lock (this.syncRoot)
+            {
+                copy.AddRange(this);
+            }
             return copy;
         }
 
