@@ -116,8 +116,7 @@ namespace Definitions
 
 		/// <summary>
 		/// Fields and methods are taken only when the source has allocated fields, so copying from
-		/// a placeholder keeps any members already attached here; the declaring type is never
-		/// copied.
+		/// a placeholder keeps any members already attached here.
 		/// </summary>
 		internal void CopyFrom(RuntimeType other)
 		{
@@ -125,6 +124,7 @@ namespace Definitions
 			kindInfo = other.kindInfo;
 			layout = other.layout;
 			baseType = other.baseType;
+			declaringType = other.declaringType;
 
 			if (other.fields != null) {
 				fields = other.fields;
