@@ -274,6 +274,7 @@ namespace GraphLib
 
 		public void TakeSnapshot()
 		{
+			this.ApplyPendingRules();
 			this.CollectHeapSnapshot(true, null, null);
 		}
 

@@ -100,6 +100,7 @@ namespace Profiler {
         }
 
         public void TakeSnapshot() {
+            this.ApplyPendingRules();
             this.TakeSnapshotCore(true, null, null);
         }
 
