@@ -99,17 +99,23 @@ namespace GaltaVan.Tests
 		}
 
 		[Fact]
-		public void InstanceTrackingKeepsItsMeaningThroughTheSerializedHeader()
+		public void InstanceTrackingAndProjectPathsKeepTheirMeaningThroughTheSerializedHeader()
 		{
 			// The serialized enum has Full = 0 and None = 2, the runtime one the other way round.
 			string folder = Path.GetTempPath();
 			Serialized.SessionFileHeader serialized = SerializedHeader(folder);
 			serialized.InstanceTracking = Serialized.InstanceTracking.Full;
+			serialized.AbsoluteProjectPath = Path.Combine(folder, "App.prfproj");
+			serialized.RelativeProjectPath = "App.prfproj";
 
 			SessionFileHeader file = new SessionFileHeader(null, serialized, folder);
+			Serialized.SessionFileHeader saved = file.ToFileHeader(folder);
 
 			Assert.Equal(InstanceTracking.Full, file.InstanceTracking);
-			Assert.Equal(Serialized.InstanceTracking.Full, file.ToFileHeader(folder).InstanceTracking);
+			Assert.Equal(Serialized.InstanceTracking.Full, saved.InstanceTracking);
+			// The project the session belongs to is saved again as it was read.
+			Assert.Equal(serialized.AbsoluteProjectPath, saved.AbsoluteProjectPath);
+			Assert.Equal("App.prfproj", saved.RelativeProjectPath);
 		}
 	}
 }
