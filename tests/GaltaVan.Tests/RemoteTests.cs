@@ -95,6 +95,8 @@ namespace GaltaVan.Tests
 				StateInfoChangeCount = 2,
 				PeakSnapshots = new PeakSnapshotInfo[0],
 				PeakSnapshotChangeCount = 6,
+				CollectedPerfCounters = new CollectedPerformanceCountersData(),
+				PerfCountersChangeCount = 7,
 				StreamsInfo = streams
 			};
 
@@ -105,6 +107,8 @@ namespace GaltaVan.Tests
 			Assert.Null(changes.StateInfo);
 			// Peak snapshots are sent only when changed after the count.
 			Assert.Null(changes.PeakSnapshots);
+			Assert.Same(data.CollectedPerfCounters, changes.CollectedPerfCounters);
+			Assert.Equal(7, changes.PerfCountersChangeCount);
 			Assert.Null(changes.StreamsInfo.FullStreams);
 			Assert.Equal(1, Assert.Single(changes.StreamsInfo.SnapshotStreams).SnapshotNo);
 			Assert.Throws<ArgumentException>(() => streams.AddFullStream("Early", false));
