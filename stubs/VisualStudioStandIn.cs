@@ -1,7 +1,7 @@
 // Stand-in for Visual Studio's side of the two contracts the out-of-process UI calls back
 // (IOutOfProcVsService, IOutOfProcWindowHostService), for the tests only: Visual Studio is the host
 // program and is not rebuilt. It serves both contracts from one service host at the addresses the
-// host connection name gives (A.RN.GetServiceAddress) and, as Visual Studio does, calls the
+// host connection name gives (A.OutOfProcApp.GetServiceAddress) and, as Visual Studio does, calls the
 // program's services. It answers only what the tests ask; the other operations are not part of it.
 using System;
 using System.Collections.Generic;
@@ -34,10 +34,10 @@ namespace GaltaVan.Tests.OutOfProc
 
         public void Open()
         {
-            var binding = A.RN.CreateBinding(this.hostConnectionName);
+            var binding = A.OutOfProcApp.CreateBinding(this.hostConnectionName);
             this.host = new ServiceHost(this);
-            this.host.AddServiceEndpoint(typeof(IOutOfProcVsService), binding, A.RN.GetServiceAddress(this.hostConnectionName, A.RN.VsServiceName));
-            this.host.AddServiceEndpoint(typeof(IOutOfProcWindowHostService), binding, A.RN.GetServiceAddress(this.hostConnectionName, A.RN.WindowHostServiceName));
+            this.host.AddServiceEndpoint(typeof(IOutOfProcVsService), binding, A.OutOfProcApp.GetServiceAddress(this.hostConnectionName, A.OutOfProcApp.VsServiceName));
+            this.host.AddServiceEndpoint(typeof(IOutOfProcWindowHostService), binding, A.OutOfProcApp.GetServiceAddress(this.hostConnectionName, A.OutOfProcApp.WindowHostServiceName));
             this.host.Open();
         }
 
@@ -46,7 +46,7 @@ namespace GaltaVan.Tests.OutOfProc
         /// </summary>
         public T ConnectTo<T>(string serviceName)
         {
-            var factory = new ChannelFactory<T>(A.RN.CreateBinding(this.hostConnectionName), new EndpointAddress(A.RN.GetServiceAddress(this.hostConnectionName, serviceName)));
+            var factory = new ChannelFactory<T>(A.OutOfProcApp.CreateBinding(this.hostConnectionName), new EndpointAddress(A.OutOfProcApp.GetServiceAddress(this.hostConnectionName, serviceName)));
             this.channelFactories.Add(factory);
             return factory.CreateChannel();
         }

@@ -11,10 +11,10 @@ namespace A
 		[STAThread]
 		private static int Main(string[] args)
 		{
-			CM options;
+			OutOfProcOptions options;
 			try
 			{
-				options = CM.Read(args);
+				options = OutOfProcOptions.Read(args);
 			}
 			catch (ArgumentException e)
 			{
@@ -23,7 +23,7 @@ namespace A
 				return 1;
 			}
 
-			new UB(options).Run();
+			new OutOfProcProfilerApplication(options).Run();
 			return 0;
 		}
 	}

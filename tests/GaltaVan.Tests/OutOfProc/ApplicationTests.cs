@@ -14,7 +14,7 @@ using Xunit;
 namespace GaltaVan.Tests.OutOfProc
 {
 	/// <summary>
-	/// The application object of the out-of-process UI (A.UB), without its host: the licence check,
+	/// The application object of the out-of-process UI (A.OutOfProcProfilerApplication), without its host: the licence check,
 	/// the edition gate, the command line, and behind the check a session started and collected
 	/// through a session presenter.
 	/// </summary>
@@ -26,7 +26,7 @@ namespace GaltaVan.Tests.OutOfProc
 
 		public ApplicationTests()
 		{
-			application = new TestApplication(CM.Read(new[] { "/FM:VsHost" }));
+			application = new TestApplication(OutOfProcOptions.Read(new[] { "/FM:VsHost" }));
 			application.DialogServices.MessageBoxService = messages;
 			application.InitViewModel();
 		}
@@ -62,9 +62,9 @@ namespace GaltaVan.Tests.OutOfProc
 		[Fact]
 		public void CommandLineGivesTheHostConnectionName()
 		{
-			Assert.Equal("VsHost42", CM.Read(new[] { "-fm=VsHost42" }).SQ(PM.FM));
-			Assert.Null(CM.Read(new string[0]).SQ(PM.FM));
-			Assert.Throws<ArgumentException>(() => CM.Read(new[] { "VsHost42" }));
+			Assert.Equal("VsHost42", OutOfProcOptions.Read(new[] { "-fm=VsHost42" }).GetValue(OutOfProcOption.FM));
+			Assert.Null(OutOfProcOptions.Read(new string[0]).GetValue(OutOfProcOption.FM));
+			Assert.Throws<ArgumentException>(() => OutOfProcOptions.Read(new[] { "VsHost42" }));
 		}
 
 		[Fact]
@@ -90,12 +90,12 @@ namespace GaltaVan.Tests.OutOfProc
 
 		/// <summary>
 		/// The application object as its start creates it, with its view model made as Run's Init
-		/// makes it; without the host, snapshots are collected the way UB's CollectSnapshotAsync
+		/// makes it; without the host, snapshots are collected the way OutOfProcProfilerApplication's CollectSnapshotAsync
 		/// does for a target that is not halted in the debugger.
 		/// </summary>
-		private sealed class TestApplication : UB
+		private sealed class TestApplication : OutOfProcProfilerApplication
 		{
-			internal TestApplication(CM options)
+			internal TestApplication(OutOfProcOptions options)
 				: base(options)
 			{
 			}

@@ -18,7 +18,7 @@ using Xunit;
 namespace GaltaVan.Tests.OutOfProc
 {
 	/// <summary>
-	/// The out-of-process services as Visual Studio reaches them: RN opens them over NetTcp on
+	/// The out-of-process services as Visual Studio reaches them: OutOfProcApp opens them over NetTcp on
 	/// loopback and connects back to the Visual Studio stand-in. The program's main thread is a
 	/// dispatcher thread, as StandaloneProfilerApplication.Run makes it. Mono's WCF does not
 	/// dispatch task-based operations, so those are called on the service objects.
@@ -33,7 +33,7 @@ namespace GaltaVan.Tests.OutOfProc
 		private readonly ManualResetEventSlim started = new ManualResetEventSlim();
 		private readonly ApplicationTests.RecordingMessageBox messages = new ApplicationTests.RecordingMessageBox();
 		private Dispatcher dispatcher;
-		private RT mainThreadInvoker;
+		private MainThreadInvoker mainThreadInvoker;
 		private Exception startError;
 
 		public ServiceTests()
@@ -57,10 +57,10 @@ namespace GaltaVan.Tests.OutOfProc
 			try
 			{
 				this.dispatcher = Dispatcher.CurrentDispatcher;
-				this.mainThreadInvoker = new RT(this.dispatcher, new HM(LoggerManager.GetLogger("ServiceTests")));
-				var app = new InitializedUB(CM.Read(new[] { "/FM:" + this.hostConnectionName }), this.messages);
-				RN.LQ(app, this.mainThreadInvoker, this.hostConnectionName, 0, () => this.dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)this.dispatcher.InvokeShutdown));
-				RN.Instance.AQ();
+				this.mainThreadInvoker = new MainThreadInvoker(this.dispatcher, new LoggingExceptionHandler(LoggerManager.GetLogger("ServiceTests")));
+				var app = new InitializedUB(OutOfProcOptions.Read(new[] { "/FM:" + this.hostConnectionName }), this.messages);
+				OutOfProcApp.CreateInstance(app, this.mainThreadInvoker, this.hostConnectionName, 0, () => this.dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)this.dispatcher.InvokeShutdown));
+				OutOfProcApp.Instance.OpenServices();
 			}
 			catch (Exception ex)
 			{
@@ -74,9 +74,9 @@ namespace GaltaVan.Tests.OutOfProc
 
 		public void Dispose()
 		{
-			if (this.mainThread.IsAlive && RN.Instance != null)
+			if (this.mainThread.IsAlive && OutOfProcApp.Instance != null)
 			{
-				this.mainThreadInvoker.Invoke(((IProfilerOutOfProcVsContext)RN.Instance).ShutDown);
+				this.mainThreadInvoker.Invoke(((IProfilerOutOfProcVsContext)OutOfProcApp.Instance).ShutDown);
 				this.mainThread.Join(TimeSpan.FromSeconds(10));
 			}
 			this.visualStudio.Dispose();
@@ -85,14 +85,14 @@ namespace GaltaVan.Tests.OutOfProc
 		[Fact]
 		public void HandshakeConnectsToTheHostAndShutDownEndsTheRun()
 		{
-			IOutOfProcService service = this.visualStudio.ConnectTo<IOutOfProcService>(RN.OutOfProcServiceName);
+			IOutOfProcService service = this.visualStudio.ConnectTo<IOutOfProcService>(OutOfProcApp.OutOfProcServiceName);
 
 			service.Connect(Process.GetCurrentProcess().Id);
-			Assert.Equal(Process.GetCurrentProcess().Id, ((IProfilerOutOfProcVsContext)RN.Instance).ProcessHostId);
+			Assert.Equal(Process.GetCurrentProcess().Id, ((IProfilerOutOfProcVsContext)OutOfProcApp.Instance).ProcessHostId);
 
-			bool initialized = new OutOfProcService(RN.Instance, this.mainThreadInvoker).InitializeProfilerServiceAsync().Result;
+			bool initialized = new OutOfProcService(OutOfProcApp.Instance, this.mainThreadInvoker).InitializeProfilerServiceAsync().Result;
 			Assert.True(initialized);
-			Assert.False(RN.Instance.QQ.GetIsBuilding());
+			Assert.False(OutOfProcApp.Instance.VsService.GetIsBuilding());
 
 			service.ShutDown();
 			Assert.True(this.mainThread.Join(TimeSpan.FromSeconds(30)), "the program's run did not end");
@@ -105,7 +105,7 @@ namespace GaltaVan.Tests.OutOfProc
 		[Fact]
 		public void MainWindowCommandIdsReachTheirCommandsBehindTheLicenceCheck()
 		{
-			OutOfProcCommandHandler handler = ((IProfilerOutOfProcVsContext)RN.Instance).DefaultCommandHandler;
+			OutOfProcCommandHandler handler = ((IProfilerOutOfProcVsContext)OutOfProcApp.Instance).DefaultCommandHandler;
 
 			// 0x2006 collect snapshot: known, disabled while the current view has no running session.
 			Assert.True(handler.IsCommandEnabled(new CommandID(CommandSet, 0x2006)));
@@ -128,7 +128,7 @@ namespace GaltaVan.Tests.OutOfProc
 		[Fact]
 		public void SessionAvailabilityComesFromTheSession()
 		{
-			IOutOfProcSessionService sessions = this.visualStudio.ConnectTo<IOutOfProcSessionService>(RN.SessionServiceName);
+			IOutOfProcSessionService sessions = this.visualStudio.ConnectTo<IOutOfProcSessionService>(OutOfProcApp.SessionServiceName);
 			var app = GaltaVan.NetMemProfiler.ProfilerApplication.Current;
 			GaltaVan.Profiler.ActiveSession session = this.mainThreadInvoker.Invoke<GaltaVan.Profiler.ActiveSession>(() =>
 				((GaltaVan.Profiler.ProfilerApplicationCore)app).CreateLocalSession(null,
@@ -143,9 +143,9 @@ namespace GaltaVan.Tests.OutOfProc
 		/// <summary>
 		/// The application object after its Init, which the program's run calls first.
 		/// </summary>
-		private sealed class InitializedUB : UB
+		private sealed class InitializedUB : OutOfProcProfilerApplication
 		{
-			internal InitializedUB(CM options, IMessageBoxService messages)
+			internal InitializedUB(OutOfProcOptions options, IMessageBoxService messages)
 				: base(options)
 			{
 				this.DialogServices.MessageBoxService = messages;

@@ -170,7 +170,7 @@ namespace GaltaVan.NetMemProfiler
 		public virtual void LaunchFromProject(ProfilerProject project, IProfilerMainPresenter presenter)
 		{
 			SessionStartSettings startSettings = new SessionStartSettings { Project = project, LoadSymbols = project.Settings.LoadSymbols != SymbolLoad.Never };
-			A.SM.I(StartProfilerAsync(presenter, new ProfileProcessStartInfo[] { project.StartInfo }, null, null, startSettings), HandleException);
+			A.TaskObserver.Observe(StartProfilerAsync(presenter, new ProfileProcessStartInfo[] { project.StartInfo }, null, null, startSettings), HandleException);
 		}
 
 		public virtual Task CollectSnapshotAsync(IProfilerMainPresenter presenter, string name, ICollection<ProfiledProcess> snapshotProcesses, SnapshotCollection snapshotCollection)
@@ -196,7 +196,7 @@ namespace GaltaVan.NetMemProfiler
 
 		protected void CollectPeakSnapshotImpl(ProfilerMainPresenter presenter, ProfilerTaskBehaviour behaviour)
 		{
-			A.SM.I(presenter.CollectPeakSnapshotAsync(), HandleException);
+			A.TaskObserver.Observe(presenter.CollectPeakSnapshotAsync(), HandleException);
 		}
 
 		/// <summary>

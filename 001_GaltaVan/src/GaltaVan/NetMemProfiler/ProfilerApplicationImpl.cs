@@ -48,7 +48,7 @@ namespace GaltaVan.NetMemProfiler
 		protected virtual void Init()
 		{
 			viewModel = CreateViewModel();
-			viewModel.NewSessionCommand = new DelegateCommand(() => A.SM.I(CreateSessionPresenterAsync(CancellationToken.None), HandleException), () => CanCreateView);
+			viewModel.NewSessionCommand = new DelegateCommand(() => A.TaskObserver.Observe(CreateSessionPresenterAsync(CancellationToken.None), HandleException), () => CanCreateView);
 			viewModel.ClearSessionCommand = new DelegateCommand(() => ((ProfilerMainPresenter)CurrentView).PrepareClose(false),
 				() => CurrentView is ProfilerMainPresenter presenter && presenter.Session != null && !presenter.TaskScheduler.HasActiveTask);
 			viewModel.ResetLayoutCommand = new DelegateCommand(ResetLayout, () => true);

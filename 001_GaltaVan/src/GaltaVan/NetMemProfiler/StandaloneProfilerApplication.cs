@@ -16,13 +16,13 @@ namespace GaltaVan.NetMemProfiler
 	/// </summary>
 	internal abstract class StandaloneProfilerApplication : ProfilerApplicationImpl
 	{
-		private readonly A.CM options;
+		private readonly A.OutOfProcOptions options;
 		private Dispatcher dispatcher;
 
 		/// <param name="options">The options read from the command line.</param>
 		/// <param name="showMainWindow">This program shows its views in the host's windows and has
 		/// no main window of its own, so only false is taken.</param>
-		protected StandaloneProfilerApplication(A.CM options, bool showMainWindow)
+		protected StandaloneProfilerApplication(A.OutOfProcOptions options, bool showMainWindow)
 		{
 			if (showMainWindow)
 				throw new ArgumentException("There is no main window to show.", "showMainWindow");

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace GaltaVan.Profiler
 {
 	/// <summary>
-	/// Windows Store apps to launch together (HT.LaunchAppPackageAsync) or a page of launchable
+	/// Windows Store apps to launch together (VsProcessStarter.LaunchAppPackageAsync) or a page of launchable
 	/// apps (IWinStoreAppPackageRetrieverService.GetLaunchableApps) identified by its Id.
 	/// </summary>
 	public class WinStoreAppCollection

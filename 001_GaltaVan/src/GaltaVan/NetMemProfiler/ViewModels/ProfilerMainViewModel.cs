@@ -30,7 +30,7 @@ namespace GaltaVan.NetMemProfiler.ViewModels
 			StartProfilerCommandData = new NewCommandData(data => presenter.Application.LaunchFromProject(presenter.Application.ActiveProject, presenter),
 				data => presenter.Session == null && presenter.Application.ActiveProject != null
 					&& presenter.Application.CanStartProfiling(presenter, presenter.Application.ActiveProject.StartInfo.ProfilingType));
-			StopProfilerCommandData = new NewCommandData(data => A.SM.I(presenter.StopProfilerAsync(ProfilerStop.Normal)),
+			StopProfilerCommandData = new NewCommandData(data => A.TaskObserver.Observe(presenter.StopProfilerAsync(ProfilerStop.Normal)),
 				data => presenter.Session is ActiveSession active && active.State == ActiveSessionState.Running);
 			TrackPeakSnapshotCommandData = NewCheckCommand(() => (presenter.Session as ActiveSession)?.Settings.TrackPeakMemory,
 				value => ((ActiveSession)presenter.Session).Settings.TrackPeakMemory = value);

@@ -25,9 +25,9 @@ namespace GaltaVan.Profiler.VsIntegration
     /// </summary>
     internal class VsProfilerCommandsManager : OutOfProcProfilerCommandManager
     {
-        private readonly A.UB profilerViewModel;
+        private readonly A.OutOfProcProfilerApplication profilerViewModel;
 
-        public VsProfilerCommandsManager( A.UB vm,
+        public VsProfilerCommandsManager( A.OutOfProcProfilerApplication vm,
             IOutOfProcWindowHostService outOfProcService )
             : base( EltenorRibbonTabs.Default, null, null, OutOfProcWindowId.Empty,
                 outOfProcService, vm.DoInitialize )
@@ -99,10 +99,10 @@ namespace GaltaVan.Profiler.VsIntegration
     /// </summary>
     class VsProfileProcessStarterFactory : StandardProcessStarterFactory
     {
-        private A.RN hostRuntimeNetworkService;
+        private A.OutOfProcApp hostRuntimeNetworkService;
         private IExceptionHandler exceptionHandler;
 
-        internal VsProfileProcessStarterFactory(A.RN hostRuntimeNetworkService,
+        internal VsProfileProcessStarterFactory(A.OutOfProcApp hostRuntimeNetworkService,
             IExceptionHandler exceptionHandler)
         {
             this.hostRuntimeNetworkService = hostRuntimeNetworkService;
@@ -126,12 +126,12 @@ namespace GaltaVan.Profiler.VsIntegration
         private static readonly string[] OldExcludedDotNetCoreHostProcesses = new string[] { "iisexpresstray.exe" };
 
         private ActiveSession session;
-        private A.RN hostRuntimeNetworkService;
+        private A.OutOfProcApp hostRuntimeNetworkService;
         private IExceptionHandler exceptionHandler;
         private EltenorProcessStartInfo eltenorStartInfo;
 
         public VsProfileProcessStarter(ActiveSession session, 
-            A.RN hostRuntimeNetworkService,
+            A.OutOfProcApp hostRuntimeNetworkService,
             IExceptionHandler exceptionHandler,
             EltenorProcessStartInfo eltenorStartInfo)
             :base(eltenorStartInfo)
@@ -179,7 +179,7 @@ namespace GaltaVan.Profiler.VsIntegration
         /// </summary>
         protected override async Task StartProcessAsync(bool resourceTrackerEnabled, GaltaVan.Threading.OpInfoToken opInfo)
         {
-            IOutOfProcVsService service = this.hostRuntimeNetworkService?.QQ;
+            IOutOfProcVsService service = this.hostRuntimeNetworkService?.VsService;
             if (service == null)
                 throw new InvalidOperationException("VsService not available (not connected or disconnected).");
 
@@ -187,7 +187,7 @@ namespace GaltaVan.Profiler.VsIntegration
             {
                 // There's normally no reason to wait for the operation to be completed, so we use ConfigureAwait(false) here.
                 await service.StartProjectAsync(this.session.Id.ToString(), this.eltenorStartInfo.Project,
-                    this.CustomStarter is A.HT, resourceTrackerEnabled).ConfigureAwait(false);
+                    this.CustomStarter is A.VsProcessStarter, resourceTrackerEnabled).ConfigureAwait(false);
             }
             catch (Exception x)
             {
@@ -201,7 +201,7 @@ namespace GaltaVan.Profiler.VsIntegration
             // process.
             base.NotifyProcessConnected(startedProcess, process);
 
-            if (this.CustomStarter is A.HT delayedStarter)
+            if (this.CustomStarter is A.VsProcessStarter delayedStarter)
             {
                 var vsStartedProcess = startedProcess as VsStartedProcess;
                 delayedStarter.AddStartedProcess(new StartedProcessInfo()
@@ -219,7 +219,7 @@ namespace GaltaVan.Profiler.VsIntegration
         /// </summary>
         internal void NotifyProcessConnected(StartedProcessInfo connectedProcess)
         {
-            if (this.CustomStarter is A.HT delayedStarter)
+            if (this.CustomStarter is A.VsProcessStarter delayedStarter)
             {
                 delayedStarter.AddStartedProcess(connectedProcess);
             }

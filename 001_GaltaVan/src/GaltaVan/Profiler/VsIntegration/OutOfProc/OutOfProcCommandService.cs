@@ -43,7 +43,7 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
         /// Creates a new instance.
         /// </summary>
         public OutOfProcCommandService()
-            : this( (IProfilerOutOfProcVsContext)A.RN.Instance )
+            : this( (IProfilerOutOfProcVsContext)A.OutOfProcApp.Instance )
         {
         }
 

@@ -51,8 +51,8 @@ namespace GaltaVan.Profiler.VsIntegration.OutOfProc
         /// </summary>
         public OutOfProcSessionService()
             : this(GaltaVan.NetMemProfiler.ProfilerApplication.Current,  
-                  (OutOfProcWindowManager)A.RN.Instance.WindowManager,
-                  (IReentrantSyncContext)A.RN.Instance.SyncContext)
+                  (OutOfProcWindowManager)A.OutOfProcApp.Instance.WindowManager,
+                  (IReentrantSyncContext)A.OutOfProcApp.Instance.SyncContext)
         {
         }
 

@@ -8,14 +8,14 @@ namespace A
 	/// <summary>
 	/// Observes tasks that nobody awaits, so their failures are not lost.
 	/// </summary>
-	internal static class SM
+	internal static class TaskObserver
 	{
-		private static readonly ILogger log = LoggerManager.GetLogger("A.SM");
+		private static readonly ILogger log = LoggerManager.GetLogger("A.TaskObserver");
 
 		/// <summary>
 		/// A failure of the task is handed to the handler (the first inner exception).
 		/// </summary>
-		internal static void I(Task task, Action<Exception> exceptionHandler)
+		internal static void Observe(Task task, Action<Exception> exceptionHandler)
 		{
 			task.ContinueWith(t => exceptionHandler(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
 		}
@@ -23,9 +23,9 @@ namespace A
 		/// <summary>
 		/// A failure of the task is logged.
 		/// </summary>
-		internal static void I(Task task)
+		internal static void Observe(Task task)
 		{
-			I(task, e => log.Error("Unobserved task failed.", e));
+			Observe(task, e => log.Error("Unobserved task failed.", e));
 		}
 	}
 }

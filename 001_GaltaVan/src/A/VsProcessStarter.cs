@@ -18,9 +18,9 @@ namespace A
     /// to existing applications. This class is used when another GUI, e.g. the Visual 
     /// Studio integration, is controlling the profiler.
     /// </summary>
-    internal class HT : ICustomProcessStarter
+    internal class VsProcessStarter : ICustomProcessStarter
     {
-        private readonly UB profilerApp;
+        private readonly OutOfProcProfilerApplication profilerApp;
         private readonly EventInvoker eventInvoker;
 
         /// <summary>
@@ -31,14 +31,14 @@ namespace A
         private readonly List<StartedProcessInfo> startedProcesses = new List<StartedProcessInfo>();
 
         private IExceptionHandler exceptionHandler;
-        internal HT(UB profilerApp, IExceptionHandler exceptionHandler, EventInvoker eventInvoker)
+        internal VsProcessStarter(OutOfProcProfilerApplication profilerApp, IExceptionHandler exceptionHandler, EventInvoker eventInvoker)
         {
             this.profilerApp = profilerApp;
             this.eventInvoker = eventInvoker;
             this.exceptionHandler = exceptionHandler;
         }
 
-        private static readonly ILogger logger = LoggerManager.GetLogger("A.HT");
+        private static readonly ILogger logger = LoggerManager.GetLogger("A.VsProcessStarter");
 
         public bool AllowDeclarativeAssertions => false;
 

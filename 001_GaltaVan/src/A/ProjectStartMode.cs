@@ -3,16 +3,16 @@ namespace A
 	/// <summary>
 	/// How the host starts the projects to profile.
 	/// </summary>
-	internal enum BB
+	internal enum ProjectStartMode
 	{
 		/// <summary>
 		/// Started without the debugger.
 		/// </summary>
-		I,
+		StartWithoutDebugging,
 
 		/// <summary>
 		/// Started under the host's debugger (the Debug commands; Professional and Enterprise).
 		/// </summary>
-		Q
+		StartDebugging
 	}
 }

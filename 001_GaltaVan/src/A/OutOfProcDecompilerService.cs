@@ -6,11 +6,11 @@ namespace A
 	/// The decompiler service of the out-of-process UI: decompiled source is shown by the host
 	/// (Visual Studio), reached through the host object.
 	/// </summary>
-	internal class JB : IDecompilerService
+	internal class OutOfProcDecompilerService : IDecompilerService
 	{
-		private readonly RN outOfProcHost;
+		private readonly OutOfProcApp outOfProcHost;
 
-		internal JB(RN outOfProcHost)
+		internal OutOfProcDecompilerService(OutOfProcApp outOfProcHost)
 		{
 			this.outOfProcHost = outOfProcHost;
 		}

@@ -16,12 +16,12 @@ namespace A
     /// <para>This sync context also supports reentrancy by automatically allowing previously
     /// invoked functions complete.</para>
     /// </remarks>
-    internal class RT : GaltaVan.Profiler.VsIntegration.OutOfProc.DirectCallDispatcher, IReentrantSyncContext, ISyncContextEx
+    internal class MainThreadInvoker : GaltaVan.Profiler.VsIntegration.OutOfProc.DirectCallDispatcher, IReentrantSyncContext, ISyncContextEx
     {
         /// <summary>
-        /// Create a new RT instance tied to the specified WPF dispatcher.
+        /// Create a new MainThreadInvoker instance tied to the specified WPF dispatcher.
         /// </summary>
-        internal RT(Dispatcher dispatcher, IExceptionHandler exceptionHandler)
+        internal MainThreadInvoker(Dispatcher dispatcher, IExceptionHandler exceptionHandler)
         {
             this.dispatcher = dispatcher;
             syncContext = new DispatcherPostContext(this.dispatcher);
@@ -628,7 +628,7 @@ namespace A
             /// Each copy of this struct holds the reference, and each copy disposed ends one scope
             /// level; a default scope holds null and its Dispose does nothing.
             /// </summary>
-            private RT? syncContext;
+            private MainThreadInvoker? syncContext;
 
             /// <summary>
             /// Disposes this scope.
@@ -642,7 +642,7 @@ namespace A
                 }
             }
 
-            internal NonblockingScope(RT syncContext)
+            internal NonblockingScope(MainThreadInvoker syncContext)
             {
                 this.syncContext = syncContext;
             }
@@ -739,13 +739,13 @@ namespace A
 
         private sealed class AsyncInvokeItem
         {
-            public RT Context { get; }
+            public MainThreadInvoker Context { get; }
 
             public Action Action { get; }
 
             public bool Finished { get; set; }
 
-            internal AsyncInvokeItem(Action action, RT context)
+            internal AsyncInvokeItem(Action action, MainThreadInvoker context)
             {
                 this.Action = action;
                 this.Context = context;

@@ -33,38 +33,38 @@ using EltenorOutOfProcWindowHost;
 
 namespace A
 {
-	internal class UB : StandaloneProfilerApplication
+	internal class OutOfProcProfilerApplication : StandaloneProfilerApplication
 	{
-		private static readonly ILogger log = LoggerManager.GetLogger("A.UB");
+		private static readonly ILogger log = LoggerManager.GetLogger("A.OutOfProcProfilerApplication");
 
         private bool isInitialized;
         private ProfilerMainPresenter currentPresenter;
         private Version devEnvVersion;
         private bool initializationAttempted;
-        private RN outOfProcHost;
+        private OutOfProcApp outOfProcHost;
         private IExceptionHandler exceptionHandler;
         private IExceptionHandler outOfProcExceptionHandler;
         private string hostConnectionName;
-        private JB decompilerService;
+        private OutOfProcDecompilerService decompilerService;
         private EventHandler currentViewChanged;
         private string vsTheme;
         private IOutOfProcVsService outOfProcVsService;
         private IOutOfProcWindowHostService windowHostService;
         private OutOfProcWindowManager windowManager;
-        private RT mainThreadInvoker;
+        private MainThreadInvoker mainThreadInvoker;
         private ProfilerMainPresenter testSessionPresenter;
         private ActiveSession testSession;
         private string testConnectorPipeName;
         private bool isProfilingTests;
 
-        public UB(CM options)
+        public OutOfProcProfilerApplication(OutOfProcOptions options)
             : base(options, false)
         {
-            exceptionHandler = new HM(log);
+            exceptionHandler = new LoggingExceptionHandler(log);
             outOfProcExceptionHandler = new OutOfProcExceptionHandler(log);
 
             // The host connection name is read here, before StartOutOfProcService uses it.
-            hostConnectionName = options.SQ(PM.FM) as string;
+            hostConnectionName = options.GetValue(OutOfProcOption.FM) as string;
         }
 
 		public override event EventHandler CurrentViewChanged
@@ -80,7 +80,7 @@ namespace A
 			}
 			set
 			{
-                // The setter never assigns currentPresenter. It changes only through QD, which the
+                // The setter never assigns currentPresenter. It changes only through SetCurrentPresenter, which the
                 // window activation and close handlers call. Setting the current value again does
                 // nothing.
                 if (currentPresenter != value)
@@ -98,7 +98,7 @@ namespace A
 				base.HandleException(e);
 		}
 
-		internal string JQ
+		internal string VsTheme
 		{
 			get { return vsTheme; }
 			set
@@ -190,7 +190,7 @@ namespace A
 			}
 		}
 
-		public Version HQ
+		public Version DevEnvVersion
 		{
 			get
 			{
@@ -257,12 +257,12 @@ namespace A
         {
             // Until initialization has been attempted, the edition is not consulted and the
             // command stays enabled. Invoking it then runs DoInitialize and the license check.
-            // After that, only Enterprise enables it, and the check mark mirrors IM.
+            // After that, only Enterprise enables it, and the check mark mirrors IsProfilingTests.
             if (initializationAttempted)
             {
                 if (GaltaVan.Profiler.ProfilerSettings.Edition == GaltaVan.Profiler.ProfilerEdition.Enterprise)
                 {
-                    commandData.IsChecked = IM;
+                    commandData.IsChecked = IsProfilingTests;
                     return true;
                 }
                 else
@@ -272,7 +272,7 @@ namespace A
                 return true;
         }
 
-        private bool CanStartVsProjects(VsProject project, BB startMode, NewCommandData commandData)
+        private bool CanStartVsProjects(VsProject project, ProjectStartMode startMode, NewCommandData commandData)
         {
             if (commandData != null)
                 commandData.Visible = VsService.GetIsSolutionLoaded();
@@ -283,18 +283,18 @@ namespace A
                 return CanStartVsProjects(new VsProject[] { project }, startMode, commandData);
         }
 
-        private bool CanStartVsProjects(VsProject[] projects, BB startMode, NewCommandData commandData)
+        private bool CanStartVsProjects(VsProject[] projects, ProjectStartMode startMode, NewCommandData commandData)
         {
             if (commandData != null)
                 commandData.Visible = VsService.GetIsSolutionLoaded();
 
-            // The edition gate for BB.Q, the mode the Debug commands pass, applies only after
+            // The edition gate for ProjectStartMode.StartDebugging, the mode the Debug commands pass, applies only after
             // initialization has been attempted. Before that, only the project list and the build
             // state decide.
             if (initializationAttempted)
             {
                 bool hasExtendedEdition = (GaltaVan.Profiler.ProfilerSettings.Edition >= ProfilerEdition.Professional);
-                if (startMode == BB.Q && !hasExtendedEdition)
+                if (startMode == ProjectStartMode.StartDebugging && !hasExtendedEdition)
                     return false;
             }
 
@@ -305,7 +305,7 @@ namespace A
             return true;
         }
 
-        private void LaunchActiveProject(VsProject[] projects, BB startMode)
+        private void LaunchActiveProject(VsProject[] projects, ProjectStartMode startMode)
         {
             if (DoInitialize())
             {
@@ -326,8 +326,8 @@ namespace A
                             return;
                         case ProfilingType.StartupSolutionTarget:
                             SessionStartSettings startInfo = new SessionStartSettings { Project = activeProject, LoadSymbols = (loadSymbols != SymbolLoad.Never) };
-                            var _ = WD(VsService.GetStartupProjects(), true, null, startInfo, BB.I);
-                            SM.I(_, exceptionHandler.UnhandledException);
+                            var _ = StartProjectsAsync(VsService.GetStartupProjects(), true, null, startInfo, ProjectStartMode.StartWithoutDebugging);
+                            TaskObserver.Observe(_, exceptionHandler.UnhandledException);
                             return;
                     }
                     LaunchFromProject(activeProject, null);
@@ -335,7 +335,7 @@ namespace A
             }
         }
 
-        private bool StartVsProject(VsProject project, bool buildSolution, BB startMode)
+        private bool StartVsProject(VsProject project, bool buildSolution, ProjectStartMode startMode)
         {
             if (project != null)
                 return StartVsProjects(new VsProject[] { project }, buildSolution, startMode);
@@ -343,13 +343,13 @@ namespace A
                 return false;
         }
 
-        private bool StartVsProjects(VsProject[] projects, bool buildSolution, BB startMode)
+        private bool StartVsProjects(VsProject[] projects, bool buildSolution, ProjectStartMode startMode)
         {
             if (DoInitialize())
             {
-                // The Professional check applies only to BB.Q. Symbol loading follows the active
+                // The Professional check applies only to ProjectStartMode.StartDebugging. Symbol loading follows the active
                 // project when there is one, otherwise the defaults.
-                if (startMode == BB.Q && !TD())
+                if (startMode == ProjectStartMode.StartDebugging && !TD())
                     return false;
 
                 var loadSymbols = DefaultSettings.LoadSymbols;
@@ -358,8 +358,8 @@ namespace A
                     loadSymbols = project.Settings.LoadSymbols;
 
                 var startInfo = new SessionStartSettings { LoadSymbols = (loadSymbols != SymbolLoad.Never), Project = project };
-                var _ = WD(projects, buildSolution, null, startInfo, startMode);
-                SM.I(_, exceptionHandler.UnhandledException);
+                var _ = StartProjectsAsync(projects, buildSolution, null, startInfo, startMode);
+                TaskObserver.Observe(_, exceptionHandler.UnhandledException);
             }
             return true;
         }
@@ -392,17 +392,17 @@ namespace A
 
         private void OnWindowActivated(object sender, OutOfProcWindowEventArgs e)
         {
-            QD(e.Window.WindowData as ProfilerMainPresenter);
+            SetCurrentPresenter(e.Window.WindowData as ProfilerMainPresenter);
         }
 
         private void OnWindowClosed(object sender, OutOfProcWindowEventArgs e)
         {
-            BD(e.Window.WindowData as ProfilerMainPresenter);
+            OnPresenterClosed(e.Window.WindowData as ProfilerMainPresenter);
         }
 
         private void OnNoWindowActive(object sender, OutOfProcWindowEventArgs e)
         {
-            QD(null);
+            SetCurrentPresenter(null);
         }
 
         private void OnWindowClosing(object sender, OutOfProcWindowCancelEventArgs e)
@@ -437,7 +437,7 @@ namespace A
             }
         }
 
-        internal async Task WD(VsProject[] projects, bool buildSolution, IProfilerMainPresenter presenter, SessionStartSettings startSettings, BB startMode)
+        internal async Task StartProjectsAsync(VsProject[] projects, bool buildSolution, IProfilerMainPresenter presenter, SessionStartSettings startSettings, ProjectStartMode startMode)
         {
             // Failures go to exceptionHandler rather than faulting the returned task. Callers such
             // as LaunchActiveProject do not await it.
@@ -467,9 +467,9 @@ namespace A
                         // start.
                         if (startInfo != null && startInfo.ProfilingType != ProfilingType.None)
                         {
-                            // This type is refused only for BB.Q. With other modes it is profiled
+                            // This type is refused only for ProjectStartMode.StartDebugging. With other modes it is profiled
                             // normally.
-                            if (startInfo.ProfilingType == ProfilingType.AzureComputeEmulator && startMode == BB.Q)
+                            if (startInfo.ProfilingType == ProfilingType.AzureComputeEmulator && startMode == ProjectStartMode.StartDebugging)
                             {
                                 MessageBoxService.ShowMessage("Debug profiling is not supported for Azure compute emulator projects.", ".NET Memory Profiler",
                                     MessageButton.OK, MessageIcon.Error);
@@ -545,21 +545,21 @@ namespace A
             }
         }
 
-        internal Task CD(IProfilerMainPresenter presenter, ProfilingType profilingType, SessionStartSettings startSettings, BB startMode)
+        internal Task StartSolutionTargetAsync(IProfilerMainPresenter presenter, ProfilingType profilingType, SessionStartSettings startSettings, ProjectStartMode startMode)
         {
             // Both target types rebuild the whole solution and start from the host's startup
             // projects. Any other type is rejected.
             if (profilingType == ProfilingType.StartupSolutionTarget) {
-                return WD(VsService.GetStartupProjects(), true, presenter, startSettings, startMode);
+                return StartProjectsAsync(VsService.GetStartupProjects(), true, presenter, startSettings, startMode);
             }
             else if (profilingType == ProfilingType.TestRunner) { 
-                return WD(VsService.GetStartupProjects(), true, presenter, startSettings, startMode);
+                return StartProjectsAsync(VsService.GetStartupProjects(), true, presenter, startSettings, startMode);
             }
             else
                 throw new InvalidOperationException("Cannot only use BeginProfileProject for solution targets");
         }
 
-        private async Task<bool> BeginFinishProfileProjectAsync(ProfileProcessStartInfo[] processStartInfos, SessionStartSettings startSettings, IProfilerMainPresenter presenter, BB startMode)
+        private async Task<bool> BeginFinishProfileProjectAsync(ProfileProcessStartInfo[] processStartInfos, SessionStartSettings startSettings, IProfilerMainPresenter presenter, ProjectStartMode startMode)
         {
             using (Logger.LogScope(log, "FinishProfileProject"))
             {
@@ -588,7 +588,7 @@ namespace A
                     {
                         presenter = await CreateSessionPresenterAsync(CancellationToken.None);
                     }
-                    if (startMode == BB.Q)
+                    if (startMode == ProjectStartMode.StartDebugging)
                     {
                         // The caller's startSettings object is modified, not copied. When none is
                         // passed, symbol loading follows the application defaults.
@@ -600,7 +600,7 @@ namespace A
                         // The process starter is bound to the presenter's comparison invoker, so a
                         // presenter must already exist here. That is why one is created above when
                         // null is passed.
-                        startSettings.ProcessStarter = new HT(this, outOfProcExceptionHandler, presenter.Comparison.EventInvoker);
+                        startSettings.ProcessStarter = new VsProcessStarter(this, outOfProcExceptionHandler, presenter.Comparison.EventInvoker);
                     }
                     await StartProfilerAsync(presenter, startInfo, null, null, startSettings);
                     return true;
@@ -687,7 +687,7 @@ namespace A
             }
         }
 
-		internal bool IM
+		internal bool IsProfilingTests
 		{
 			get
 			{
@@ -722,14 +722,14 @@ namespace A
             return true;
         }
 
-        internal void BD(ProfilerMainPresenter presenter)
+        internal void OnPresenterClosed(ProfilerMainPresenter presenter)
         {
             // Closing a window that is not the current one leaves the current presenter unchanged.
             if (presenter == currentPresenter)
-                QD(null);
+                SetCurrentPresenter(null);
         }
 
-		internal async Task QM(bool enable)
+		internal async Task EnableTestProfilingAsync(bool enable)
 		{
 			try
 			{
@@ -793,7 +793,7 @@ namespace A
 							session.Settings.AutoStopSession = false;
 							OpInfo opInfo = new OpInfo();
 							await session.StartAsync(TimeSpan.MaxValue, opInfo.Token);
-							// The pipe name is captured before testSession is published, so QM
+							// The pipe name is captured before testSession is published, so EnableTestProfilingAsync
 							// always sends a matching pipe name.
 							testConnectorPipeName = session.GetConnectorPipeName(session.StartInfo);
 							testSession = session;
@@ -811,7 +811,7 @@ namespace A
 			}
 		}
 
-        internal void MM()
+        internal void ClearTestEnvironment()
 		{
 			try
 			{
@@ -825,16 +825,16 @@ namespace A
 
         private void OnTestSessionStateChanged(object sender, SessionStateEventArgs e)
 		{
-			// On close, the environment is cleared and the references dropped first. QM(false)
+			// On close, the environment is cleared and the references dropped first. EnableTestProfilingAsync(false)
 			// then resets isProfilingTests, which is still true, and clears the environment a
 			// second time.
 			if (e.State == ActiveSessionState.Stopped)
 			{
-				MM();
+				ClearTestEnvironment();
 				testSessionPresenter = null;
 				testSession = null;
 
-				SM.I(QM(false));
+				TaskObserver.Observe(EnableTestProfilingAsync(false));
 			}
 		}
 
@@ -852,67 +852,67 @@ namespace A
 
         private void StartStartupProjects(NewCommandData commandData)
         {
-            StartVsProjects(VsService.GetStartupProjects(), true, BB.I);
+            StartVsProjects(VsService.GetStartupProjects(), true, ProjectStartMode.StartWithoutDebugging);
         }
 
         private bool CanStartStartupProjects(NewCommandData commandData)
         {
-            return CanStartVsProjects(VsService.GetStartupProjects(), BB.I, commandData);
+            return CanStartVsProjects(VsService.GetStartupProjects(), ProjectStartMode.StartWithoutDebugging, commandData);
         }
 
         private void DebugStartupProjects(NewCommandData commandData)
         {
-            StartVsProjects(VsService.GetStartupProjects(), true, BB.Q);
+            StartVsProjects(VsService.GetStartupProjects(), true, ProjectStartMode.StartDebugging);
         }
 
         private bool CanDebugStartupProjects(NewCommandData commandData)
         {
-            return CanStartVsProjects(VsService.GetStartupProjects(), BB.Q, commandData);
+            return CanStartVsProjects(VsService.GetStartupProjects(), ProjectStartMode.StartDebugging, commandData);
         }
 
         private void StartSelectedProject(NewCommandData commandData)
         {
-            StartVsProject(VsService.GetSelectedProject(false), false, BB.I);
+            StartVsProject(VsService.GetSelectedProject(false), false, ProjectStartMode.StartWithoutDebugging);
         }
 
         private bool CanStartSelectedProject(NewCommandData commandData)
         {
-            return CanStartVsProjects(VsService.GetSelectedProject(false), BB.I, commandData);
+            return CanStartVsProjects(VsService.GetSelectedProject(false), ProjectStartMode.StartWithoutDebugging, commandData);
         }
 
         private void DebugSelectedProject(NewCommandData commandData)
         {
-            StartVsProject(VsService.GetSelectedProject(false), false, BB.Q);
+            StartVsProject(VsService.GetSelectedProject(false), false, ProjectStartMode.StartDebugging);
         }
 
         private bool CanDebugSelectedProject(NewCommandData commandData)
         {
-            return CanStartVsProjects(VsService.GetSelectedProject(false), BB.Q, commandData);
+            return CanStartVsProjects(VsService.GetSelectedProject(false), ProjectStartMode.StartDebugging, commandData);
         }
 
         private void StartSelectedWebProject(NewCommandData commandData)
         {
-            StartVsProject(VsService.GetSelectedProject(true), false, BB.I);
+            StartVsProject(VsService.GetSelectedProject(true), false, ProjectStartMode.StartWithoutDebugging);
         }
 
         private bool CanStartSelectedWebProject(NewCommandData commandData)
         {
-            return CanStartVsProjects(VsService.GetSelectedProject(true), BB.I, commandData);
+            return CanStartVsProjects(VsService.GetSelectedProject(true), ProjectStartMode.StartWithoutDebugging, commandData);
         }
 
         private void DebugSelectedWebProject(NewCommandData commandData)
         {
-            StartVsProject(VsService.GetSelectedProject(true), false, BB.Q);
+            StartVsProject(VsService.GetSelectedProject(true), false, ProjectStartMode.StartDebugging);
         }
 
         private bool CanDebugSelectedWebProject(NewCommandData commandData)
         {
-            return CanStartVsProjects(VsService.GetSelectedProject(true), BB.Q, commandData);
+            return CanStartVsProjects(VsService.GetSelectedProject(true), ProjectStartMode.StartDebugging, commandData);
         }
 
         private void StartProjectActive(NewCommandData commandData)
         {
-            LaunchActiveProject(VsService.GetStartupProjects(), BB.I);
+            LaunchActiveProject(VsService.GetStartupProjects(), ProjectStartMode.StartWithoutDebugging);
         }
 
         private bool CanStartProjectActive(NewCommandData commandData)
@@ -1014,12 +1014,12 @@ namespace A
 				{
 					if (MD())
 					{
-						Version version = HQ;
+						Version version = DevEnvVersion;
 						// Major version 11 or later is required. Version 10 is reported with the
 						// message below.
 						if (version.Major >= 11)
 						{
-							await QM(!IM);
+							await EnableTestProfilingAsync(!IsProfilingTests);
 						}
 						else
 						{
@@ -1114,7 +1114,7 @@ namespace A
             return isInitialized;
         }
 
-        internal void QD(ProfilerMainPresenter presenter)
+        internal void SetCurrentPresenter(ProfilerMainPresenter presenter)
         {
             // The old document is deactivated before the switch and the new one activated after.
             // currentViewChanged is raised only on an actual change. Null is allowed and means no
@@ -1138,7 +1138,7 @@ namespace A
 
         }
 
-        internal IProfilerMainPresenter DD(bool show)
+        internal IProfilerMainPresenter CreatePresenter(bool show)
         {
             using (Logger.LogScope(log, "CreateView"))
             {
@@ -1154,7 +1154,7 @@ namespace A
         /// Only sessions in the Active state are searched, and the first presenter with a matching
         /// process id is returned.
         /// </summary>
-        public ProfilerMainPresenter YQ(int processId)
+        public ProfilerMainPresenter FindPresenterByProcessId(int processId)
         {
             IProfilerMainPresenter[] presenters = GetAllPresenters();
             foreach (ProfilerMainPresenter presenter in presenters)
@@ -1180,8 +1180,8 @@ namespace A
             if (project != null && project.StartInfo.ProfilingType == ProfilingType.StartupSolutionTarget)
             {
                 var startInfo = new SessionStartSettings { Project = project, LoadSymbols = (project.Settings.LoadSymbols != SymbolLoad.Never) };
-                var _ = WD(VsService.GetStartupProjects(), true, null, startInfo, BB.I);
-                SM.I(_, HandleException);
+                var _ = StartProjectsAsync(VsService.GetStartupProjects(), true, null, startInfo, ProjectStartMode.StartWithoutDebugging);
+                TaskObserver.Observe(_, HandleException);
             }
             else
                 base.LaunchFromProject(project, presenter);
@@ -1214,25 +1214,25 @@ namespace A
         {
             // Dispatcher.CurrentDispatcher binds to the calling thread, so the thread that runs
             // this method is the one mainThreadInvoker is created with.
-            mainThreadInvoker = new RT(Dispatcher.CurrentDispatcher, outOfProcExceptionHandler);
+            mainThreadInvoker = new MainThreadInvoker(Dispatcher.CurrentDispatcher, outOfProcExceptionHandler);
 
-            RN.LQ(this, mainThreadInvoker, hostConnectionName, 0, Shutdown);
+            OutOfProcApp.CreateInstance(this, mainThreadInvoker, hostConnectionName, 0, Shutdown);
 
-            outOfProcHost = RN.Instance;
-            outOfProcHost.AQ();
+            outOfProcHost = OutOfProcApp.Instance;
+            outOfProcHost.OpenServices();
 
             // Window events are subscribed only after WindowManager has been assigned. Shutdown
             // removes the same four handlers before disposing it.
             WindowManager = outOfProcHost.WindowManager;
-            VsService = outOfProcHost.QQ;
-            WindowHostService = outOfProcHost.OQ;
+            VsService = outOfProcHost.VsService;
+            WindowHostService = outOfProcHost.WindowHostService;
 
             WindowManager.WindowActivated += OnWindowActivated;
             WindowManager.WindowDeactivated += OnNoWindowActive;
             WindowManager.WindowClosed += OnWindowClosed;
             WindowManager.WindowClosing += OnWindowClosing;
 
-            decompilerService = new JB(outOfProcHost);
+            decompilerService = new OutOfProcDecompilerService(outOfProcHost);
 
             GaltaVan.Services.DialogServices.InitDialogOwnerService(new OutOfProcDialogOwnerService(outOfProcHost, mainThreadInvoker));
         }
@@ -1285,7 +1285,7 @@ namespace A
             int pid = VsService.GetCurrentDbgProcessId();
             if (pid != 0)
             {
-                return YQ(pid);
+                return FindPresenterByProcessId(pid);
             }
 
             return null;
@@ -1446,7 +1446,7 @@ namespace A
             ProfilingType? vsProfilingType = null;
             // Any entry that follows a Visual Studio or MSTest entry throws, because the check
             // runs at the top of the next iteration. When such an entry is found, only its type is
-            // kept. CD then rebuilds the start infos from the host's startup projects instead of
+            // kept. StartSolutionTargetAsync then rebuilds the start infos from the host's startup projects instead of
             // using processStartInfos.
             foreach (ProfileProcessStartInfo pi in processStartInfos)
             {
@@ -1462,7 +1462,7 @@ namespace A
 
             if (vsProfilingType != null)
             {
-                await CD(presenter, vsProfilingType.Value, startInfo, BB.I);
+                await StartSolutionTargetAsync(presenter, vsProfilingType.Value, startInfo, ProjectStartMode.StartWithoutDebugging);
             }
             else
             {
@@ -1495,10 +1495,10 @@ namespace A
 
         public override IProfilerMainPresenter CreateView()
         {
-            return DD(true);
+            return CreatePresenter(true);
         }
 
-        private class OutOfProcExceptionHandler : HM
+        private class OutOfProcExceptionHandler : LoggingExceptionHandler
         {
             internal OutOfProcExceptionHandler(ILogger logger)
                 : base(logger)

@@ -9,11 +9,11 @@ namespace A
 	/// The exception handler of the application object: exceptions are logged and handled as the
 	/// action says; fatal exceptions are never handled.
 	/// </summary>
-	internal class HM : IExceptionHandler
+	internal class LoggingExceptionHandler : IExceptionHandler
 	{
 		private readonly ILogger logger;
 
-		internal HM(ILogger logger)
+		internal LoggingExceptionHandler(ILogger logger)
 		{
 			this.logger = logger;
 		}

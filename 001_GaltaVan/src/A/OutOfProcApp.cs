@@ -23,9 +23,9 @@ namespace A
     /// Visual Studio's services at PORT and this process's three at PORT+1, PORT+2 and PORT+3 (one
     /// service host per port); any other name gives named pipes under net.pipe://localhost/NAME/.
     /// </summary>
-    internal class RN : IProfilerOutOfProcVsContext
+    internal class OutOfProcApp : IProfilerOutOfProcVsContext
     {
-        private static readonly ILogger log = LoggerManager.GetLogger("A.RN");
+        private static readonly ILogger log = LoggerManager.GetLogger("A.OutOfProcApp");
 
         internal const string OutOfProcServiceName = "OutOfProcService";
         internal const string CommandServiceName = "OutOfProcCommandService";
@@ -33,10 +33,10 @@ namespace A
         internal const string VsServiceName = "OutOfProcVsService";
         internal const string WindowHostServiceName = "OutOfProcWindowHostService";
 
-        private static RN instance;
+        private static OutOfProcApp instance;
 
-        private readonly UB application;
-        private readonly RT mainThreadInvoker;
+        private readonly OutOfProcProfilerApplication application;
+        private readonly MainThreadInvoker mainThreadInvoker;
         private readonly string hostConnectionName;
         private readonly Action shutdown;
         private readonly List<ServiceHost> serviceHosts = new List<ServiceHost>();
@@ -49,7 +49,7 @@ namespace A
         private OutOfProcWindowManager windowManager;
         private OutOfProcCommandHandler defaultCommandHandler;
 
-        private RN(UB application, RT mainThreadInvoker, string hostConnectionName, int processHostId, Action shutdown)
+        private OutOfProcApp(OutOfProcProfilerApplication application, MainThreadInvoker mainThreadInvoker, string hostConnectionName, int processHostId, Action shutdown)
         {
             this.application = application;
             this.mainThreadInvoker = mainThreadInvoker;
@@ -58,7 +58,7 @@ namespace A
             this.shutdown = shutdown;
         }
 
-        internal static RN Instance
+        internal static OutOfProcApp Instance
         {
             get { return instance; }
         }
@@ -67,12 +67,12 @@ namespace A
         /// Creates the instance. processHostId is the Visual Studio process id when it is known
         /// beforehand, otherwise 0 until Connect tells it.
         /// </summary>
-        internal static void LQ(UB application, RT mainThreadInvoker, string hostConnectionName, int processHostId, Action shutdown)
+        internal static void CreateInstance(OutOfProcProfilerApplication application, MainThreadInvoker mainThreadInvoker, string hostConnectionName, int processHostId, Action shutdown)
         {
             if (String.IsNullOrEmpty(hostConnectionName))
                 throw new ArgumentException("No host connection name.", "hostConnectionName");
 
-            instance = new RN(application, mainThreadInvoker, hostConnectionName, processHostId, shutdown);
+            instance = new OutOfProcApp(application, mainThreadInvoker, hostConnectionName, processHostId, shutdown);
         }
 
         internal OutOfProcWindowManager WindowManager
@@ -83,7 +83,7 @@ namespace A
         /// <summary>
         /// The channel to Visual Studio's IOutOfProcVsService.
         /// </summary>
-        internal IOutOfProcVsService QQ
+        internal IOutOfProcVsService VsService
         {
             get { return this.vsService; }
         }
@@ -91,7 +91,7 @@ namespace A
         /// <summary>
         /// The channel to Visual Studio's IOutOfProcWindowHostService.
         /// </summary>
-        internal IOutOfProcWindowHostService OQ
+        internal IOutOfProcWindowHostService WindowHostService
         {
             get { return this.windowHostService; }
         }
@@ -100,7 +100,7 @@ namespace A
         /// Creates the channels to Visual Studio (they connect on first use), the window manager and
         /// the main command handler, and opens this process's three services.
         /// </summary>
-        internal void AQ()
+        internal void OpenServices()
         {
             Binding binding = CreateBinding(this.hostConnectionName);
 
