@@ -282,12 +282,7 @@ namespace EltenorOutOfProcWindowHost
         bool IKeyboardInputSite.OnNoMoreTabStops(TraversalRequest request)
         {
             // If TryInvoke yields no result, false is returned and focus stays in this window.
-            bool? nullable = this.serviceInvoker.TryInvoke(this.hostService, service => service.TabOut(this.windowId, new WpfTraversalRequest(request)));
-            if (!nullable.HasValue)
-            {
-                return false;
-            }
-            return nullable.GetValueOrDefault();
+            return this.serviceInvoker.TryInvoke(this.hostService, service => service.TabOut(this.windowId, new WpfTraversalRequest(request))) ?? false;
         }
 
         private void OnEndPreprocessMessage(ref MSG msg, ref bool handled)
@@ -299,9 +294,8 @@ namespace EltenorOutOfProcWindowHost
                 this.pendingMessage.message = 0;
                 MSG message = msg;
                 bool wasHandled = handled;
-                bool? flag = this.serviceInvoker.TryInvoke(this.hostService, service => service.EndPreProcessMessage(this.windowId, new WindowsMessage(message), wasHandled));
                 // handled is always overwritten. With no result from the host it becomes false.
-                handled = flag.HasValue ? flag.GetValueOrDefault() : false;
+                handled = this.serviceInvoker.TryInvoke(this.hostService, service => service.EndPreProcessMessage(this.windowId, new WindowsMessage(message), wasHandled)) ?? false;
             }
         }
 
@@ -316,8 +310,7 @@ namespace EltenorOutOfProcWindowHost
                 // The ref parameters cannot be captured by the lambda, so copies are taken.
                 MSG message = msg;
                 bool wasHandled = handled;
-                bool? flag = this.serviceInvoker.TryInvoke(this.hostService, service => service.BeginPreProcessMessage(this.windowId, new WindowsMessage(message), wasHandled));
-                handled = flag.HasValue ? flag.GetValueOrDefault() : false;
+                handled = this.serviceInvoker.TryInvoke(this.hostService, service => service.BeginPreProcessMessage(this.windowId, new WindowsMessage(message), wasHandled)) ?? false;
             }
         }
 

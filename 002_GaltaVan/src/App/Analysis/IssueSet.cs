@@ -150,9 +150,8 @@ namespace App.Analysis
         private bool AddEntry(IssueEntry item)
         {
             Guard.NotNull(item, nameof(item));
-            bool flag = false;
-            object lockObject = this.syncRoot;
-            lock (lockObject)
+            bool added = false;
+            lock (this.syncRoot)
             {
                 List<IssueEntry> entries;
                 if (!this.issues.TryGetValue(item.Id, out entries))
@@ -165,10 +164,10 @@ namespace App.Analysis
                 {
                     entries.Add(item);
                     this.count++;
-                    flag = true;
+                    added = true;
                 }
             }
-            return flag;
+            return added;
         }
 
         public void AddRange(System.Collections.Generic.ICollection<IssueEntry> items)
@@ -245,7 +244,7 @@ namespace App.Analysis
 
         public bool Remove(IssueEntry item)
         {
-            bool flag = false;
+            bool removed = false;
             lock (this.syncRoot)
             {
                 List<IssueEntry> entries;
@@ -254,7 +253,7 @@ namespace App.Analysis
                     if (entries.Remove(item))
                     {
                         this.count--;
-                        flag = true;
+                        removed = true;
                     }
                     else
                     {
@@ -264,11 +263,11 @@ namespace App.Analysis
                     }
                 }
             }
-            if (flag)
+            if (removed)
             {
                 this.RaiseChanged();
             }
-            return flag;
+            return removed;
         }
 
         /// <summary>

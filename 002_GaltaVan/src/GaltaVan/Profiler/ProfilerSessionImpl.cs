@@ -175,11 +175,11 @@ namespace GaltaVan.Profiler {
 		/// default.
 		/// </summary>
 		public override bool GetProcessFlag(int processId) {
-			bool flag;
+			bool processFlag;
 			using (SessionLock sessionLock = base.EnterReadLock()) {
-				processFlags.TryGetValue(processId, out flag);
+				processFlags.TryGetValue(processId, out processFlag);
 			}
-			return flag;
+			return processFlag;
 		}
 
 		public override bool CanDetach {
