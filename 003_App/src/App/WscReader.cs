@@ -210,7 +210,7 @@ namespace App {
                 if (limit == null) {
                     return inner.Length - baseOffset;
                 }
-                return limit.GetValueOrDefault();
+                return limit.Value;
             }
         }
         public override long Position {

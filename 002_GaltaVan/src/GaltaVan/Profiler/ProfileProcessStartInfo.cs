@@ -481,7 +481,7 @@ namespace GaltaVan.Profiler
             }
             set
             {
-                if( (object)this.winStoreApp != (object)value )
+                if( this.winStoreApp != value )
                 {
                     this.winStoreApp = value;
                     UpdateProfilingName();

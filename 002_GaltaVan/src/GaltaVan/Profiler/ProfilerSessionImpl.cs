@@ -163,7 +163,7 @@ namespace GaltaVan.Profiler {
 			// folder. Any other instance, even an equal one, rebuilds it and deletes the previous
 			// temporary copy.
 			set {
-				if ((object)dacSource != (object)value) {
+				if (dacSource != value) {
 					dacSource = value;
 					UpdateDacFolder();
 				}

@@ -547,7 +547,7 @@ namespace GaltaVan.Profiler
         {
             for (int i = 0; i < snapshots.Length; i++)
             {
-                if ((object)snapshots[i] == (object)snapshot)
+                if (snapshots[i] == snapshot)
                 {
                     List<SnapshotHeader> remaining = new List<SnapshotHeader>(snapshots);
                     remaining.RemoveAt(i);

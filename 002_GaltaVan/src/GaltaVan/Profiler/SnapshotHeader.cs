@@ -203,7 +203,7 @@ namespace GaltaVan.Profiler
             {
                 // Compared as objects to test identity, not the overridden Equals, which would
                 // match any snapshot with the same session and number.
-                if ((object)this == (object)SnapshotHeader.Empty)
+                if (this == SnapshotHeader.Empty)
                     throw new InvalidOperationException("Cannot change the comment of the Empty snapshot.");
 
                 if (value != m_comment)
