@@ -5,18 +5,18 @@ namespace Metadata
     /// </remarks>
     public struct TypedKeyValue
     {
-        jO m_repositoryKind;
+        RepositoryKind m_repositoryKind;
         object m_location;
         /// <summary>
-        /// Pairs a jO key with an untyped value; both are set only here.
+        /// Pairs a RepositoryKind key with an untyped value; both are set only here.
         /// </summary>
-        internal TypedKeyValue(jO repositoryKind, object location)
+        internal TypedKeyValue(RepositoryKind repositoryKind, object location)
         {
             m_repositoryKind = repositoryKind;
             m_location = location;
         }
 
-        public jO Key
+        public RepositoryKind Key
         {
             get { return m_repositoryKind; }
         }

@@ -3,7 +3,7 @@ namespace Metadata
 	/// <summary>
 	/// The kind of key of a <see cref="TypedKeyValue"/>.
 	/// </summary>
-	public enum jO
+	public enum RepositoryKind
 	{
 	}
 }
