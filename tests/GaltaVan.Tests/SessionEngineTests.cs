@@ -64,6 +64,10 @@ namespace GaltaVan.Tests
 				Assert.NotNull(process.Runtime);
 				Assert.False(Process.GetProcessById(process.Info.Id).HasExited);
 
+				// A second start is refused and leaves the running session alone.
+				Assert.IsType<InvalidOperationException>(Wait(engine.StartAsync(Long)).Error);
+				Assert.Equal(ActiveSessionState.Running, engine.State);
+
 				AsyncResult collected = Wait(engine.CollectSnapshotAsync(null, new SnapshotCollectOptions(SnapshotCollection.FullGC)));
 
 				Assert.Equal(1, Assert.IsType<AsyncResult<int>>(collected).Result);

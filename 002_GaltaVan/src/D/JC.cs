@@ -492,15 +492,15 @@ namespace D
         /// <summary>
         /// Starts the session. This is only allowed from Op.U and moves the state to Op.T. It
         /// launches every target through XI, then blocks until the state leaves Op.T, the launcher
-        /// callback fires, or the timeout expires. Any exception quick-stops the session through
-        /// b() and is rethrown.
+        /// callback fires, or the timeout expires. A session already started is refused as it
+        /// is; any other exception quick-stops the session through b() and is rethrown.
         /// </summary>
         internal void E( TimeSpan timeout, gh launcher )
         {
+            if( this.aal != Op.U )
+                throw new InvalidOperationException( "Session already started." );
             try
             {
-                if( this.aal != Op.U )
-                    throw new InvalidOperationException( "Session already started." );
                 bool waitForConnection = true;
                 this.R( Op.T );
                 XN singleTarget = ( XN )null;

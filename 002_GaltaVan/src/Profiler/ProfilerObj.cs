@@ -418,14 +418,15 @@ namespace Profiler {
         }
         /// <summary>
         /// Launches the configured processes and then waits until the session leaves JT.t, the user
-        /// cancels, or a pS.K launch turns the wait off. On any failure the session is stopped
-        /// through QuickStop and the exception is rethrown.
+        /// cancels, or a pS.K launch turns the wait off. A session already started is refused as
+        /// it is; on any other failure the session is stopped through QuickStop and the exception
+        /// is rethrown.
         /// </summary>
         internal void StartProfiling(System.TimeSpan timeout, gV progress) {
+            if (this.J != JT.t) {
+                throw new System.InvalidOperationException("Session already started.");
+            }
             try {
-                if (this.J != JT.t) {
-                    throw new System.InvalidOperationException("Session already started.");
-                }
                 bool waitForProcess = true;
                 this.ChangeState(JT.t);
                 pH primary = null;

@@ -769,14 +769,14 @@ namespace ProfilerClient
         /// </summary>
         internal void RunSession(TimeSpan timeout, PK progress)
         {
+            // Only a session still in its default state may be started; a second call throws
+            // instead of launching the processes again.
+            if (abm != default(ItemState))
+            {
+                throw new InvalidOperationException("Session already started.");
+            }
             try
             {
-                // Only a session still in its default state may be started; a second call throws
-                // instead of launching the processes again.
-                if (abm != default(ItemState))
-                {
-                    throw new InvalidOperationException("Session already started.");
-                }
                 bool waitForRuntime = true;
                 ChangeState(ItemState.X);
                 ProfilerStartInfo primaryStartInfo = null;

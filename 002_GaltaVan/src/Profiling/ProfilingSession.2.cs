@@ -637,13 +637,13 @@ namespace Profiling
 
 		internal void RunSession(TimeSpan startTimeout, ProgressMonitor monitor)
 		{
+			// A session can only be started once.
+			if (this.state != SessionState.NotStarted)
+			{
+				throw new InvalidOperationException("Session already started.");
+			}
 			try
 			{
-				// A session can only be started once.
-				if (this.state != SessionState.NotStarted)
-				{
-					throw new InvalidOperationException("Session already started.");
-				}
 
 				bool waitForStart = true;
 				this.ChangeState(SessionState.Starting);

@@ -554,14 +554,14 @@ namespace Profiling
         /// <param name="context"></param>
         internal void StartAndWait(TimeSpan timeout, OperationContext context)
         {
+            if (state != SessionState.NotStarted)
+                throw new InvalidOperationException("Session already started.");
+
             // Any failure, cancellation or timeout runs QuickStop before rethrowing, so no
             // half-started processes are left behind.
             try
             {
                 bool cancelled = false;
-
-                if (state != SessionState.NotStarted)
-                    throw new InvalidOperationException("Session already started.");
 
                 bool waitForAllAppsToLoad = true;
 

@@ -92,14 +92,15 @@ namespace GaltaVan.Profiler {
 		/// Starts the processes and waits until the session leaves Starting: the first process
 		/// reports its runtime loaded (Running), or every process has stopped. A memory dump import
 		/// has no runtime to wait for. With exactly one Application or Service start info, that
-		/// process is started first and only it is accepted when processes connect. Any failure,
-		/// a timeout or a cancel quick-stops the session before the exception goes on.
+		/// process is started first and only it is accepted when processes connect. A session
+		/// already started is refused as it is; any other failure, a timeout or a cancel
+		/// quick-stops the session before the exception goes on.
 		/// </summary>
 		internal void Start(TimeSpan timeout, TaskProgress progress) {
+			if (this.state != ActiveSessionState.Idle) {
+				throw new InvalidOperationException("Session already started.");
+			}
 			try {
-				if (this.state != ActiveSessionState.Idle) {
-					throw new InvalidOperationException("Session already started.");
-				}
 				bool waitForStart = true;
 				this.SetState(ActiveSessionState.Starting);
 
