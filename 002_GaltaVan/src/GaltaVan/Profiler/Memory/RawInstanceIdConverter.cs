@@ -45,7 +45,7 @@ namespace GaltaVan.Profiler.Memory
 				// signs and hex are not. With en-US, "@1,234" gives 1234. Text that does not parse
 				// or is out of range gives null rather than throwing.
 				if (UInt32.TryParse(valueString, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowThousands, culture, out inst))
-					return inst;
+					return new TypeInstanceId(inst);
 
 				return null;
 			}
