@@ -86,6 +86,7 @@ namespace GaltaVan.Profiler.Memory.Analysis
             {
                 ProfiledType combinedType;
                 bool typeOk = ProfiledType.AreCompatible(m_type, huifd.m_type, out combinedType);
+                Issue issue = m_issue;
 
                 // Differing issue ids only conflict when both are set; a NullId side adopts the
                 // other side's issue.
@@ -93,10 +94,9 @@ namespace GaltaVan.Profiler.Memory.Analysis
                 {
                     if (m_issueId == IssueIdentifier.NullId)
                     {
-                        // This mutates the current definition, so after a successful combine this
-                        // instance carries the other filter's issue.
-                        m_issue = huifd.m_issue;
-                        m_issueId = huifd.m_issueId;
+                        // The combined definition carries the other filter's issue; this one
+                        // stays as it is.
+                        issue = huifd.m_issue;
                     }
                     else if (huifd.m_issueId != IssueIdentifier.NullId)
                     {
@@ -109,7 +109,7 @@ namespace GaltaVan.Profiler.Memory.Analysis
                 if (!typeOk)
                     return new EmptyTypeInstancesFilterDefinition(combinedName);
                 else
-                    return new UndisposedInstancesFilterDefinition(m_issue, combinedType);
+                    return new UndisposedInstancesFilterDefinition(issue, combinedType);
             }
             else
             {
@@ -141,9 +141,9 @@ namespace GaltaVan.Profiler.Memory.Analysis
 
         public override bool DisallowAllocationStackTraces
         {
-            // Stack traces are disallowed only when a specific type is set that can have
+            // Stack traces are disallowed only when a specific type is set that cannot have
             // instances.
-            get { return m_type != null && m_type.CanHaveInstances; }
+            get { return m_type != null && !m_type.CanHaveInstances; }
         }
 
         public override bool RequiresAllocationStackTraces
