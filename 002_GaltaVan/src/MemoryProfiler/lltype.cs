@@ -8,7 +8,7 @@ namespace MemoryProfiler {
         private ObjectIdentity id;
         private kZ kind;
         private lJl nameInfo;
-        private Jh<llo> dependents;
+        private Jh<llo> dependents = new Jh<llo>();
         
         internal abstract void WriteDefinition(BinaryWriter p0);
         
@@ -125,8 +125,7 @@ namespace MemoryProfiler {
         }
         
         /// <summary>
-        /// dependents is never assigned in this class, so these members need it to be set elsewhere
-        /// first.
+        /// Holds each dependent at most once; AddDependent checks before adding.
         /// </summary>
         internal llo[] GetDependentArray() {
             return P.C(dependents);
