@@ -137,24 +137,24 @@ namespace Metadata {
                 case FlagKind.P:
                 case FlagKind.I:
                 case FlagKind.e:
-                    primaryCount++;
+                    primaryCount--;
                     break;
                 case FlagKind.Y:
-                    groupCount++;
+                    groupCount--;
                     break;
                 case FlagKind.V:
-                    variantCount++;
+                    variantCount--;
                     break;
                 case FlagKind.l:
-                    linkCount++;
+                    linkCount--;
                     break;
                 case FlagKind.S:
                     if ((record.w.x & FlagBits.Y) != 0) {
-                        flaggedCount++;
+                        flaggedCount--;
                     } else if ((record.w.x & FlagBits.K) != 0) {
-                        keyedCount++;
+                        keyedCount--;
                     } else {
-                        plainCount++;
+                        plainCount--;
                     }
                     break;
                 }
@@ -184,24 +184,24 @@ namespace Metadata {
                 case FlagKind.P:
                 case FlagKind.I:
                 case FlagKind.e:
-                    primaryCount--;
+                    primaryCount++;
                     break;
                 case FlagKind.Y:
-                    groupCount--;
+                    groupCount++;
                     break;
                 case FlagKind.V:
-                    variantCount--;
+                    variantCount++;
                     break;
                 case FlagKind.l:
-                    linkCount--;
+                    linkCount++;
                     break;
                 case FlagKind.S:
                     if ((record.w.x & FlagBits.Y) != 0) {
-                        flaggedCount--;
+                        flaggedCount++;
                     } else if ((record.w.x & FlagBits.K) != 0) {
-                        keyedCount--;
+                        keyedCount++;
                     } else {
-                        plainCount--;
+                        plainCount++;
                     }
                     break;
                 }
