@@ -378,8 +378,8 @@ namespace Graph
         }
         /// <summary>
         /// Nodes and link nodes are added first so that MergeEdges can index both ends without
-        /// missing keys. Scalar state is then copied from u rather than combined, so this graph's
-        /// maxDepth, flags, minDepth and dirty state are overwritten.
+        /// missing keys. maxDepth and flags are then combined with u's; minDepth and dirty state
+        /// are copied from u.
         /// </summary>
         public bool MergeFrom(GraphBase<TNode> u)
         {
@@ -416,8 +416,8 @@ namespace Graph
                     changed = true;
                 }
             }
-            maxDepth = u.maxDepth;
-            flags = u.flags;
+            maxDepth = Math.Max(maxDepth, u.maxDepth);
+            flags = (flags | u.flags);
             minDepth = u.minDepth;
             isDirty = u.isDirty;
             this.RefreshNodeList();

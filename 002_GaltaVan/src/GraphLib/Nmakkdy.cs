@@ -389,8 +389,9 @@ namespace GraphLib
 
         /// <summary>
         /// Copies nodes and group nodes first so that each edge endpoint can be looked up by key.
-        /// Returns true if anything was added or widened. Graph-wide state is then taken from the
-        /// source, overwriting this graph's values, and the path cache is rebuilt.
+        /// Returns true if anything was added or widened. maxLevel and flags are then combined
+        /// with the source's, the rest of the graph-wide state is taken from it, and the path
+        /// cache is rebuilt.
         /// </summary>
         public bool MergeFrom(Graph<TNode> graph)
         {
@@ -423,8 +424,8 @@ namespace GraphLib
                 if (MergeEdges(srcLeaf, src, graph)) changed = true; 
             }
 
-            maxLevel = graph.maxLevel;
-            flags = graph.flags;
+            maxLevel = Math.Max(maxLevel, graph.maxLevel);
+            flags |= graph.flags;
             generation = graph.generation;
             isSorted = graph.isSorted;
 

@@ -64,8 +64,8 @@ namespace Caching.Storage
 
             m_metanodes = new Dictionary<LabelKey, LabelNode<TKey>>();
 
-            // MergeFrom ends by overwriting the depth, flags, required count and frozen state with
-            // the source's values, so the copy matches the source rather than a union.
+            // MergeFrom ends by combining the depth and flags with the source's and copying its
+            // required count and frozen state, so the copy matches the source.
             MergeFrom(graph);
         }
 
@@ -580,10 +580,10 @@ namespace Caching.Storage
                 }
             }
 
-            // These values are copied, not combined, so a merge takes on the source's depth,
-            // flags, required count and frozen state.
-            m_stMaxPathLength = merger.m_stMaxPathLength;
-            m_eGraphType = merger.m_eGraphType;
+            // The depth and flags are combined with the source's; the required count and frozen
+            // state are copied from it.
+            m_stMaxPathLength = Math.Max(m_stMaxPathLength, merger.m_stMaxPathLength);
+            m_eGraphType |= merger.m_eGraphType;
             m_stRequiredNodes = merger.m_stRequiredNodes;
             m_bFrozen = merger.m_bFrozen;
 
