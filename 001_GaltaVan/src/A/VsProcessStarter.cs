@@ -67,8 +67,18 @@ namespace A
                     // debugger attach both happen before any target code runs; the resume must
                     // stay last.
                     var processInfo = ProcessInfo.StartProcess(startInfo, true);
-                    processInitializer(processInfo);
-                    procInfo = profilerApp.VsService.AttachDebugger(processInfo.ToAppProcessInfo(), processType);
+                    try
+                    {
+                        processInitializer(processInfo);
+                        procInfo = profilerApp.VsService.AttachDebugger(processInfo.ToAppProcessInfo(), processType);
+                    }
+                    catch
+                    {
+                        // A start that failed ends the suspended process instead of leaving it.
+                        Process.GetProcessById(processInfo.Id).Kill();
+                        processInfo.Dispose();
+                        throw;
+                    }
                     processInfo.ResumePrimaryThread();
                 }
                 else

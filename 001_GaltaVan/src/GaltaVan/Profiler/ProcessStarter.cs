@@ -103,7 +103,17 @@ namespace GaltaVan.Profiler
 			else if (processInitializer != null)
 			{
 				processInfo = GaltaVan.Diagnostics.ProcessInfo.StartProcess(startInfo, true);
-				processInitializer(processInfo);
+				try
+				{
+					processInitializer(processInfo);
+				}
+				catch
+				{
+					// A start that failed ends the suspended process instead of leaving it.
+					Process.GetProcessById(processInfo.Id).Kill();
+					processInfo.Dispose();
+					throw;
+				}
 				processInfo.ResumePrimaryThread();
 			}
 			else
