@@ -418,9 +418,9 @@ namespace Profiler {
         }
         /// <summary>
         /// Launches the configured processes and then waits until the session leaves JT.t, the user
-        /// cancels, or a pS.K launch turns the wait off. A session already started is refused as
-        /// it is; on any other failure the session is stopped through QuickStop and the exception
-        /// is rethrown.
+        /// cancels, or a pS.K launch turns the wait off. A start that the state check refuses
+        /// leaves the session as it is; on any other failure the session is stopped through
+        /// QuickStop and the exception is rethrown.
         /// </summary>
         internal void StartProfiling(System.TimeSpan timeout, gV progress) {
             if (this.J != JT.t) {
