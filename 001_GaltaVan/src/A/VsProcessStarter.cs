@@ -74,19 +74,8 @@ namespace A
                     }
                     catch
                     {
-                        // A start that failed ends the suspended process instead of leaving it; its own
-                        // error is the one that goes on.
-                        try
-                        {
-                            using (Process process = Process.GetProcessById(processInfo.Id))
-                            {
-                                process.Kill();
-                            }
-                        }
-                        catch (Exception)
-                        {
-                        }
-                        processInfo.Dispose();
+                        // A start that failed ends the suspended process instead of leaving it.
+                        processInfo.Terminate();
                         throw;
                     }
                     processInfo.ResumePrimaryThread();

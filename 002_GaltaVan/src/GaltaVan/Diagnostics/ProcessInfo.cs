@@ -117,6 +117,25 @@ namespace GaltaVan.Diagnostics
 		}
 
 		/// <summary>
+		/// Ends a process whose start failed, if it still runs, and closes its handles; a process
+		/// that cannot be ended is left, so the start's own error is the one that goes on.
+		/// </summary>
+		public void Terminate()
+		{
+			try
+			{
+				using (Process process = Process.GetProcessById(this.id))
+				{
+					process.Kill();
+				}
+			}
+			catch (Exception)
+			{
+			}
+			this.Dispose();
+		}
+
+		/// <summary>
 		/// Closes the handles of a process started here; a described process holds none.
 		/// </summary>
 		public void Dispose()
